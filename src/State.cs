@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public enum UITheme
+{
+    Dark,
+    Light
+}
+
+public enum ServerVerificationStatus
+{
+    Unknown,
+    Verified,
+    Unverified
+}
