@@ -1,3 +1,4 @@
+using Assets.Scripts;
 using System;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;

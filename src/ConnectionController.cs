@@ -12,9 +12,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Debug = UnityEngine.Debug;
-using CommandTracker = AltTester.AltTesterUnitySDK.Driver.Tracker;
-using GameEngine = AltTesterDesktop.Server.GameEngine;
-using LicenseType = AltTesterDesktop.Server.LicenseType;
+using CommandTracker = Tracker;
 
 public class ConnectionController : MonoBehaviour
 {
@@ -225,7 +223,7 @@ public class ConnectionController : MonoBehaviour
 
         PortChangeDecision decision = PortChangeEvaluator.Evaluate(
             portInputField.text, currentAltServerPort,
-            AltServerIsOn, validate: true, out int requestedPort);
+            AltServerIsOn, checkAvailability: true, out int requestedPort);
 
         switch (decision)
         {
@@ -869,7 +867,7 @@ public class ConnectionController : MonoBehaviour
 
         bool portPending = active &&
                            PortChangeEvaluator.Evaluate(portInputField.text, currentAltServerPort,
-                               AltServerIsOn, validate: false, out _) ==
+                               AltServerIsOn, checkAvailability: false, out _) ==
                            PortChangeDecision.Ready;
         bool secureModePending = active && AltServerIsOn &&
                                  localSecureModeEnabled != IsLocalServerSecure;
@@ -937,7 +935,7 @@ public class ConnectionController : MonoBehaviour
 
         if (portChangePending &&
             PortChangeEvaluator.Evaluate(portInputField.text, currentAltServerPort, AltServerIsOn,
-                validate: true, out int requestedPort) == PortChangeDecision.PortInUse)
+                checkAvailability: true, out int requestedPort) == PortChangeDecision.PortInUse)
         {
             trackPortChangeFailed(requestedPort);
             showFieldError(portErrorMessageHolder, portErrorMessage,
@@ -1937,7 +1935,7 @@ public class ConnectionController : MonoBehaviour
         try
         {
             serverStartResult = await Server.StartAsync(licenseKey, port, secureMode, certificatePath,
-                certificatePassword, desktopInstanceId);
+                certificatePassword, desktopInstanceId, Tracker.Instance.TrackingEnabled);
         }
         catch (Exception exception)
         {

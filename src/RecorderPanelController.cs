@@ -225,7 +225,7 @@ public class RecorderPanelController : MonoBehaviour
                 var quickReplayController = new QuickReplayController();
                 var appId = AltTesterDesktopController.Instance.AltDriverController.AltDriverAppID;
 
-                string testContent = RecorderController.Instance.GetTestRecorded(languageSelected, isReplay: true);
+                string testContent = RecorderController.Instance.GetTestRecorded(languageSelected, includeSetup: true);
 
                 string filePath;
                 quickReplayController.CopyRecordedStepsInTestFile(languageSelected, testContent, out filePath);

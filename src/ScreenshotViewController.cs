@@ -294,7 +294,7 @@ public class ScreenshotViewController : MonoBehaviour
 
     private void checkIfMouseNeedsToBeMoved()
     {
-        if (RecorderController.Instance.IsRecording && RecorderController.Instance.MoveMouseSetting != AltTesterMoveMouseSetting.NONE)
+        if (RecorderController.Instance.IsRecording && RecorderController.Instance.MoveMouseSetting != MoveMouseSetting.POINTERMOVEALL)
         {
             return;
         }

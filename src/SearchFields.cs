@@ -88,7 +88,7 @@ public class SearchFields : MonoBehaviour
         }
         this.Objects.Clear();
         this.ObjectsFound.Clear();
-        List<BaseTreeElement> elements = BaseTreeViewController.GetElements();
+        IEnumerable<object> elements = BaseTreeViewController.GetElements();
         foreach (BaseTreeElement element in elements)
         {
             Objects.Add(element);
@@ -128,7 +128,7 @@ public class SearchFields : MonoBehaviour
            
         }
 
-       BaseTreeViewController.ElementsChanged();
+       BaseTreeViewController.ElementsChanged.Invoke();
     }
 
 

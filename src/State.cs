@@ -10,5 +10,22 @@ public enum ServerVerificationStatus
 {
     Unknown,
     Verified,
-    Unverified
+    Failed
+}
+
+public enum GameEngine
+{
+    UNKNOWN,
+    UNITY,
+    UNREAL,
+    ALL
+}
+
+public enum LicenseType
+{
+    NONE,
+    FREEMIUM,
+    PREMIUM,
+    PROFESSIONAL,
+    ENTERPRISE
 }

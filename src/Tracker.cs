@@ -27,6 +27,8 @@ public sealed class Tracker
         }
     }
 
+    public bool TrackingEnabled => trackingSendingStatus == true && !trackingSendingStatusFromLicenseCapabilities;
+
     public void Config(string instanceID)
     {
         Tracker.instanceId = instanceID;

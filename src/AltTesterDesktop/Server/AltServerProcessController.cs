@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Threading.Tasks;
 using AltTesterDesktop.Utils;
+using Assets.Scripts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

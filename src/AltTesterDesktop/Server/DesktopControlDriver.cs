@@ -150,7 +150,7 @@ namespace AltTesterDesktop.Server
             }
 
             // Missing certs or sig fields become null and are passed to the verifier as they are.
-            var certs = new JsonDto.HandshakeCerts
+            var certs = new HandshakeCerts
             {
                 gpl = (string)json["certs"]?["gpl"],
                 nongpl = (string)json["certs"]?["nongpl"]
