@@ -1,0 +1,39 @@
+/*
+ * The commands AltDriverController queues for its worker thread, each with its ICommandParams.
+ * Sync sends nothing: it is what the controller runs after a reply it could not match, to move on.
+ */
+public enum AltTesterCommand
+{
+    GetAllElements,
+    GetAllScenes,
+    GetLoadedScenes,
+    GetScreenshot,
+    GetScreenshotCoordinatesHighlight,
+    GetScreenshotIdHighlight,
+    PressKey,
+    FindObjectAtCoordinates,
+    KeyDown,
+    KeyUp,
+    BeginTouch,
+    MoveTouch,
+    EndTouch,
+    MoveMouse,
+    GetServerVersion,
+    GetAllCameras,
+    LoadScene,
+    UnloadScene,
+    FindElement,
+    Swipe,
+    GetAllComponentsForObject,
+    GetAllProperties,
+    GetAllFields,
+    GetAllUIToolkitProperties,
+    GetAllMethods,
+    GetAltId,
+    SetTimeScale,
+    GetPropertyInfo,
+    GetMatchingElements,
+    GetText,
+    SetText,
+    Sync
+}
