@@ -160,15 +160,3 @@ namespace AltTester.AltTesterSDK.Driver.Model
     /// <summary>Placeholder: src only names this namespace in a using.</summary>
     public static class ModelNamespace { }
 }
-
-namespace AltTester.AltTesterUnitySDK.Driver
-{
-    /// <summary>Placeholder: src only names this namespace in usings (its types are src's own, global).</summary>
-    public static class UnitySdkDriverNamespace { }
-}
-
-namespace AltTester.AltTesterUnitySDK.Driver.RecorderPlaybackCommands
-{
-    /// <summary>Placeholder: src only names this namespace in usings.</summary>
-    public static class RecorderPlaybackCommandsNamespace { }
-}
