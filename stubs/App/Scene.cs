@@ -49,7 +49,6 @@ public class Scene
     private readonly int height;
     private readonly Dictionary<int, PointF> touches = new Dictionary<int, PointF>();
     private readonly Dictionary<int, Node> touchStarts = new Dictionary<int, Node>();
-    private readonly HashSet<string> keysDown = new HashSet<string>();
     private PointF mouse;
     private Node pressed;
     private int lastFinger;
@@ -375,7 +374,6 @@ public class Scene
 
     private void keyDown(string key)
     {
-        keysDown.Add(key);
         if (key == "Mouse0")
         {
             pressed = hitTest(mouse);
@@ -388,7 +386,6 @@ public class Scene
 
     private void keyUp(string key)
     {
-        keysDown.Remove(key);
         if (key == "Mouse0" && pressed != null && pressed == hitTest(mouse))
         {
             click(pressed);
