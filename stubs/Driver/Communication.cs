@@ -70,6 +70,8 @@ namespace AltTester.AltTesterSDK.Driver.Communication
                     OnClosed(e);
                 }
             };
+            bool opened = false;
+            ws.OnOpen += (sender, e) => opened = true;
             WsClient = ws;
             connecting = true;
             try
@@ -80,7 +82,7 @@ namespace AltTester.AltTesterSDK.Driver.Communication
             {
                 connecting = false;
             }
-            if (ws.ReadyState != WebSocketState.Open)
+            if (!opened)
             {
                 WsClient = null;
                 throw new ConnectionException("Could not connect to AltTester(R) Server at " + host + ":" + port + path);
