@@ -67,11 +67,11 @@ public class NewVersionUpdateController : MonoBehaviour
             Regex pattern = null;
             if (SystemInfo.operatingSystemFamily == OperatingSystemFamily.Windows)
             {
-                pattern = new Regex(@"https://vendor.example/app/uploads/AltTester/desktop/AltTesterDesktop[\w\.]*.exe");
+                pattern = new Regex(AltTesterDesktop.Networking.NetworkController.ALTTESTERDOTCOM + @"/app/uploads/AltTester/desktop/AltTesterDesktop[\w\.]*.exe");
             }
             else if (SystemInfo.operatingSystemFamily == OperatingSystemFamily.MacOSX)
             {
-                pattern = new Regex(@"https://vendor.example/app/uploads/AltTester/desktop/AltTesterDesktop[\w\.]*.dmg");
+                pattern = new Regex(AltTesterDesktop.Networking.NetworkController.ALTTESTERDOTCOM + @"/app/uploads/AltTester/desktop/AltTesterDesktop[\w\.]*.dmg");
             }
 
             Match matchDownloadLink = pattern.Match(responseString);

@@ -147,8 +147,8 @@ public class SubscriptionController
 
     public const string ERROR_NO_INTERNET_CONNECTION = "No internet connection.";
 
-    public const string ERROR_NO_MORE_AVAILABLE_SEATS =
-        "This license key cannot be activated. Your subscription does not have any available seats. <u><b><link=\"https://vendor.example/cart/\">You can buy more from here</link></b></u>";
+    public static readonly string ERROR_NO_MORE_AVAILABLE_SEATS =
+        "This license key cannot be activated. Your subscription does not have any available seats. <u><b><link=\"" + NetworkController.ALTTESTERDOTCOM + "/cart/\">You can buy more from here</link></b></u>";
 
     public const string LICENSEKEYPREF = "TrialKey";
     public const string PRODUCTIDPREF = "ProductId";
