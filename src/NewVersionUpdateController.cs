@@ -74,7 +74,7 @@ public class NewVersionUpdateController : MonoBehaviour
                 pattern = new Regex(AltTesterDesktop.Networking.NetworkController.ALTTESTERDOTCOM + @"/app/uploads/AltTester/desktop/AltTesterDesktop[\w\.]*.dmg");
             }
 
-            Match matchDownloadLink = pattern.Match(responseString);
+            Match matchDownloadLink = pattern?.Match(responseString) ?? Match.Empty;
             if (matchDownloadLink.Success)
             {
                 downloadURl = matchDownloadLink.Value;
