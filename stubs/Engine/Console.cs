@@ -67,7 +67,7 @@ namespace UnityEngine
                     Click(target);
                     return;
                 case "type" when n >= 3:
-                    Type(target, rest[1]);
+                    Type(target, rest[2]);
                     return;
                 case "choose" when n == 3 && int.TryParse(a[2], out int index):
                     var d = (TMP_Dropdown)Find(target, typeof(TMP_Dropdown));

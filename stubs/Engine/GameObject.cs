@@ -125,12 +125,15 @@ namespace UnityEngine
             madeRootPaths.Add(path);
             for (int k = segs.Length - 1; k > 0; k--)
             {
-                var parent = Scene.All().FirstOrDefault(g => g.activeInHierarchy && Matches(g, segs.Take(k).ToArray(), rooted));
-                if (parent != null) return parent.transform.Make(segs.Skip(k)).go;
+                var prefix = segs.Take(k).ToArray();
+                var parents = Scene.All().Where(g => Matches(g, prefix, rooted)).ToList();
+                var parent = parents.FirstOrDefault(g => g.activeInHierarchy) ?? parents.FirstOrDefault();
+                if (parent == null) continue;
+                var made = parent.transform.Make(segs.Skip(k)).go;
+                return made.activeInHierarchy ? made : null;
             }
             var root = new GameObject(segs[0], true) { onDemand = true };
             Scene.roots.Add(root);
-            Scene.Changed(root, false);
             return root.transform.Make(segs.Skip(1)).go;
         }
 

@@ -95,7 +95,7 @@ namespace UnityEngine
             double next = 0;
             while (!quitDone)
             {
-                if (Time.realtimeSinceStartup >= Host.waitUntil)
+                if (Scene.loaded && Time.realtimeSinceStartup >= Host.waitUntil)
                 {
                     if (lines.TryTake(out var line))
                     {
@@ -125,6 +125,7 @@ namespace UnityEngine
         public static void Execute(string line)
         {
             Enter();
+            if (!Scene.loaded) Frame();
             Host.Command(line, true);
             if (quitRequested && !quitDone) Frame();
         }
