@@ -158,18 +158,18 @@ namespace UnityEngine
         internal static ScriptableObject Asset(Type t)
         {
             lock (assets)
-                if (!assets.TryGetValue(t, out var a))
-                {
-                    assets[t] = a = Create(t);
-                    a.name = t.Name;
-                }
-                else return a;
-            return assets[t];
+            {
+                if (assets.TryGetValue(t, out var a)) return a;
+                assets[t] = a = (ScriptableObject)Activator.CreateInstance(t, true);
+                a.name = t.Name;
+                return Init(a);
+            }
         }
 
-        static ScriptableObject Create(Type t)
+        static ScriptableObject Create(Type t) => Init((ScriptableObject)Activator.CreateInstance(t, true));
+
+        static ScriptableObject Init(ScriptableObject so)
         {
-            var so = (ScriptableObject)Activator.CreateInstance(t, true);
             Fields.Fill(so);
             Messages.Send(so, "Awake");
             Messages.Send(so, "OnEnable");
