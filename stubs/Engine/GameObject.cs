@@ -15,6 +15,7 @@ namespace UnityEngine
         internal readonly HashSet<Type> autoAdded = new HashSet<Type>();
         internal readonly HashSet<string> madePaths = new HashSet<string>();
         static readonly HashSet<string> madeRootPaths = new HashSet<string>();
+        static GameObject orphans;
 
         public GameObject() : this("New Game Object") { }
 
@@ -132,9 +133,22 @@ namespace UnityEngine
                 var made = parent.transform.Make(segs.Skip(k)).go;
                 return made.activeInHierarchy ? made : null;
             }
-            var root = new GameObject(segs[0], true) { onDemand = true };
-            Scene.roots.Add(root);
-            return root.transform.Make(segs.Skip(1)).go;
+            return Orphans.transform.Make(segs).go;
+        }
+
+        // Made objects that match no parent go under one on-demand root canvas, as UI objects live in a canvas.
+        static GameObject Orphans
+        {
+            get
+            {
+                if (orphans == null)
+                {
+                    orphans = new GameObject("Canvas", true) { onDemand = true };
+                    orphans.transform.Link(null);
+                    orphans.AddComponent<Canvas>();
+                }
+                return orphans;
+            }
         }
 
         internal static bool Matches(GameObject g, string[] segs, bool rooted, Func<GameObject, string, bool> eq = null)
@@ -146,7 +160,11 @@ namespace UnityEngine
             return !rooted || t == null;
         }
 
-        internal static void ResetStatics() => madeRootPaths.Clear();
+        internal static void ResetStatics()
+        {
+            madeRootPaths.Clear();
+            orphans = null;
+        }
     }
 
     public partial class Component : Object

@@ -255,6 +255,9 @@ namespace UnityEngine
                         if ((v as Object) == null && Make(ft, f.Name, comp) is Object n) f.SetValue(owner, n);
                     }
                     else if (v == null && ft.IsArray) f.SetValue(owner, Array.CreateInstance(ft.GetElementType(), 0));
+                    else if (v is Object[] arr)
+                        for (int i = 0; i < arr.Length; i++)
+                            if (arr[i] == null) arr.SetValue(Make(ft.GetElementType(), $"{f.Name}[{i}]", comp), i);
                     else if (v == null && ft.IsClass && !ft.IsAbstract && ft.IsSerializable && ft.GetConstructor(Type.EmptyTypes) != null &&
                              (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>) || ft.Assembly != typeof(object).Assembly))
                         f.SetValue(owner, Activator.CreateInstance(ft));
