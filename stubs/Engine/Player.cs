@@ -237,10 +237,15 @@ namespace UnityEngine
         internal static void Line(string s)
         {
             lock (gate)
-            {
-                Console.Out.WriteLine(s);
-                Console.Out.Flush();
-            }
+                try
+                {
+                    Console.Out.WriteLine(s);
+                    Console.Out.Flush();
+                }
+                catch (IOException)
+                {
+                    // Nobody reads the console any more; the player keeps running.
+                }
         }
     }
 
