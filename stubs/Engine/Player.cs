@@ -95,7 +95,7 @@ namespace UnityEngine
             double next = 0;
             while (!quitDone)
             {
-                if (Time.realtimeSinceStartup >= Host.waitUntil)
+                if (Scene.loaded && Time.realtimeSinceStartup >= Host.waitUntil)
                 {
                     if (lines.TryTake(out var line))
                     {
@@ -125,6 +125,7 @@ namespace UnityEngine
         public static void Execute(string line)
         {
             Enter();
+            if (!Scene.loaded) Frame();
             Host.Command(line, true);
             if (quitRequested && !quitDone) Frame();
         }
@@ -236,10 +237,15 @@ namespace UnityEngine
         internal static void Line(string s)
         {
             lock (gate)
-            {
-                Console.Out.WriteLine(s);
-                Console.Out.Flush();
-            }
+                try
+                {
+                    Console.Out.WriteLine(s);
+                    Console.Out.Flush();
+                }
+                catch (IOException)
+                {
+                    // Nobody reads the console any more; the player keeps running.
+                }
         }
     }
 
