@@ -99,7 +99,7 @@ public class AppHolderController : MonoBehaviour
 
     public void SetTextForConnectionButton(string text)
     {
-        ConnectButton.GetComponentInChildren<TMP_Text>().text = text;
+        ConnectButton.GetComponentInChildren<TMP_Text>(true).text = text;
     }
 
     public void UpdateStatusText()

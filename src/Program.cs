@@ -1,10 +1,102 @@
 /*
  * The start: stands in for the Unity scene and player. It creates the scene's root objects with the
  * controllers that no code creates or finds itself, and runs the player loop with the console.
+ * Objects the controllers look up by path are made by the engine the first time they are asked for.
  */
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
 public static class Program
 {
     public static void Main()
     {
+        BuildScene();
+        Application.Run();
+    }
+
+    public static void BuildScene()
+    {
+        // First: its Awake loads the settings and theme and readies the tracker for everything else.
+        GameObject desktop = new GameObject("AltTesterDesktop");
+        desktop.AddComponent<AltTesterDesktopController>();
+        desktop.AddComponent<RecorderController>();
+        buildConnectionPage();
+        new GameObject("CanvasMainPanels").transform.Find("Header").gameObject.AddComponent<MainHeaderController>();
+        buildSettings();
+        buildHelp();
+        buildLogs();
+    }
+
+    private static GameObject child(GameObject parent, string path)
+    {
+        return parent.transform.Find(path).gameObject;
+    }
+
+    private static void buildConnectionPage()
+    {
+        GameObject page = new GameObject("CanvasConnectionPanel");
+        CanvasPanelController panel = page.AddComponent<CanvasPanelController>();
+        ConnectedAppsController apps = page.AddComponent<ConnectedAppsController>();
+        apps.AppItemPrefab = GameObject.CreatePrefab("AppItemPrefab");
+        AppHolderController row = apps.AppItemPrefab.AddComponent<AppHolderController>();
+        row.ConnectButton.transform.SetParent(row.ButtonsHolder.transform);
+        row.DisconnectButton.transform.SetParent(row.ButtonsHolder.transform);
+        apps.DriverItemPrefab = GameObject.CreatePrefab("DriverItemPrefab");
+        apps.DriverItemPrefab.AddComponent<DriverHolderController>();
+        apps.AppListContent = child(page, "AppListHolder/ConnectedApps/Viewport/Content").transform;
+        apps.DriverListContent = child(page, "DriverListHolder/ConnectedDrivers/Viewport/Content").transform;
+        child(page, "ContainHolder/ServerSettings/ServerSettingsOptions");
+        page.AddComponent<ConnectionController>().ConnectionCanvasPanelController = panel;
+    }
+
+    private static void buildSettings()
+    {
+        GameObject settings = new GameObject("CanvasSettingsPanel");
+        settings.AddComponent<SettingsView>();
+        child(settings, "SettingsPanel").AddComponent<CanvasPanelController>();
+    }
+
+    // The help overlay with its panel, the getting-started guide (Content's pages, the sixth with
+    // the platform subpages) and the terms and conditions the panel opens.
+    private static void buildHelp()
+    {
+        OverlayHelpController help = new GameObject("Help").AddComponent<OverlayHelpController>();
+        help.OverlayPanel = child(help.gameObject, "HelpPanel");
+        help.OverlayPanel.AddComponent<HelpPanelController>();
+
+        GameObject guide = child(new GameObject("CanvasGettingStarted"), "Background");
+        guide.AddComponent<CanvasPanelController>();
+        child(guide, "PanelBanner/Title");
+        child(guide, "PanelGettingStarted").AddComponent<GettingStartedController>();
+        child(guide, "Navigation/NextButton");
+        string[] pages = { "Page1/NornenorWebsite", "Page2/Import1", "Page3/Import2", "Page4/EditorWindow", "Page5" };
+        foreach (string page in pages)
+        {
+            child(guide, "PanelGettingStarted/Content/" + page);
+        }
+        GameObject platforms = child(guide, "PanelGettingStarted/Content/Page6");
+        foreach (string platform in new[] { "Android", "iOS", "Standalone", "MacOS", "Linux", "WebGL" })
+        {
+            child(platforms, platform + "Settings");
+        }
+        platforms.AddComponent<ChoosePlatformController>();
+
+        GameObject terms = new GameObject("CanvasTermsAndConditions");
+        child(terms, "TermsAndConditionsPanel").AddComponent<CanvasPanelController>();
+        terms.AddComponent<TermsAndConditionsController>();
+    }
+
+    private static void buildLogs()
+    {
+        GameObject canvas = new GameObject("CanvasLogs");
+        canvas.AddComponent<Canvas>();
+        LogsController logs = canvas.AddComponent<LogsController>();
+        logs.LogsPanelController = child(canvas, "LogsPanel").AddComponent<CanvasPanelController>();
+        logs.LogEntry = GameObject.CreatePrefab("LogEntry");
+        logs.LogEntry.AddComponent<TextMeshProUGUI>();
+        logs.ScrollView = child(canvas, "LogsPanel/ScrollView").AddComponent<ScrollRect>();
+        ScrollableElementsView rows = child(canvas, "LogsPanel/ScrollView/Viewport/Content").AddComponent<ScrollableElementsView>();
+        rows.Source = logs;
     }
 }
