@@ -22,7 +22,9 @@ public static class Program
         desktop.AddComponent<AltTesterDesktopController>();
         desktop.AddComponent<RecorderController>();
         buildConnectionPage();
-        new GameObject("CanvasMainPanels").transform.Find("Header").gameObject.AddComponent<MainHeaderController>();
+        GameObject header = child(new GameObject("CanvasMainPanels"), "Header");
+        header.AddComponent<MainHeaderController>();
+        child(header, "Versions").AddComponent<VersionsController>();
         buildSettings();
         buildHelp();
         buildLogs();
