@@ -98,7 +98,22 @@ public static class Program
         logs.LogEntry = GameObject.CreatePrefab("LogEntry");
         logs.LogEntry.AddComponent<TextMeshProUGUI>();
         logs.ScrollView = child(canvas, "LogsPanel/ScrollView").AddComponent<ScrollRect>();
-        ScrollableElementsView rows = child(canvas, "LogsPanel/ScrollView/Viewport/Content").AddComponent<ScrollableElementsView>();
-        rows.Source = logs;
+        child(canvas, "LogsPanel/ScrollView/Viewport/Content").AddComponent<ScrollableElementsView>();
+        // Scene values: every level shown, and the list recycled every 100 to 10000 lines.
+        logs.LogRecycleSlider = child(canvas, "LogRecycleSlider").AddComponent<Slider>();
+        logs.LogRecycleSlider.minValue = 100;
+        logs.LogRecycleSlider.maxValue = 10000;
+        logs.ToggleLogInfo = toggleOn(canvas, "ToggleLogInfo");
+        logs.ToggleLogWarn = toggleOn(canvas, "ToggleLogWarn");
+        logs.ToggleLogError = toggleOn(canvas, "ToggleLogError");
+        logs.ToggleLogException = toggleOn(canvas, "ToggleLogException");
+        logs.ToggleAutoScroll = toggleOn(canvas, "ToggleAutoScroll");
+    }
+
+    private static Toggle toggleOn(GameObject parent, string name)
+    {
+        Toggle toggle = child(parent, name).AddComponent<Toggle>();
+        toggle.isOn = true;
+        return toggle;
     }
 }

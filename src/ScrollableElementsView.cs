@@ -1,32 +1,22 @@
 /*
- * Lays out the rows of an IScrollableElements list (Source, or the BaseTreeViewController or
- * LogsController on this object) under Content each time its ElementsChanged fires: one pooled
- * row per visible element from GetElementPrefab, stacked GetElementHeight() apart and filled
- * through Setup. Content is sized to the rows so its scroll view can scroll them.
+ * Sits on the content object of a scroll view and lays out there the rows of the list above it (the
+ * element-info member trees and UI Toolkit properties, BaseTreeViewController, or the logs,
+ * LogsController) each time its ElementsChanged fires: one pooled row per visible element from
+ * GetElementPrefab, stacked GetElementHeight() apart and filled through Setup. The content is sized
+ * to the rows so the scroll view can scroll them.
  */
 using System.Collections.Generic;
 using UnityEngine;
 
 public class ScrollableElementsView : MonoBehaviour
 {
-    public MonoBehaviour Source;
-    public RectTransform Content;
-
     private IScrollableElements elements;
     private readonly Dictionary<GameObject, Queue<GameObject>> pools = new Dictionary<GameObject, Queue<GameObject>>();
     private readonly List<KeyValuePair<GameObject, GameObject>> rows = new List<KeyValuePair<GameObject, GameObject>>();
 
     protected void Start()
     {
-        elements = Source as IScrollableElements;
-        if (elements == null)
-        {
-            elements = (IScrollableElements)GetComponent<BaseTreeViewController>() ?? GetComponent<LogsController>();
-        }
-        if (Content == null)
-        {
-            Content = transform as RectTransform;
-        }
+        elements = (IScrollableElements)GetComponentInParent<BaseTreeViewController>() ?? GetComponentInParent<LogsController>();
         elements.ElementsChanged.AddListener(refresh);
         refresh();
     }
@@ -49,13 +39,13 @@ public class ScrollableElementsView : MonoBehaviour
                 pool = new Queue<GameObject>();
                 pools[prefab] = pool;
             }
-            GameObject row = pool.Count > 0 ? pool.Dequeue() : Instantiate(prefab, Content);
+            GameObject row = pool.Count > 0 ? pool.Dequeue() : Instantiate(prefab, transform);
             row.SetActive(true);
             row.transform.SetAsLastSibling();
             row.transform.localPosition = new Vector3(0, -rows.Count * height);
             elements.Setup(element, row);
             rows.Add(new KeyValuePair<GameObject, GameObject>(prefab, row));
         }
-        Content.sizeDelta = new Vector2(elements.GetElementMaxWidth(), rows.Count * height);
+        ((RectTransform)transform).sizeDelta = new Vector2(elements.GetElementMaxWidth(), rows.Count * height);
     }
 }
