@@ -3,6 +3,7 @@
  * controllers that no code creates or finds itself, and runs the player loop with the console.
  * Objects the controllers look up by path are made by the engine the first time they are asked for.
  */
+using AdvancedColorPicker;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -57,6 +58,13 @@ public static class Program
         GameObject settings = new GameObject("CanvasSettingsPanel");
         settings.AddComponent<SettingsView>();
         child(settings, "SettingsPanel").AddComponent<CanvasPanelController>();
+        // The highlight colour picker with a slider per channel.
+        GameObject picker = child(settings, "SettingsPanel/HighlightColorSettings/ColorPicker");
+        picker.AddComponent<ColorPicker>();
+        foreach (ColorValueType channel in new[] { ColorValueType.RGB_R, ColorValueType.RGB_G, ColorValueType.RGB_B })
+        {
+            child(picker, "Body/" + channel).AddComponent<ColorSlider>().Type = channel;
+        }
     }
 
     // The help overlay with its panel, the getting-started guide (Content's pages, the sixth with
