@@ -4,8 +4,11 @@
  * recorded test is read back as the recorder panel copies it, in each language.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using AltTester.AltTesterSDK.Driver;
 using UnityEngine;
 using Xunit;
@@ -14,6 +17,41 @@ using Xunit;
 
 public class RecorderTests : IDisposable
 {
+    // The program reads the vendor site's address once per process, so the site that a first scene gets must
+    // serve the later tests' scenes too: it runs until the test process ends.
+    private static readonly Lazy<string> vendorSite = new Lazy<string>(() =>
+    {
+        string root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Desktop.sln")))
+        {
+            root = Path.GetDirectoryName(root);
+        }
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        // vendorSiteProcess keeps the wrapper's input open; however this process ends, it closes and the site stops.
+        string site = "mono '" + Path.Combine(root, "stubs/VendorSite/bin/Debug/net48/VendorSite.exe") + "' --port " + port;
+        vendorSiteProcess = Process.Start(new ProcessStartInfo("sh", "-c \"" + site + " >/dev/null & cat >/dev/null; kill $!\"")
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = true
+        });
+        for (int i = 0; i < 100; i++)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", port).Close();
+                break;
+            }
+            catch (SocketException)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+        }
+        return "http://127.0.0.1:" + port;
+    });
+    private static Process vendorSiteProcess;
     private readonly string home = Path.Combine(Path.GetTempPath(), "desktop-test-" + Guid.NewGuid().ToString("N"));
     private readonly RecorderController recorder;
 
@@ -21,7 +59,7 @@ public class RecorderTests : IDisposable
     {
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("ALTTESTERDOTCOM", "http://127.0.0.1:9");
+        Environment.SetEnvironmentVariable("ALTTESTERDOTCOM", vendorSite.Value);
         Application.Reset();
         Program.BuildScene();
         Application.RunFrames(3);
