@@ -1,0 +1,159 @@
+/*
+ * The tests' harness: starts the program through its start on a fresh home (the test run's HOME, see
+ * test.runsettings), starts the stand-ins it talks to, and drives it through the console as a user does.
+ * The vendor site stand-in is started once for the whole run: the program reads its address once.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public sealed class Desktop : IDisposable
+{
+    public static readonly string Root = findRoot();
+    public static readonly string Home = Environment.GetEnvironmentVariable("HOME");
+    private static Process site;
+    private readonly List<Process> standIns = new List<Process>();
+    private readonly StringWriter output = new StringWriter();
+    private readonly TextWriter console = Console.Out;
+    private bool started;
+
+    public Desktop()
+    {
+        if (site == null)
+        {
+            int sitePort = FreePort();
+            site = launch("stubs/VendorSite/bin/Debug/net48/VendorSite.exe",
+                $"--port {sitePort} --tracking-file {Path.Combine(Path.GetTempPath(), "desktop-tests-tracking.log")}");
+            Environment.SetEnvironmentVariable("ALTTESTERDOTCOM", "http://127.0.0.1:" + sitePort);
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) => kill(site);
+        }
+        if (Directory.Exists(Home))
+        {
+            Directory.Delete(Home, true);
+        }
+        Directory.CreateDirectory(Home);
+        Application.Reset();
+    }
+
+    /// <summary>What the program printed since it started: log lines, opened links, the clipboard.</summary>
+    public string Printed => output.ToString();
+
+    public string TestsPath => Path.Combine(Home, ".alttester");
+
+    /// <summary>Builds the scene through the program's start and runs its first frames.</summary>
+    public Desktop Start()
+    {
+        Console.SetOut(TextWriter.Synchronized(output));
+        started = true;
+        Program.BuildScene();
+        Application.RunFrames(3);
+        return this;
+    }
+
+    public void Run(params string[] commands)
+    {
+        foreach (string command in commands)
+        {
+            Application.Execute(command);
+        }
+    }
+
+    public bool WaitFor(Func<bool> condition, double seconds = 10)
+    {
+        for (double waited = 0; waited < seconds && !condition(); waited += 0.1)
+        {
+            Application.Execute("wait 0.1");
+        }
+        return condition();
+    }
+
+    public static T Find<T>(string path) where T : Component
+    {
+        return GameObject.Find(path).GetComponent<T>();
+    }
+
+    /// <summary>Starts the server stand-in by hand (unlicensed) and returns its port.</summary>
+    public int StartServer(string options = "")
+    {
+        int port = FreePort();
+        standIns.Add(launch("stubs/Server/bin/Debug/net48/AltTesterServer.exe", $"--port {port} {options}"));
+        return port;
+    }
+
+    public void StartApp(int serverPort, string name, string options = "")
+    {
+        standIns.Add(launch("stubs/App/bin/Debug/net48/AltTesterApp.exe", $"--port {serverPort} --name {name} {options}"));
+    }
+
+    /// <summary>Connects the Connect-to-server tab to a server stand-in and waits for its app rows.</summary>
+    public void ConnectTo(int serverPort, int apps)
+    {
+        Run("click ConnectToServerModeButton", "wait 0.5",
+            "type ConnectToServerTab/SettingsLineHolder/IP 127.0.0.1",
+            "type ConnectToServerTab/SettingsLineHolder/Port " + serverPort,
+            "click ServerSettings/Header/ServerActionButton");
+        ConnectedAppsController list = Find<ConnectedAppsController>("CanvasConnectionPanel");
+        Assert.True(WaitFor(() => list.AppItems.Count == apps), "the app rows did not appear");
+    }
+
+    public static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static Process launch(string exe, string arguments)
+    {
+        Process process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Root, exe)}\" {arguments}")
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true
+        });
+        // Each stand-in prints one line once it listens or is connected.
+        process.StandardOutput.ReadLine();
+        System.Threading.Tasks.Task.Run(() => process.StandardOutput.ReadToEnd());
+        return process;
+    }
+
+    private static void kill(Process process)
+    {
+        try
+        {
+            process.Kill();
+        }
+        catch (InvalidOperationException)
+        {
+        }
+    }
+
+    private static string findRoot()
+    {
+        string root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Desktop.sln")))
+        {
+            root = Path.GetDirectoryName(root);
+        }
+        return root;
+    }
+
+    public void Dispose()
+    {
+        if (started)
+        {
+            Application.Execute("quit");
+        }
+        Console.SetOut(console);
+        standIns.ForEach(kill);
+    }
+}
