@@ -32,7 +32,7 @@ public sealed class Desktop : IDisposable
             site = launch("stubs/VendorSite/bin/Debug/net48/VendorSite.exe",
                 $"--port {sitePort} --tracking-file {Path.Combine(Path.GetTempPath(), "desktop-tests-tracking.log")}");
             Environment.SetEnvironmentVariable("ALTTESTERDOTCOM", "http://127.0.0.1:" + sitePort);
-            AppDomain.CurrentDomain.ProcessExit += (sender, args) => kill(site);
+            AppDomain.CurrentDomain.DomainUnload += (sender, args) => kill(site);
         }
         if (Directory.Exists(Home))
         {
