@@ -26,7 +26,6 @@ public static partial class Program
         buildSettings();
         buildHelp();
         buildLogs();
-        buildRecorder();
     }
 
     private static GameObject child(GameObject parent, string path)
@@ -39,28 +38,5 @@ public static partial class Program
         Toggle toggle = child(parent, name).AddComponent<Toggle>();
         toggle.isOn = true;
         return toggle;
-    }
-
-    // The recorder's panel with its scene values: the language, click and mouse-move options, Include setup on
-    // (as RecorderController starts), and the LinePrefab row that each line of the recorded test is cloned from.
-    private static void buildRecorder()
-    {
-        GameObject canvas = new GameObject("CanvasRecorder");
-        RecorderPanelController recorder = canvas.AddComponent<RecorderPanelController>();
-        recorder.LinePrefabInstance = GameObject.CreatePrefab("LinePrefab");
-        recorder.LinePrefabInstance.AddComponent<LineController>();
-        child(canvas, "Settings/IncludeSetupHolder/Toggle").AddComponent<Toggle>().isOn = true;
-        dropdown(canvas, "Settings/Language/LanguageDropdown", "Python", "Robot", "C#", "Java");
-        dropdown(canvas, "Settings/ClickOnObjectsSettingHolder/ClickOptions", "Click on objects", "Click on coordinates");
-        dropdown(canvas, "Settings/MoveMouseSettingsHolder/Options", "All pointer moves", "Single click");
-    }
-
-    private static void dropdown(GameObject parent, string name, params string[] options)
-    {
-        TMP_Dropdown dropdown = child(parent, name).AddComponent<TMP_Dropdown>();
-        foreach (string option in options)
-        {
-            dropdown.options.Add(new TMP_Dropdown.OptionData(option));
-        }
     }
 }

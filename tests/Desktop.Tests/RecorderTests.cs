@@ -4,67 +4,21 @@
  * recorded test is read back as the recorder panel copies it, in each language.
  */
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using AltTester.AltTesterSDK.Driver;
 using UnityEngine;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class RecorderTests : IDisposable
 {
-    // The program reads the vendor site's address once per process, so the site that a first scene gets must
-    // serve the later tests' scenes too: it runs until the test process ends.
-    private static readonly Lazy<string> vendorSite = new Lazy<string>(() =>
-    {
-        string root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Desktop.sln")))
-        {
-            root = Path.GetDirectoryName(root);
-        }
-        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        // vendorSiteProcess keeps the wrapper's input open; however this process ends, it closes and the site stops.
-        string site = "mono '" + Path.Combine(root, "stubs/VendorSite/bin/Debug/net48/VendorSite.exe") + "' --port " + port;
-        vendorSiteProcess = Process.Start(new ProcessStartInfo("sh", "-c \"" + site + " >/dev/null & cat >/dev/null; kill $!\"")
-        {
-            UseShellExecute = false,
-            RedirectStandardInput = true
-        });
-        for (int i = 0; i < 100; i++)
-        {
-            try
-            {
-                new TcpClient("127.0.0.1", port).Close();
-                break;
-            }
-            catch (SocketException)
-            {
-                System.Threading.Thread.Sleep(100);
-            }
-        }
-        return "http://127.0.0.1:" + port;
-    });
-    private static Process vendorSiteProcess;
-    private readonly string home = Path.Combine(Path.GetTempPath(), "desktop-test-" + Guid.NewGuid().ToString("N"));
+    private readonly Desktop desktop = new Desktop();
     private readonly RecorderController recorder;
 
     public RecorderTests()
     {
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("ALTTESTERDOTCOM", vendorSite.Value);
-        Application.Reset();
-        Program.BuildScene();
-        Application.RunFrames(3);
+        desktop.Start();
         recorder = RecorderController.Instance;
-        Application.Execute("click RightPanel/RecorderStatusButtonsHolder/StartRecordingButton");
+        desktop.Run("click RightPanel/RecorderStatusButtonsHolder/StartRecordingButton");
     }
 
     [Fact]
@@ -73,7 +27,7 @@ public class RecorderTests : IDisposable
         find("/Canvas/Name Input");
         tap("/Canvas/Name Input");
         recorder.Register(new SetText(new SetTextParams { Text = "say \"hi\" \\o/" }));
-        Application.Execute("click RightPanel/RecorderStatusButtonsHolder/RecordingButton");
+        desktop.Run("click RightPanel/RecorderStatusButtonsHolder/RecordingButton");
 
         string python = copied(0);
         Assert.StartsWith(Environment.NewLine + "# For more info", python);
@@ -120,7 +74,7 @@ public class RecorderTests : IDisposable
         recorder.RegisterInputActionsOnObjects("/Panel/Button", -1f);
         recorder.RegisterInputActionsOnObjects("/Panel/Button", 0.3f);
         find("/Canvas/Button");
-        Application.Execute("click IncludeSetupHolder/Toggle");
+        desktop.Run("click IncludeSetupHolder/Toggle");
 
         Assert.Equal(lines("def test(self):",
             "    button_path = \"/Canvas/Button\"",
@@ -138,7 +92,7 @@ public class RecorderTests : IDisposable
     public void ByCoordinatesMovesMergeIntoOneStepAndByObjectsTheyAreLeftOut()
     {
         recorder.Register(new MoveMouse(new MoveMouseParams { MousePosition = new AltVector2(1, 2), Duration = 0.01f }));
-        Application.Execute("choose ClickOnObjectsSettingHolder/ClickOptions 1");
+        desktop.Run("choose ClickOnObjectsSettingHolder/ClickOptions 1");
         foreach (float x in new[] { 10f, 20.5f })
         {
             recorder.Register(new MoveMouse(new MoveMouseParams { MousePosition = new AltVector2(x, 5), Duration = 0.01f }));
@@ -197,10 +151,9 @@ public class RecorderTests : IDisposable
         recorder.RegisterInputActionsOnObjects(path, 0.1f);
     }
 
-    private static string copied(int language)
+    private string copied(int language)
     {
-        Application.Execute("choose Language/LanguageDropdown " + language);
-        Application.Execute("click CopyStepsButton");
+        desktop.Run("choose Language/LanguageDropdown " + language, "click CopyStepsButton");
         return GUIUtility.systemCopyBuffer;
     }
 
@@ -217,7 +170,6 @@ public class RecorderTests : IDisposable
 
     public void Dispose()
     {
-        Application.Execute("quit");
-        Directory.Delete(home, true);
+        desktop.Dispose();
     }
 }
