@@ -1,24 +1,64 @@
 /*
- * Recording a test through the start (jobs 39-42): steps are registered with RecorderController the way the
- * hierarchy, the object information view and the central controller register them while recording, and the
- * recorded test is read back as the recorder panel copies it, in each language.
+ * The recorder jobs (39-44) from the start, while inspecting an app stand-in: start, stop and resume; steps
+ * registered with RecorderController the way the views and the central controller register them; the test
+ * read back as the panel copies it in each language; the input options; quick replay as far as this machine
+ * lets it run; the feedback link.
  */
 using System;
+using System.IO;
 using System.Linq;
 using AltTester.AltTesterSDK.Driver;
+using Assets.Scripts_Prefabs.Recorder;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 public class RecorderTests : IDisposable
 {
     private readonly Desktop desktop = new Desktop();
     private readonly RecorderController recorder;
+    private readonly int port;
 
+    // Inspects the app from its row, opens the recorder and starts recording.
     public RecorderTests()
     {
+        port = desktop.StartServer();
+        desktop.StartApp(port, "GameOne", "--app-id one");
         desktop.Start();
+        desktop.ConnectTo(port, 1);
+        desktop.Run("click AppItemPrefab(Clone)/ExpandButton", "click AppItemPrefab(Clone)/ButtonsHolder/ConnectButton");
         recorder = RecorderController.Instance;
-        desktop.Run("click RightPanel/RecorderStatusButtonsHolder/StartRecordingButton");
+        // Inspecting has begun once the app's loaded scenes reach the recorder (for the test's LoadScene line).
+        Assert.True(desktop.WaitFor(() => recorder.GetTestRecorded(Language.PYTHON).Contains("MainMenu")));
+        desktop.Run("click RecordButton", "wait 0.1", "click RightPanel/RecorderStatusButtonsHolder/StartRecordingButton");
+    }
+
+    [Fact]
+    public void StartShowsTheStepsInTheInspectorAndStopOffersResume()
+    {
+        MainHeaderController header = Desktop.Find<MainHeaderController>("CanvasMainPanels/Header");
+        Assert.True(recorder.IsRecording);
+        Assert.True(header.RecordingInProgress.activeSelf);
+        Assert.True(GameObject.Find("StepsInspect").activeInHierarchy);
+        tap("/Canvas/StartButton");
+        LineController[] shown = lines("StepsInspect/Panel");
+        Assert.Equal(Enumerable.Range(1, shown.Length).Select(n => n.ToString()), shown.Select(l => l.LineNumber.text));
+        Assert.Equal("        start_button.tap()", shown[shown.Length - 2].Command.text);
+        Assert.Equal(shown.Select(l => l.Command.text), lines("Steps").Select(l => l.Command.text));
+
+        desktop.Run("click StepsInspect/RecordingOn");
+        Assert.False(recorder.IsRecording);
+        Assert.False(header.RecordingInProgress.activeSelf);
+        Assert.Equal("Resume Recording", text("StartRecordingButton/Text (TMP)"));
+        Assert.True(GameObject.Find("QuickReplayButton").activeSelf);
+
+        desktop.Run("click RightPanel/RecorderStatusButtonsHolder/StartRecordingButton", "click RecordButton");
+        tap("/Canvas/PlayButton");
+        desktop.Run("click RightPanel/RecorderStatusButtonsHolder/RecordingButton");
+        Assert.Equal(new[] { 2 }, recorder.ListNumberOfCommandInRecordings);
+        Assert.Contains("start_button.tap()", copied(0));
+        Assert.Contains("play_button.tap()", copied(0));
     }
 
     [Fact]
@@ -27,41 +67,47 @@ public class RecorderTests : IDisposable
         find("/Canvas/Name Input");
         tap("/Canvas/Name Input");
         recorder.Register(new SetText(new SetTextParams { Text = "say \"hi\" \\o/" }));
-        desktop.Run("click RightPanel/RecorderStatusButtonsHolder/RecordingButton");
+        desktop.Run("click RecordButton", "click RightPanel/RecorderStatusButtonsHolder/RecordingButton");
 
         string python = copied(0);
         Assert.StartsWith(Environment.NewLine + "# For more info", python);
-        Assert.Contains(lines("class MyTests(unittest.TestCase):", "", "    name_input_path = \"/Canvas/Name Input\""), python);
-        Assert.Contains("        self.alt_driver = AltDriver(host=\"localhost\", port=13001, app_name=\"__default__\", secure_mode=False)", python);
-        Assert.EndsWith(lines("        self.alt_driver.stop()", "", "    def test(self):",
+        Assert.Contains(join("class MyTests(unittest.TestCase):", "", "    name_input_path = \"/Canvas/Name Input\""), python);
+        Assert.Contains($"        self.alt_driver = AltDriver(host=\"127.0.0.1\", port={port}, app_name=\"GameOne\", secure_mode=False)", python);
+        Assert.Contains("        # self.alt_driver.load_scene(\"MainMenu\", True)", python);
+        Assert.EndsWith(join("        self.alt_driver.stop()", "", "    def test(self):",
             "        name_input = self.alt_driver.find_object(By.PATH, self.name_input_path)",
             "        name_input.tap()",
             "        name_input.set_text(\"say \\\"hi\\\" \\\\o/\")", ""), python);
 
         string robot = copied(1);
         Assert.StartsWith("# For more info", robot);
-        Assert.Contains(lines("*** Variables ***", "${name_input_path}    /Canvas/Name Input", "", "*** Settings ***", "Library    AltTesterLibrary"), robot);
-        Assert.Contains("    Initialize AltDriver    localhost    13001    __default__    secure_mode=${False}", robot);
-        Assert.EndsWith(lines("*** Test Cases ***", "Test",
+        Assert.Contains(join("*** Variables ***", "${name_input_path}    /Canvas/Name Input", "", "*** Settings ***", "Library    AltTesterLibrary"), robot);
+        Assert.Contains($"    Initialize AltDriver    127.0.0.1    {port}    GameOne    secure_mode=${{False}}", robot);
+        Assert.EndsWith(join("*** Test Cases ***", "Test",
             "    ${name_input} =    Find Object    PATH    ${name_input_path}",
             "    Tap    ${name_input}",
             "    Set Text    ${name_input}    say \\\"hi\\\" \\\\o/", "", ""), robot);
 
         string csharp = copied(2);
-        Assert.Contains(lines("public class MyTests", "{", "    private AltDriver altDriver;", "    public string NameInputPath = \"/Canvas/Name Input\";"), csharp);
-        Assert.EndsWith(lines("    [Test]", "    public void Test()", "    {",
+        Assert.Contains(join("public class MyTests", "{", "    private AltDriver altDriver;", "    public string NameInputPath = \"/Canvas/Name Input\";"), csharp);
+        Assert.EndsWith(join("    [Test]", "    public void Test()", "    {",
             "        AltObject NameInput = altDriver.FindObject(By.PATH, NameInputPath);",
             "        NameInput.Tap();",
             "        NameInput.SetText(\"say \\\"hi\\\" \\\\o/\");", "    }", "}", ""), csharp);
         Assert.Equal(csharp.Count(c => c == '{'), csharp.Count(c => c == '}'));
 
         string java = copied(3);
-        Assert.Contains(lines("public class MyTests", "{", "    private static AltDriver altDriver;", "    public String NameInputPath = \"/Canvas/Name Input\";"), java);
-        Assert.EndsWith(lines("    @Test", "    public void Test() throws InterruptedException", "    {",
+        Assert.Contains(join("public class MyTests", "{", "    private static AltDriver altDriver;", "    public String NameInputPath = \"/Canvas/Name Input\";"), java);
+        Assert.EndsWith(join("    @Test", "    public void Test() throws InterruptedException", "    {",
             "        AltObject NameInput = altDriver.findObject(new AltFindObjectsParams.Builder(AltDriver.By.PATH, NameInputPath).build());",
             "        NameInput.tap();",
             "        NameInput.setText(\"say \\\"hi\\\" \\\\o/\");", "    }", "}", ""), java);
         Assert.Equal(java.Count(c => c == '{'), java.Count(c => c == '}'));
+
+        desktop.Run("click ClearStepsButton");
+        Assert.Equal("Recorded steps deleted", text("NotificationText"));
+        Assert.Equal("Start Recording", text("StartRecordingButton/Text (TMP)"));
+        Assert.DoesNotContain(lines("Steps"), line => line.Command.text.Contains("Name Input"));
     }
 
     [Fact]
@@ -74,9 +120,9 @@ public class RecorderTests : IDisposable
         recorder.RegisterInputActionsOnObjects("/Panel/Button", -1f);
         recorder.RegisterInputActionsOnObjects("/Panel/Button", 0.3f);
         find("/Canvas/Button");
-        desktop.Run("click IncludeSetupHolder/Toggle");
+        desktop.Run("click RecordButton", "click IncludeSetupHolder/Toggle");
 
-        Assert.Equal(lines("def test(self):",
+        Assert.Equal(join("def test(self):",
             "    button_path = \"/Canvas/Button\"",
             "    button_path1 = \"/Panel/Button\"",
             "    button = self.alt_driver.find_object(By.PATH, button_path)",
@@ -91,8 +137,12 @@ public class RecorderTests : IDisposable
     [Fact]
     public void ByCoordinatesMovesMergeIntoOneStepAndByObjectsTheyAreLeftOut()
     {
+        TMP_Dropdown moves = Desktop.Find<TMP_Dropdown>("MoveMouseSettingsHolder/Options");
         recorder.Register(new MoveMouse(new MoveMouseParams { MousePosition = new AltVector2(1, 2), Duration = 0.01f }));
+        desktop.Run("click RecordButton");
+        Assert.False(moves.interactable);
         desktop.Run("choose ClickOnObjectsSettingHolder/ClickOptions 1");
+        Assert.True(moves.interactable);
         foreach (float x in new[] { 10f, 20.5f })
         {
             recorder.Register(new MoveMouse(new MoveMouseParams { MousePosition = new AltVector2(x, 5), Duration = 0.01f }));
@@ -104,13 +154,21 @@ public class RecorderTests : IDisposable
         }
         recorder.Register(new EndTouch());
 
-        string csharp = recorder.GetTestRecorded(Language.CSHARP, false);
-        Assert.Equal(lines("[Test]", "public void Test()", "{",
+        Assert.Equal(join("[Test]", "public void Test()", "{",
             "    altDriver.MoveMouse(new AltVector2(20.5f, 5f), 0.01f);",
             "    altDriver.KeyDown(AltKeyCode.Mouse0, 1);",
             "    altDriver.BeginTouch(new AltVector2(30f, 100f));",
             "    altDriver.MoveTouch(1, new AltVector2(30f, 60f));",
-            "    altDriver.EndTouch(1);", "    }", ""), csharp);
+            "    altDriver.EndTouch(1);", "    }", ""), recorder.GetTestRecorded(Language.CSHARP, false));
+
+        // Single click: pointer moves are left out; a key press is recorded with the move to where it happened.
+        desktop.Run("choose MoveMouseSettingsHolder/Options 1");
+        recorder.ClearSteps();
+        AltTesterDesktopController.Instance.OnMoveMouse(new AltVector2(7, 8), 0.01f);
+        AltTesterDesktopController.Instance.OnKeyDown(KeyCode.Mouse0);
+        Assert.Equal(join("def test(self):",
+            "    self.alt_driver.move_mouse([7, 8], 0.01)",
+            "    self.alt_driver.key_down(AltKeyCode.Mouse0, 1)", ""), recorder.GetTestRecorded(Language.PYTHON, false));
     }
 
     [Fact]
@@ -138,6 +196,44 @@ public class RecorderTests : IDisposable
         Assert.Contains("toJsonTree(JsonParser.parseString(\"[1,true]\")), true", java[3]);
     }
 
+    // This machine has Python but no registry serving the test's packages: quick replay fetches the site's Python
+    // config, finds Python and stops where the code configures the packages, before it writes and runs the test.
+    [Fact]
+    public void QuickReplayStopsWhereThePythonPackagesCannotBeConfigured()
+    {
+        tap("/Canvas/StartButton");
+        desktop.Run("click StepsInspect/RecordingOn", "click QuickReplayButton");
+        Button replay = Desktop.Find<Button>("QuickReplayButton");
+        Assert.False(replay.interactable);
+        Assert.True(desktop.WaitFor(() => replay.interactable, 60));
+        Assert.Equal("An error occurred while configuring Python", text("NotificationText"));
+        Assert.Equal("3.9.0", PythonInstaller.MIN_PYTHON_VERSION);
+        Assert.Contains("[Error] An error occurred while ", desktop.Printed);
+        Assert.False(File.Exists(Path.Combine(desktop.TestsPath, "tests", "test.py")));
+
+        // What it does next: the test goes to TestsPath/tests with the app's id while it runs.
+        string file = Path.Combine(desktop.TestsPath, "tests", "test.py");
+        string test = recorder.GetTestRecorded(Language.PYTHON, true);
+        new QuickReplayController().CopyRecordedStepsInTestFile(Language.PYTHON, test, out string written);
+        Assert.Equal(file, written);
+        QuickReplayController.AddPythonAppId(file, "\"one\"");
+        Assert.Contains($"AltDriver(host=\"127.0.0.1\", port={port}, app_name=\"GameOne\", secure_mode=False, app_id=\"one\")", File.ReadAllText(file));
+        QuickReplayController.RemovePythonAppId(file);
+        Assert.Equal(test, File.ReadAllText(file));
+        new QuickReplayController().CopyRecordedStepsInTestFile(Language.ROBOT, recorder.GetTestRecorded(Language.ROBOT, true), out file);
+        QuickReplayController.AddRobotAppId(file, "app_id=one");
+        Assert.Contains($"Initialize AltDriver    127.0.0.1    {port}    GameOne    app_id=one    secure_mode=${{False}}", File.ReadAllText(file));
+        Assert.False(File.Exists(written));
+    }
+
+    [Fact]
+    public void FeedbackOpensTheFormWithTheLicenceKey()
+    {
+        PlayerPrefs.SetString("TrialKey", "my-key");
+        desktop.Run("click RecordButton", "click RightPanel/FeedbackButton");
+        Assert.Contains("open: https://docs.google.com/forms/d/e/FEEDBACK_FORM_ID/viewform?entry.FEEDBACK_ENTRY_ID=my-key", desktop.Printed);
+    }
+
     private void find(string path)
     {
         string name = path.Substring(path.LastIndexOf('/') + 1);
@@ -157,13 +253,26 @@ public class RecorderTests : IDisposable
         return GUIUtility.systemCopyBuffer;
     }
 
+    private static string text(string path)
+    {
+        return Desktop.Find<TMP_Text>(path).text;
+    }
+
+    // The numbered lines shown in a steps view (Steps in the recorder, StepsInspect in the inspector).
+    private static LineController[] lines(string view)
+    {
+        Transform content = GameObject.Find(view + "/Scroll View/Viewport/Content").transform;
+        return Enumerable.Range(0, content.childCount).Select(i => content.GetChild(i))
+            .Where(line => line.gameObject.activeSelf).Select(line => line.GetComponent<LineController>()).ToArray();
+    }
+
     // The test's lines that wait for a component property.
     private static string[] asserts(string test)
     {
         return test.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Where(l => l.ToLowerInvariant().Replace("_", "").Replace(" ", "").Contains("waitforcomponentproperty")).ToArray();
     }
 
-    private static string lines(params string[] text)
+    private static string join(params string[] text)
     {
         return string.Join(Environment.NewLine, text);
     }
