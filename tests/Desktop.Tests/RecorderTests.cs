@@ -45,9 +45,9 @@ public class RecorderTests : IDisposable
         LineController[] shown = lines("StepsInspect/Panel");
         Assert.Equal(Enumerable.Range(1, shown.Length).Select(n => n.ToString()), shown.Select(l => l.LineNumber.text));
         Assert.Equal("        start_button.tap()", shown[shown.Length - 2].Command.text);
-        Assert.Equal(shown.Select(l => l.Command.text), lines("Steps").Select(l => l.Command.text));
 
         desktop.Run("click StepsInspect/RecordingOn");
+        Assert.Equal(shown.Select(l => l.Command.text), lines("Steps").Select(l => l.Command.text));
         Assert.False(recorder.IsRecording);
         Assert.False(header.RecordingInProgress.activeSelf);
         Assert.Equal("Resume Recording", text("StartRecordingButton/Text (TMP)"));
@@ -137,9 +137,9 @@ public class RecorderTests : IDisposable
     [Fact]
     public void ByCoordinatesMovesMergeIntoOneStepAndByObjectsTheyAreLeftOut()
     {
-        TMP_Dropdown moves = Desktop.Find<TMP_Dropdown>("MoveMouseSettingsHolder/Options");
         recorder.Register(new MoveMouse(new MoveMouseParams { MousePosition = new AltVector2(1, 2), Duration = 0.01f }));
         desktop.Run("click RecordButton");
+        TMP_Dropdown moves = Desktop.Find<TMP_Dropdown>("MoveMouseSettingsHolder/Options");
         Assert.False(moves.interactable);
         desktop.Run("choose ClickOnObjectsSettingHolder/ClickOptions 1");
         Assert.True(moves.interactable);
