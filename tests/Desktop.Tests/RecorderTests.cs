@@ -59,6 +59,11 @@ public class RecorderTests : IDisposable
         Assert.Equal(new[] { 2 }, recorder.ListNumberOfCommandInRecordings);
         Assert.Contains("start_button.tap()", copied(0));
         Assert.Contains("play_button.tap()", copied(0));
+
+        // Losing the app stops recording too.
+        desktop.Run("click RightPanel/RecorderStatusButtonsHolder/StartRecordingButton", "click CanvasMainPanels/Header/ConnectionStatusButton");
+        Assert.False(recorder.IsRecording);
+        Assert.False(header.RecordingInProgress.activeSelf);
     }
 
     [Fact]
