@@ -256,8 +256,10 @@ namespace UnityEngine
                     }
                     else if (v == null && ft.IsArray) f.SetValue(owner, Array.CreateInstance(ft.GetElementType(), 0));
                     else if (v is Object[] arr)
+                    {
                         for (int i = 0; i < arr.Length; i++)
                             if (arr[i] == null) arr.SetValue(Make(ft.GetElementType(), $"{f.Name}[{i}]", comp), i);
+                    }
                     else if (v == null && ft.IsClass && !ft.IsAbstract && ft.IsSerializable && ft.GetConstructor(Type.EmptyTypes) != null &&
                              (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>) || ft.Assembly != typeof(object).Assembly))
                         f.SetValue(owner, Activator.CreateInstance(ft));
