@@ -63,8 +63,8 @@ namespace UnityEngine
                     else foreach (var r in Scene.roots.ToArray()) Tree(r, 0, sb);
                     Out.Line(sb.ToString().TrimEnd('\n'));
                     return;
-                case "click" when n == 2:
-                    Click(target);
+                case "click" when n == 2 || n == 3 && a[2] == "right":
+                    Click(target, n == 3);
                     return;
                 case "type" when n >= 3:
                     Type(target, rest[2]);
@@ -116,7 +116,7 @@ namespace UnityEngine
                     return;
             }
             Out.Line($"error: unknown command or bad arguments: {string.Join(" ", a)} " +
-                     "(tree [path] | click <path> | type <path> <text> | choose <path> <i> | slide <path> <v> | " +
+                     "(tree [path] | click <path> [right] | type <path> <text> | choose <path> <i> | slide <path> <v> | " +
                      "key <KeyCode> [down|up] | mouse <x> <y> [down|up|wheel <d>] | shot <path> <file.png> | wait <s> | quit)");
         }
 
@@ -141,7 +141,8 @@ namespace UnityEngine
             }
         }
 
-        // Console paths: names joined by '/', a leading '/' for a root, `Name#2` for the second same-named sibling.
+        // Console paths: names joined by '/', a leading '/' for a root, `Name#2` for the second same-named active sibling
+        // (as `tree` lists them: pooled, hidden rows do not count).
         static GameObject Resolve(string path)
         {
             bool rooted = path.StartsWith("/");
@@ -156,7 +157,7 @@ namespace UnityEngine
             foreach (var s in sibs)
             {
                 if (s == o) break;
-                if (s.name == o.name) k++;
+                if (s.name == o.name && s.activeSelf) k++;
             }
             return k == 1 ? o.name : o.name + "#" + k;
         }
@@ -178,7 +179,8 @@ namespace UnityEngine
 
         static PointerEventData Data => new PointerEventData { button = PointerEventData.InputButton.Left, position = Input.mousePosition };
 
-        static void Click(GameObject g)
+        // A left click, or with right the right button (pointer events and Mouse1; buttons and toggles ignore it).
+        static void Click(GameObject g, bool right)
         {
             var rt = (RectTransform)g.transform;
             Rect r = rt.rect;
@@ -187,11 +189,13 @@ namespace UnityEngine
             for (var x = g; x != null; x = x.transform.parentT?.go) chain.Insert(0, x);
             Hover(chain);
             if (g.Get(typeof(Selectable), false) is Selectable s && !s.interactable) Out.Line($"click: '{Seg(g)}' is not interactable");
-            Bubble<IPointerDownHandler>(g, h => h.OnPointerDown(Data));
-            Bubble<IPointerUpHandler>(g, h => h.OnPointerUp(Data));
-            Bubble<IPointerClickHandler>(g, h => h.OnPointerClick(Data));
-            Input.Key(KeyCode.Mouse0, true, 0);
-            Input.Key(KeyCode.Mouse0, false, 1);
+            var data = Data;
+            if (right) data.button = PointerEventData.InputButton.Right;
+            Bubble<IPointerDownHandler>(g, h => h.OnPointerDown(data));
+            Bubble<IPointerUpHandler>(g, h => h.OnPointerUp(data));
+            Bubble<IPointerClickHandler>(g, h => h.OnPointerClick(data));
+            Input.Key(right ? KeyCode.Mouse1 : KeyCode.Mouse0, true, 0);
+            Input.Key(right ? KeyCode.Mouse1 : KeyCode.Mouse0, false, 1);
         }
 
         static void Type(GameObject g, string text)
