@@ -168,7 +168,8 @@ public class Scene
         {
             return cameras().FirstOrDefault();
         }
-        return find(by, value, true).FirstOrDefault(n => cameras().Contains(n))
+        // A camera is named by its path or, as the desktop does, by its bare name.
+        return find(by, by == "PATH" && !value.StartsWith("/") ? "//" + value : value, true).FirstOrDefault(n => cameras().Contains(n))
             ?? throw new AltError("AltCameraNotFoundException", "Camera " + by + " " + value + " not found");
     }
 
