@@ -511,8 +511,8 @@ public class ScreenshotViewController : MonoBehaviour
             {
                 throw new Exception("Screenshot texture is not available. This might be because of a connection problem and might result in incorrect input actions. Refreshing or reconnecting to the game might solve the problem");
             }
-            coordinatesResult.x = (localX / width) * Screenshot.texture.width;
-            coordinatesResult.y = (localY / height) * Screenshot.texture.height;
+            coordinatesResult.x = (localX / width) * originalSize.x;
+            coordinatesResult.y = (localY / height) * originalSize.y;
         }
         else
         {
