@@ -267,11 +267,12 @@ public class AltTesterDesktopController : MonoBehaviour
         UiEvents.Instance.OnElementExpandToggle(id);
     }
 
-    // Screen coordinates depend on the camera, so the selected object is looked up again.
+    // Screen coordinates depend on the camera, so the selected object is looked up again and shown anew.
     public void OnCameraChanged()
     {
         if (lastSelectedElement != null && SelectedObject != null)
         {
+            ElementInfoController.Instance.currentElementSelected = null;
             AltDriverController.FindElement(lastSelectedElement);
         }
     }
