@@ -11,7 +11,8 @@ public static partial class Program
     private static void buildSettings()
     {
         GameObject settings = new GameObject("CanvasSettingsPanel");
-        settings.AddComponent<SettingsView>();
+        // Its image quality dropdown sits in the screenshot area's toolbar.
+        settings.AddComponent<SettingsView>().ImageQualityDropDown = GameObject.Find("ImageQualityHolder/Dropdown").GetComponent<TMP_Dropdown>();
         child(settings, "SettingsPanel").AddComponent<CanvasPanelController>();
         // The highlight colour picker with a slider per channel.
         GameObject picker = child(settings, "SettingsPanel/HighlightColorSettings/ColorPicker");
