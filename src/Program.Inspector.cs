@@ -30,6 +30,8 @@ public static partial class Program
         child(header, "RecordButton").AddComponent<ImageThemeColorController>();
         controller.SettingsButton = child(header, "RightButtons/SettingsButton").AddComponent<Button>();
         controller.HelpButton = child(header, "RightButtons/ShowHelpPanelButton").AddComponent<Button>();
+        clickable(child(header, "RightButtons/ProfileButton"), controller.OnProfileButtonPressed);
+        clickable(child(header, "ConnectionStatusButton/DisconnectButton"), controller.OnDisconnectButtonPressed);
         child(header, "Versions").AddComponent<VersionsController>();
     }
 
