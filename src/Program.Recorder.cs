@@ -38,12 +38,12 @@ public static partial class Program
         GameObject settings = child(right, "Settings");
         Toggle includeSetup = toggleOn(settings, "IncludeSetupHolder/Toggle");
         GameObject.Find("AltTesterDesktop").GetComponent<RecorderController>().IncludeSetupToggle = includeSetup;
-        dropdown(settings, "Language/LanguageDropdown", "Python", "Robot", "C#", "Java");
-        dropdown(settings, "ClickOnObjectsSettingHolder/ClickOptions", "Click on objects", "Click on coordinates");
-        dropdown(settings, "MoveMouseSettingsHolder/Options", "All pointer moves", "Single click");
+        options(child(settings, "Language/LanguageDropdown"), "Python", "Robot", "C#", "Java");
+        options(child(settings, "ClickOnObjectsSettingHolder/ClickOptions"), "Click on objects", "Click on coordinates");
+        options(child(settings, "MoveMouseSettingsHolder/Options"), "All pointer moves", "Single click");
         child(right, "LinkToDoc").AddComponent<TextMeshProUGUI>();
         label(right, "FeedbackButton", "Feedback");
-        child(area, "IncludeSetupOverlay").AddComponent<OverlayHelpController>();
+        overlay(child(area, "IncludeSetupOverlay"));
         child(area, "LockedGameObjectRecorder");
 
         // Shown in the inspector view while recording: the steps, and the button that stops and goes back.
@@ -54,20 +54,11 @@ public static partial class Program
         child(GameObject.Find("CanvasMainPanels/Header"), "RecordingInProgress");
     }
 
-    private static void dropdown(GameObject parent, string name, params string[] options)
-    {
-        TMP_Dropdown dropdown = child(parent, name).AddComponent<TMP_Dropdown>();
-        foreach (string option in options)
-        {
-            dropdown.options.Add(new TMP_Dropdown.OptionData(option));
-        }
-    }
-
     // A button with its label.
     private static void label(GameObject parent, string name, string text)
     {
         GameObject button = child(parent, name);
         button.AddComponent<Button>();
-        child(button, "Text (TMP)").AddComponent<TextMeshProUGUI>().text = text;
+        caption(child(button, "Text (TMP)"), text);
     }
 }

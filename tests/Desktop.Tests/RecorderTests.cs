@@ -5,8 +5,10 @@
  * lets it run; the feedback link.
  */
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using AltTester.AltTesterSDK.Driver;
 using Assets.Scripts_Prefabs.Recorder;
 using TMPro;
@@ -41,10 +43,10 @@ public class RecorderTests : IDisposable
         Assert.True(recorder.IsRecording);
         Assert.True(header.RecordingInProgress.activeSelf);
         Assert.True(GameObject.Find("StepsInspect").activeInHierarchy);
-        tap("/Canvas/StartButton");
+        select(1004);
         LineController[] shown = lines("StepsInspect/Panel");
         Assert.Equal(Enumerable.Range(1, shown.Length).Select(n => n.ToString()), shown.Select(l => l.LineNumber.text));
-        Assert.Equal("        start_button.tap()", shown[shown.Length - 2].Command.text);
+        Assert.Equal("        start_button = self.alt_driver.find_object(By.PATH, self.start_button_path)", shown[shown.Length - 2].Command.text);
 
         desktop.Run("click StepsInspect/RecordingOn");
         Assert.Equal(shown.Select(l => l.Command.text), lines("Steps").Select(l => l.Command.text));
@@ -53,17 +55,57 @@ public class RecorderTests : IDisposable
         Assert.Equal("Resume Recording", text("StartRecordingButton/Text (TMP)"));
         Assert.True(GameObject.Find("QuickReplayButton").activeSelf);
 
-        desktop.Run("click RightPanel/RecorderStatusButtonsHolder/StartRecordingButton", "click RecordButton");
-        tap("/Canvas/PlayButton");
-        desktop.Run("click RightPanel/RecorderStatusButtonsHolder/RecordingButton");
+        desktop.Run("click RightPanel/RecorderStatusButtonsHolder/StartRecordingButton");
+        select(1008);
+        desktop.Run("click RecordButton", "click RightPanel/RecorderStatusButtonsHolder/RecordingButton");
         Assert.Equal(new[] { 2 }, recorder.ListNumberOfCommandInRecordings);
-        Assert.Contains("start_button.tap()", copied(0));
-        Assert.Contains("play_button.tap()", copied(0));
+        Assert.Contains("start_button = ", copied(0));
+        Assert.Contains("play_button = ", copied(0));
 
         // Losing the app stops recording too.
         desktop.Run("click RightPanel/RecorderStatusButtonsHolder/StartRecordingButton", "click CanvasMainPanels/Header/ConnectionStatusButton");
         Assert.False(recorder.IsRecording);
         Assert.False(header.RecordingInProgress.activeSelf);
+    }
+
+    [Fact]
+    public void TheViewsRecordSelectionsClicksTapsHoldsSwipesTextAndAssertions()
+    {
+        select(1004);
+        desktop.Run("click SelectObject/Button", "wait 0.1", $"mouse {over(960, 670)}", "wait 0.1", "key Mouse0 down", "wait 0.6", "key Mouse0 up", "wait 0.3",
+            "key Mouse0");
+        // The object under a press comes back from the app: the step is recorded in the mode it arrives in.
+        Assert.True(desktop.WaitFor(() => recorder.GetTestRecorded(Language.PYTHON).Contains("click()")));
+        desktop.Run("choose ActionTypeHolder/Dropdown 1", "mouse " + over(960, 670) + " down", "wait 0.3", $"mouse {over(960, 530)}", "wait 0.1",
+            $"mouse {over(960, 530)} up", "wait 0.3", $"mouse {over(960, 530)} down", $"mouse {over(960, 530)} up");
+        Assert.True(desktop.WaitFor(() => recorder.GetTestRecorded(Language.PYTHON).Contains("tap()")));
+        select(1005);
+        Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.HasText && ElementInfoController.Instance.ComponentControllers.Any(c => c.componentName == "TMPro.TextMeshProUGUI")));
+        desktop.Run("type ObjectInformation/Text Hello", "click ObjectInformation/Text");
+        select(1004);
+        Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.ComponentControllers.Count == 4));
+        desktop.Run("click Components/Content/Component(Clone)#3", "click MethodsFieldsProperties/PropertiesButton");
+        Assert.True(desktop.WaitFor(() => shown(GameObject.Find("PropertiesPanel/Scroll View/Viewport/Content"), "FieldRow(Clone)") >= 2));
+        desktop.Run("click FieldRow(Clone)#2/Primitive/PrimitiveValue");
+
+        string[] steps = lines("StepsInspect/Panel").Select(l => l.Command.text.Trim()).SkipWhile(l => l != "def test(self):").Skip(1).ToArray();
+        // Durations vary: the hold and the swipe are compared up to them.
+        string[] expected = {
+            "start_button = self.alt_driver.find_object(By.PATH, self.start_button_path)",
+            "self.alt_driver.hold_button(start_button.get_screen_position(), 0.",
+            "start_button1 = self.alt_driver.find_object(By.PATH, self.start_button_path)",
+            "start_button1.click()",
+            "start_button2 = self.alt_driver.find_object(By.PATH, self.start_button_path)",
+            "settings_button = self.alt_driver.find_object(By.PATH, self.settings_button_path)",
+            "self.alt_driver.swipe(start_button2.get_screen_position(), settings_button.get_screen_position(), 0.",
+            "settings_button1 = self.alt_driver.find_object(By.PATH, self.settings_button_path)",
+            "settings_button1.tap()",
+            "text = self.alt_driver.find_object(By.PATH, self.text_path)",
+            "text.set_text(\"Hello\")",
+            "text.wait_for_component_property(\"TMPro.TextMeshProUGUI\", \"text\", \"Hello\", \"Unity.TextMeshPro\", timeout=20, get_property_as_string=True, max_depth=1)",
+            "start_button3 = self.alt_driver.find_object(By.PATH, self.start_button_path)",
+            "start_button3.wait_for_component_property(\"UnityEngine.UI.Button\", \"interactable\", \"True\", \"UnityEngine.UI\", timeout=20, get_property_as_string=True, max_depth=1)", "" };
+        Assert.Equal(expected, steps.Select((line, i) => i < expected.Length && line.StartsWith(expected[i]) ? expected[i] : line));
     }
 
     [Fact]
@@ -140,40 +182,42 @@ public class RecorderTests : IDisposable
     }
 
     [Fact]
-    public void ByCoordinatesMovesMergeIntoOneStepAndByObjectsTheyAreLeftOut()
+    public void ByCoordinatesTheViewsRecordKeysMouseMovesAndTouches()
     {
-        recorder.Register(new MoveMouse(new MoveMouseParams { MousePosition = new AltVector2(1, 2), Duration = 0.01f }));
         desktop.Run("click RecordButton");
         TMP_Dropdown moves = Desktop.Find<TMP_Dropdown>("MoveMouseSettingsHolder/Options");
         Assert.False(moves.interactable);
         desktop.Run("choose ClickOnObjectsSettingHolder/ClickOptions 1");
         Assert.True(moves.interactable);
-        foreach (float x in new[] { 10f, 20.5f })
+        // Live update off: streamed frames would move the screenshot under a still pointer.
+        desktop.Run("click InspectButton", "click Toolbar/LiveUpdate", "click SelectObject/Button", "wait 0.1");
+        foreach (int x in new[] { 100, 200, 300 })
         {
-            recorder.Register(new MoveMouse(new MoveMouseParams { MousePosition = new AltVector2(x, 5), Duration = 0.01f }));
+            desktop.Run($"mouse {over(x, 500)}", "wait 0.05");
         }
-        recorder.Register(new KeyDown(new KeyCodeParams { AltKeyCode = AltKeyCode.Mouse0 }));
-        foreach (float y in new[] { 100f, 80f, 60f })
+        desktop.Run("key A down", "wait 0.1", "key A up", "wait 0.1", "choose ActionTypeHolder/Dropdown 1", $"mouse {over(500, 500)} down", "wait 0.1");
+        foreach (int y in new[] { 450, 400, 350 })
         {
-            recorder.Register(new MoveTouch(new TouchParams { MousePosition = new AltVector2(30, y) }));
+            desktop.Run($"mouse {over(500, y)}", "wait 0.05");
         }
-        recorder.Register(new EndTouch());
-
+        desktop.Run($"mouse {over(500, 350)} up", "wait 0.1");
+        Assert.True(desktop.WaitFor(() => recorder.GetTestRecorded(Language.CSHARP).Contains("EndTouch")));
         Assert.Equal(join("[Test]", "public void Test()", "{",
-            "    altDriver.MoveMouse(new AltVector2(20.5f, 5f), 0.01f);",
-            "    altDriver.KeyDown(AltKeyCode.Mouse0, 1);",
-            "    altDriver.BeginTouch(new AltVector2(30f, 100f));",
-            "    altDriver.MoveTouch(1, new AltVector2(30f, 60f));",
-            "    altDriver.EndTouch(1);", "    }", ""), recorder.GetTestRecorded(Language.CSHARP, false));
+            "    altDriver.MoveMouse(new AltVector2(300f, 500f), 0.01f);",
+            "    altDriver.KeyDown(AltKeyCode.A, 1);",
+            "    altDriver.KeyUp(AltKeyCode.A);",
+            "    altDriver.BeginTouch(new AltVector2(500f, 500f));",
+            "    altDriver.MoveTouch(1, new AltVector2(500f, 350f));",
+            "    altDriver.EndTouch(1);", "    }", ""), rounded(recorder.GetTestRecorded(Language.CSHARP, false)));
 
-        // Single click: pointer moves are left out; a key press is recorded with the move to where it happened.
-        desktop.Run("choose MoveMouseSettingsHolder/Options 1");
+        // Single click: pointer moves are left out; a click is recorded with the move to where it happened.
+        desktop.Run("click RecordButton", "choose MoveMouseSettingsHolder/Options 1", "click InspectButton", "choose ActionTypeHolder/Dropdown 0", "wait 0.1");
         recorder.ClearSteps();
-        AltTesterDesktopController.Instance.OnMoveMouse(new AltVector2(7, 8), 0.01f);
-        AltTesterDesktopController.Instance.OnKeyDown(KeyCode.Mouse0);
+        desktop.Run($"mouse {over(700, 500)}", "wait 0.05", $"mouse {over(800, 500)}", "wait 0.05", "key Mouse0", "wait 0.1");
         Assert.Equal(join("def test(self):",
-            "    self.alt_driver.move_mouse([7, 8], 0.01)",
-            "    self.alt_driver.key_down(AltKeyCode.Mouse0, 1)", ""), recorder.GetTestRecorded(Language.PYTHON, false));
+            "    self.alt_driver.move_mouse([800, 500], 0.01)",
+            "    self.alt_driver.key_down(AltKeyCode.Mouse0, 1)",
+            "    self.alt_driver.key_up(AltKeyCode.Mouse0)", ""), rounded(recorder.GetTestRecorded(Language.PYTHON, false)));
     }
 
     [Fact]
@@ -206,7 +250,7 @@ public class RecorderTests : IDisposable
     [Fact]
     public void QuickReplayStopsWhereThePythonPackagesCannotBeConfigured()
     {
-        tap("/Canvas/StartButton");
+        select(1004);
         desktop.Run("click StepsInspect/RecordingOn", "click QuickReplayButton");
         Button replay = Desktop.Find<Button>("QuickReplayButton");
         Assert.False(replay.interactable);
@@ -258,6 +302,31 @@ public class RecorderTests : IDisposable
         return GUIUtility.systemCopyBuffer;
     }
 
+    // Selects the object's row once the hierarchy shows it (rows cleared meanwhile go at the frame's end) and waits
+    // for the app's answer.
+    private void select(int id)
+    {
+        desktop.Run("wait 0.05");
+        Assert.True(desktop.WaitFor(() => shown(Desktop.Find<HierarchyController>("ElementsList").Content, id.ToString()) == 1));
+        desktop.Run($"click Content/{id}/ObjectSelectionButton");
+        Assert.True(desktop.WaitFor(() => AltTesterDesktopController.Instance.SelectedObject?.id == id));
+    }
+
+    // How many children of that name the parent shows.
+    private static int shown(GameObject parent, string child)
+    {
+        Transform t = parent.transform;
+        return Enumerable.Range(0, t.childCount).Count(i => t.GetChild(i).name == child && t.GetChild(i).gameObject.activeSelf);
+    }
+
+    // The screen position over the app's point (x, y) in the screenshot.
+    private static string over(float x, float y)
+    {
+        Vector3[] corners = new Vector3[4];
+        Desktop.Find<ScreenshotViewController>("ScreenshotArea").Screenshot.rectTransform.GetWorldCorners(corners);
+        return FormattableString.Invariant($"{corners[0].x + (corners[2].x - corners[0].x) * x / 1920} {corners[0].y + (corners[2].y - corners[0].y) * y / 1080}");
+    }
+
     private static string text(string path)
     {
         return Desktop.Find<TMP_Text>(path).text;
@@ -275,6 +344,12 @@ public class RecorderTests : IDisposable
     private static string[] asserts(string test)
     {
         return test.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Where(l => l.ToLowerInvariant().Replace("_", "").Replace(" ", "").Contains("waitforcomponentproperty")).ToArray();
+    }
+
+    // Screen-to-app coordinates carry float noise: rounded to whole pixels.
+    private static string rounded(string test)
+    {
+        return Regex.Replace(test, @"\d+\.\d{3,}", m => Math.Round(double.Parse(m.Value, CultureInfo.InvariantCulture)).ToString(CultureInfo.InvariantCulture));
     }
 
     private static string join(params string[] text)
