@@ -126,7 +126,7 @@ public class InspectorJobsTests
 
         desktop.Run("click SceneToggle(Clone)/Toggle");
         Assert.True(desktop.WaitFor(() => row(1004) == null), "MainMenu was not unloaded");
-        Assert.Equal(1, ScriptableObject.Asset<SceneData>().loadedScenesCount);
+        Assert.True(desktop.WaitFor(() => ScriptableObject.Asset<SceneData>().loadedScenesCount == 1));
     }
 
     [Fact]
@@ -285,7 +285,7 @@ public class InspectorJobsTests
     {
         using Desktop desktop = inspect();
         openButtonComponent(desktop);
-        desktop.Run("click MethodsFieldsProperties/FieldsButton");
+        desktop.Run("click MethodsFieldsProperties/FieldsButton", "wait 0.1");
         Assert.True(desktop.WaitFor(() => names("FieldsPanel").Count == 2));
         foreach (string expected in new[] { "m_PersistentCalls", "m_Calls", "0", "m_MethodName" })
         {
@@ -304,7 +304,7 @@ public class InspectorJobsTests
         openButtonComponent(desktop);
         desktop.Run("click MethodsFieldsProperties/PropertiesButton");
         Assert.True(desktop.WaitFor(() => names("PropertiesPanel").Count == 6));
-        desktop.Run("wait 0.5", "type Properties/SearchInputField IN");
+        desktop.Run("type Properties/SearchInputField IN");
         TMPro.TMP_Text counter = Desktop.Find<SearchFields>("Properties/SearchInputField").CurrentMatchOutOfAllMatches;
         Assert.Equal("1 of 2", counter.text);
         desktop.Run("key DownArrow", "wait 0.1");
@@ -444,6 +444,9 @@ public class InspectorJobsTests
         select(desktop, 1004);
         Assert.True(desktop.WaitFor(() => Desktop.Find<ElementInfoController>("ElementInfo").ComponentControllers.Count == 4));
         desktop.Run("click Components/Content/Component(Clone)#3");
+        // The lists arrive before their tabs open, so no tab asks for its list again.
+        Assert.True(desktop.WaitFor(() => new[] { "Fields/FieldsPanel", "Properties/PropertiesPanel" }
+            .All(list => memberTabs().Find(list).GetComponent<BaseTreeViewController>().TreeElements.Count > 0)));
     }
 
     private static Transform memberTabs() => Desktop.Find<ElementInfoController>("ElementInfo").MethodsFieldsPropertiesController.transform;
