@@ -130,6 +130,7 @@ public static partial class Program
         search.InputSelector = child(panel, "InputSelector").AddComponent<TextMeshProUGUI>();
         search.InputSelector.gameObject.SetActive(false);
         search.ResetSearchButton = clickable(child(panel, "ResetSearchButton"), search.OnResetSearch);
+        search.ResetSearchButton.gameObject.SetActive(false);
         search.Selector = clickable(child(panel, "Selector"), search.OnSelectorChosenChanged);
         search.SelectorsImg = child(panel, "Selectors");
         search.LockedPanel = child(search.SelectorsImg, "LockedPanel");
