@@ -251,7 +251,7 @@ public class FieldsViewController : BaseTreeViewController
                     case JTokenType.String:
                         {
                             JValue jValue = (JValue)token;
-                            elem = new FieldElement(AltType.PRIMITIVE, parent, $"{index}", $"{jValue}", -1, parent.Generation + 1, true, false);
+                            elem = new FieldElement(AltType.PRIMITIVE, parent, $"{index}", $"{jValue}", index, parent.Generation + 1, true, false);
                             CurrentMaxValueLength[parent.Generation + 1] = Mathf.Max(CurrentMaxValueLength[parent.Generation + 1], GetTextSize($"{jValue}"));
                         }
                         break;

@@ -390,7 +390,8 @@ public class InspectorJobsTests
         UiEvents.Instance.OnComponentPropertyAdded(JToken("{}"), field("empty"));
         Assert.Equal(new[] { "ClassFields", "stats", "hp", "mana", "items", "0", "1", "target", "empty" }, fields.TreeElements.Select(e => e.Name));
         Assert.Equal("PRIMITIVE OBJECT PRIMITIVE OBJECT", string.Join(" ", new[] { "hp", "mana", "0", "1" }.Select(n => field(n).Type)));
-        Assert.Equal(new[] { "stats.mana", "items[1]", "null", "{}" }, new[] { field("mana").GetPath(), field("1").GetPath(), field("target").Value, field("empty").Value });
+        Assert.Equal(new[] { "stats.mana", "items[0]", "items[1]", "null", "{}" },
+            new[] { field("mana").GetPath(), field("0").GetPath(), field("1").GetPath(), field("target").Value, field("empty").Value });
     }
 
     [Fact]
