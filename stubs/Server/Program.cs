@@ -1,6 +1,7 @@
 /*
  * Stand-in for the AltTester(R) Server: a console program that relays drivers to apps under test and
- * serves AltTester(R) Desktop's control channel. It holds no licence and no vendor signing key.
+ * serves AltTester(R) Desktop's control channel. It holds no licence and no vendor signing key; with --lite it
+ * reports the free Lite tier (FREEMIUM, which only locks features), else NONE.
  *
  * Message format of all stand-ins (stubs/Server, stubs/Driver, stubs/App), WebSocket text frames of
  * one JSON object unless said otherwise; ws:// or, with --secure, wss://.
@@ -23,7 +24,7 @@
  * Control: the server sends {"commandName":"desktopHandshake","data":{"protocolVersion":1,...}} on connect
  *   and the list of apps and drivers (a JSON array of ConnectedAppTags, the control client not in it)
  *   on getConnectedApps and on every change. Commands: {"commandName":name, "data":{...}}:
- *   getConnectedApps; getLicenseInfo -> {"commandName":"getLicenseInfo","data":{"productId":"","licenseType":"NONE"}};
+ *   getConnectedApps; getLicenseInfo -> {"commandName":"getLicenseInfo","data":{"productId":"","licenseType":"NONE"|"FREEMIUM"}};
  *   changePort {"port":n} -> {"commandName":"changePort","data":{"success":b,"port":n,"message":m}}, then the
  *   old listener closes; disconnectApp {"appId":a}; disconnectDriver {"param1":driverId,"param2":appId};
  *   shutdown; handshakeChallenge {"nonce"} gets no answer (no signing key).
@@ -54,6 +55,7 @@ public static class Program
     private static X509Certificate2 certificate;
     private static int maxApps = 2;
     private static int maxDrivers = 2;
+    private static string licenseType = "NONE";
 
     public static int Main(string[] args)
     {
@@ -70,6 +72,7 @@ public static class Program
                 case "--cert-password": certPassword = next; i++; break;
                 case "--max-apps": maxApps = int.Parse(next); i++; break;
                 case "--max-drivers": maxDrivers = int.Parse(next); i++; break;
+                case "--lite": licenseType = "FREEMIUM"; break;
                 case "--tracking-instance-id": case "--tracking-enabled": i++; break;
             }
         }
@@ -100,10 +103,10 @@ public static class Program
             return fail("PORT_IN_USE", "Cannot listen on port " + port + ": " + e.Message, 12);
         }
 
-        Console.WriteLine("[Info] AltTester(R) Server stand-in listening on port " + port + (secure ? " (wss)" : "") + ", no licence.");
+        Console.WriteLine("[Info] AltTester(R) Server stand-in listening on port " + port + (secure ? " (wss)" : "") + ", licence " + licenseType + ".");
         status(new JObject
         {
-            ["event"] = "started", ["port"] = port, ["isSecure"] = secure, ["licenseType"] = "NONE", ["gameEngine"] = "ALL",
+            ["event"] = "started", ["port"] = port, ["isSecure"] = secure, ["licenseType"] = licenseType, ["gameEngine"] = "ALL",
             ["noOfAppConnection"] = maxApps, ["noOfDriverConnection"] = maxDrivers, ["noOfMCPDriverConnection"] = maxDrivers,
             ["noOfCLIDriverConnection"] = maxDrivers, ["capabilityTags"] = new JArray(), ["productId"] = 0
         });
@@ -362,7 +365,7 @@ public static class Program
                 ["commandName"] = "desktopHandshake",
                 ["data"] = new JObject
                 {
-                    ["protocolVersion"] = 1, ["licenseType"] = "NONE", ["gameEngine"] = "ALL", ["noOfAppConnection"] = maxApps,
+                    ["protocolVersion"] = 1, ["licenseType"] = licenseType, ["gameEngine"] = "ALL", ["noOfAppConnection"] = maxApps,
                     ["noOfDriverConnection"] = maxDrivers, ["noOfMCPDriverConnection"] = maxDrivers,
                     ["noOfCLIDriverConnection"] = maxDrivers, ["capabilityTags"] = new JArray(), ["productId"] = ""
                 }
@@ -383,7 +386,7 @@ public static class Program
                     }
                     break;
                 case "getLicenseInfo":
-                    SendText("{\"commandName\":\"getLicenseInfo\",\"data\":{\"productId\":\"\",\"licenseType\":\"NONE\"}}");
+                    SendText("{\"commandName\":\"getLicenseInfo\",\"data\":{\"productId\":\"\",\"licenseType\":\"" + licenseType + "\"}}");
                     break;
                 case "changePort":
                     changePort((int)data["port"]);
