@@ -1,6 +1,6 @@
 /*
  * Stand-in for the screen, mouse and keyboard (no Unity API of its own): the console commands tree, click, type,
- * choose, slide, key, mouse, shot, wait and quit, and the pointer events that Unity's event system would raise.
+ * choose, slide, key, mouse, shot, focus, wait and quit, and the pointer events that Unity's event system would raise.
  */
 using System;
 using System.Collections.Generic;
@@ -103,6 +103,10 @@ namespace UnityEngine
                     }
                     else break;
                     return;
+                case "focus" when n == 2 && (a[1] == "on" || a[1] == "off"):
+                    foreach (var m in Scene.behaviours.ToArray())
+                        if (!m.destroyed) Messages.Send(m, "OnApplicationFocus", a[1] == "on");
+                    return;
                 case "wait" when n == 2 && float.TryParse(a[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float secs):
                     waitUntil = Time.realtimeSinceStartup + secs;
                     while (blocking && Time.realtimeSinceStartup < waitUntil && !Application.Done)
@@ -117,7 +121,7 @@ namespace UnityEngine
             }
             Out.Line($"error: unknown command or bad arguments: {string.Join(" ", a)} " +
                      "(tree [path] | click <path> | type <path> <text> | choose <path> <i> | slide <path> <v> | " +
-                     "key <KeyCode> [down|up] | mouse <x> <y> [down|up|wheel <d>] | shot <path> <file.png> | wait <s> | quit)");
+                     "key <KeyCode> [down|up] | mouse <x> <y> [down|up|wheel <d>] | shot <path> <file.png> | focus on|off | wait <s> | quit)");
         }
 
         // Words split on spaces; "double quotes" keep spaces. rests[i] is the raw text from word i to the end.
