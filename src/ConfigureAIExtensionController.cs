@@ -167,7 +167,7 @@ public class ConfigureAIExtensionController : MonoBehaviour
 
         if (!isServerDownloaded)
         {
-            DownloadButton.GetComponentInChildren<TMP_Text>().text = "Download";
+            DownloadButton.GetComponentInChildren<TMP_Text>(true).text = "Download";
             DownloadButton.interactable = true;
             if (isStartup && dontShowAgain != 2)
             {
@@ -176,7 +176,7 @@ public class ConfigureAIExtensionController : MonoBehaviour
         }
         else if (!isServerLatestVersion)
         {
-            DownloadButton.GetComponentInChildren<TMP_Text>().text = "Update";
+            DownloadButton.GetComponentInChildren<TMP_Text>(true).text = "Update";
             DownloadButton.interactable = true;
             if (isStartup && dontShowAgain != 2)
             {

@@ -98,11 +98,11 @@ public class GettingStartedController : MonoBehaviour
         PreviousButton.gameObject.SetActive(!isFirst);
         if (isLast)
         {
-            NextButton.GetComponentInChildren<TMP_Text>().text = "Close";
+            NextButton.GetComponentInChildren<TMP_Text>(true).text = "Close";
         }
         else
         {
-            NextButton.GetComponentInChildren<TMP_Text>().text = "Next";
+            NextButton.GetComponentInChildren<TMP_Text>(true).text = "Next";
         }
         // The old page is hidden before the new one is shown. When both indices match, as at
         // startup, the final SetActive(true) leaves the page visible.

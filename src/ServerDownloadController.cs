@@ -365,7 +365,7 @@ public class ServerDownloadController : MonoBehaviour
 
     private static TMP_Text getButtonText(Button button)
     {
-        return button != null ? button.GetComponentInChildren<TMP_Text>() : null;
+        return button != null ? button.GetComponentInChildren<TMP_Text>(true) : null;
     }
 
     private System.Collections.IEnumerator downloadServerCoroutine(string originalButtonText)
