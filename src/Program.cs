@@ -26,6 +26,7 @@ public static partial class Program
         buildSettings();
         buildHelp();
         buildLogs();
+        buildPopups();
     }
 
     private static GameObject child(GameObject parent, string path)
