@@ -1,7 +1,9 @@
 /*
  * The tests' harness: starts the program through its start on a fresh home (the test run's HOME, see
  * test.runsettings), starts the stand-ins it talks to, and drives it through the console as a user does.
- * The vendor site stand-in is started once for the whole run: the program reads its address once.
+ * The vendor site stand-in is started once for the whole run: the program reads its address once, in the
+ * first of its statics to run (Mono may run one as soon as a test method naming such a type is compiled),
+ * so the address is set as this assembly loads.
  */
 using System;
 using System.Collections.Generic;
@@ -9,29 +11,48 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+    // C# 9's module initializer attribute, which net48 lacks.
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
 public sealed class Desktop : IDisposable
 {
     public static readonly string Root = findRoot();
     public static readonly string Home = Environment.GetEnvironmentVariable("HOME");
+    /// <summary>Where the site stand-in appends the tracking POSTs: in the home, so each test starts without any.</summary>
+    public static readonly string TrackingFile = Path.Combine(Home, "tracking.log");
     private static Process site;
     private readonly List<Process> standIns = new List<Process>();
     private readonly StringWriter output = new StringWriter();
     private readonly TextWriter console = Console.Out;
     private bool started;
 
+    // The runner may load this assembly in more than one application domain; the first one picks the address.
+    [ModuleInitializer]
+    internal static void PointAtTheSite()
+    {
+        string address = Environment.GetEnvironmentVariable("DESKTOP_TESTS_SITE") ?? "http://127.0.0.1:" + FreePort();
+        Environment.SetEnvironmentVariable("DESKTOP_TESTS_SITE", address);
+        Environment.SetEnvironmentVariable("ALTTESTERDOTCOM", address);
+    }
+
     public Desktop()
     {
         if (site == null)
         {
-            int sitePort = FreePort();
             site = launch("stubs/VendorSite/bin/Debug/net48/VendorSite.exe",
-                $"--port {sitePort} --tracking-file {Path.Combine(Path.GetTempPath(), "desktop-tests-tracking.log")}");
-            Environment.SetEnvironmentVariable("ALTTESTERDOTCOM", "http://127.0.0.1:" + sitePort);
+                $"--port {new Uri(Environment.GetEnvironmentVariable("ALTTESTERDOTCOM")).Port} --tracking-file {TrackingFile}");
             AppDomain.CurrentDomain.DomainUnload += (sender, args) => kill(site);
         }
         if (Directory.Exists(Home))
@@ -40,6 +61,8 @@ public sealed class Desktop : IDisposable
         }
         Directory.CreateDirectory(Home);
         Application.Reset();
+        // The licence a new process starts without (a static of the program's).
+        SubscriptionController.CurrentCapabilities = null;
     }
 
     /// <summary>What the program printed since it started: log lines, opened links, the clipboard.</summary>
@@ -55,6 +78,16 @@ public sealed class Desktop : IDisposable
         Program.BuildScene();
         Application.RunFrames(3);
         return this;
+    }
+
+    /// <summary>Quits and starts the program again on the same home and settings.</summary>
+    public void Restart()
+    {
+        Application.Execute("quit");
+        Application.Reset();
+        SubscriptionController.CurrentCapabilities = null;
+        Program.BuildScene();
+        Application.RunFrames(3);
     }
 
     public void Run(params string[] commands)
