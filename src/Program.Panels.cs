@@ -169,8 +169,9 @@ public static partial class Program
     // the new-version popup; the news banner and the debug shortcuts menu.
     private static void buildPopups()
     {
-        GameObject cliPanel = child(new GameObject("CanvasConfigureAIExtensionPanel"), "ConfigureAIExtensionPanel");
-        ConfigureAIExtensionController cli = cliPanel.transform.parent.gameObject.AddComponent<ConfigureAIExtensionController>();
+        GameObject cliCanvas = new GameObject("CanvasConfigureAIExtensionPanel");
+        ConfigureAIExtensionController cli = cliCanvas.AddComponent<ConfigureAIExtensionController>();
+        GameObject cliPanel = child(cliCanvas, "ConfigureAIExtensionPanel");
         cli.ConfigureAIExtensionPanel = cliPanel.AddComponent<CanvasPanelController>();
         cli.PopupDescription = child(cliPanel, "Container/PopupDescription").AddComponent<TextMeshProUGUI>();
         cli.DontShowAgainToggle = child(cliPanel, "Container/DontShowAgainToggle").AddComponent<Toggle>();
@@ -178,8 +179,10 @@ public static partial class Program
         button(cliPanel, "Container/NotNowButton", cli.LaterButtonPressed);
         button(cliPanel, "CloseButton", cli.CloseButtonPressed);
 
-        GameObject updatePanel = child(new GameObject("CanvasNewVersionUpdate"), "UpdatePanel");
-        NewVersionUpdateController update = updatePanel.transform.parent.gameObject.AddComponent<NewVersionUpdateController>();
+        // Hidden until the check finds a newer version (on Linux it finds no installer link at all).
+        GameObject updateCanvas = new GameObject("CanvasNewVersionUpdate");
+        NewVersionUpdateController update = updateCanvas.AddComponent<NewVersionUpdateController>();
+        GameObject updatePanel = child(updateCanvas, "UpdatePanel");
         update.UpdatePanel = updatePanel.AddComponent<CanvasPanelController>();
         update.PopupDescription = child(updatePanel, "PopupDescription").AddComponent<TextMeshProUGUI>();
         button(updatePanel, "UpdateButton", update.UpdateButtonPressed);
