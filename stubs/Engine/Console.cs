@@ -104,8 +104,7 @@ namespace UnityEngine
                     else break;
                     return;
                 case "focus" when n == 2 && (a[1] == "on" || a[1] == "off"):
-                    foreach (var m in Scene.behaviours.ToArray())
-                        if (!m.destroyed) Messages.Send(m, "OnApplicationFocus", a[1] == "on");
+                    Scene.Focus(a[1] == "on");
                     return;
                 case "wait" when n == 2 && float.TryParse(a[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float secs):
                     waitUntil = Time.realtimeSinceStartup + secs;

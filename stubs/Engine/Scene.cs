@@ -38,8 +38,14 @@ namespace UnityEngine
             pending.Clear();
             foreach (var c in first)
                 if (c.go.Live) Wake(c);
+            Focus(true);
+        }
+
+        // The window gains or loses focus.
+        internal static void Focus(bool on)
+        {
             foreach (var m in behaviours.ToArray())
-                if (!m.destroyed) Messages.Send(m, "OnApplicationFocus", true);
+                if (!m.destroyed) Messages.Send(m, "OnApplicationFocus", on);
         }
 
         internal static void Changed(GameObject g, bool was)
