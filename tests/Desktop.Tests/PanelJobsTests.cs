@@ -412,7 +412,7 @@ public class PanelJobsTests
     }
 
     [Fact]
-    public void DecliningTheTermsQuitsAndAsksAgainNextTime()
+    public void DecliningTheTermsQuitsAndClearsTheAcceptance()
     {
         using Desktop desktop = new Desktop();
         desktop.Start();
