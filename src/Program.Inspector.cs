@@ -52,11 +52,13 @@ public static partial class Program
         child(bar, "LiveUpdate/ImageOff");
         child(bar, "LiveUpdate/Slider Label").AddComponent<Button>();
         live.RefreshButton = child(bar, "Refresh").AddComponent<Button>();
-        live.imageQualityDropDown = options(child(bar, "ImageQualityHolder/Dropdown"), "100%", "75%", "50%", "25%");
+        options(bar, "ImageQualityHolder/Dropdown", "100%", "75%", "50%", "25%");
+        live.imageQualityDropDown = child(bar, "ImageQualityHolder/Dropdown").GetComponent<TMP_Dropdown>();
 
         ActionsController actions = area.AddComponent<ActionsController>();
         child(bar, "SelectObject/Button").AddComponent<Button>();
-        actions.actionTypeDropdown = options(child(bar, "ActionTypeHolder/Dropdown"), "Press", "Swipe");
+        options(bar, "ActionTypeHolder/Dropdown", "Press", "Swipe");
+        actions.actionTypeDropdown = child(bar, "ActionTypeHolder/Dropdown").GetComponent<TMP_Dropdown>();
         actions.LockedPanelActionType = child(bar, "ActionTypeHolder/Dropdown/Template/Viewport/LockedGameObject");
         actions.LockedPanelTimeSlider = child(bar, "TimeScale/LockedGameObject");
 
@@ -280,13 +282,6 @@ public static partial class Program
         Button button = gameObject.GetComponent<Button>();
         button.onClick.AddPersistentListener(onClick);
         return button;
-    }
-
-    private static TMP_Dropdown options(GameObject gameObject, params string[] labels)
-    {
-        TMP_Dropdown dropdown = gameObject.AddComponent<TMP_Dropdown>();
-        dropdown.AddOptions(new System.Collections.Generic.List<string>(labels));
-        return dropdown;
     }
 
     private static void caption(GameObject gameObject, string text)
