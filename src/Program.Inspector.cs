@@ -30,8 +30,8 @@ public static partial class Program
         child(header, "RecordButton").AddComponent<ImageThemeColorController>();
         controller.SettingsButton = child(header, "RightButtons/SettingsButton").AddComponent<Button>();
         controller.HelpButton = child(header, "RightButtons/ShowHelpPanelButton").AddComponent<Button>();
-        clickable(child(header, "RightButtons/ProfileButton"), controller.OnProfileButtonPressed);
-        clickable(child(header, "ConnectionStatusButton/DisconnectButton"), controller.OnDisconnectButtonPressed);
+        button(header, "RightButtons/ProfileButton", controller.OnProfileButtonPressed);
+        button(header, "ConnectionStatusButton/DisconnectButton", controller.OnDisconnectButtonPressed);
         child(header, "Versions").AddComponent<VersionsController>();
     }
 
@@ -112,10 +112,10 @@ public static partial class Program
 
         MenuController menu = list.AddComponent<MenuController>();
         menu.Menu = place(child(list, "SceneMenu"), 0.5f, 0.5f, 200, 120);
-        clickable(child(menu.Menu, "ExpandAllButton"), menu.OnExpandAllChildrenInScene);
-        clickable(child(menu.Menu, "CollapseAllButton"), menu.OnCollapseAllChildrenInScene);
-        menu.UnloadSceneButton = clickable(child(menu.Menu, "UnloadSceneButton"), menu.UnloadScene);
-        menu.UnloadOtherSceneButton = clickable(child(menu.Menu, "UnloadOtherSceneButton"), menu.UnloadOtherScenes);
+        button(menu.Menu, "ExpandAllButton", menu.OnExpandAllChildrenInScene);
+        button(menu.Menu, "CollapseAllButton", menu.OnCollapseAllChildrenInScene);
+        menu.UnloadSceneButton = button(menu.Menu, "UnloadSceneButton", menu.UnloadScene);
+        menu.UnloadOtherSceneButton = button(menu.Menu, "UnloadOtherSceneButton", menu.UnloadOtherScenes);
         menu.Menu.SetActive(false);
     }
 
@@ -131,9 +131,9 @@ public static partial class Program
         search.Overlay = child(panel, "Overlay");
         search.InputSelector = child(panel, "InputSelector").AddComponent<TextMeshProUGUI>();
         search.InputSelector.gameObject.SetActive(false);
-        search.ResetSearchButton = clickable(child(panel, "ResetSearchButton"), search.OnResetSearch);
+        search.ResetSearchButton = button(panel, "ResetSearchButton", search.OnResetSearch);
         search.ResetSearchButton.gameObject.SetActive(false);
-        search.Selector = clickable(child(panel, "Selector"), search.OnSelectorChosenChanged);
+        search.Selector = button(panel, "Selector", search.OnSelectorChosenChanged);
         search.SelectorsImg = child(panel, "Selectors");
         search.LockedPanel = child(search.SelectorsImg, "LockedPanel");
         search.LockedPanel.SetActive(false);
@@ -142,7 +142,7 @@ public static partial class Program
         for (int i = 0; i < names.Length; i++)
         {
             selectors.Options[i] = child(search.SelectorsImg, names[i].ToUpperInvariant()).AddComponent<Button>();
-            caption(child(selectors.Options[i].gameObject, "Text"), names[i]);
+            child(selectors.Options[i].gameObject, "Text").AddComponent<TextMeshProUGUI>().text = names[i];
         }
         selectors.SearchInputField = search.SearchInputField.gameObject;
         selectors.InputSelector = search.InputSelector.gameObject;
@@ -170,8 +170,8 @@ public static partial class Program
     {
         ElementInfoController controller = info.AddComponent<ElementInfoController>();
         ElementInfoHeaderView header = child(info, "Header").AddComponent<ElementInfoHeaderView>();
-        clickable(child(header.gameObject, "Settings"), header.OnSettingsButtonPressed);
-        clickable(child(header.gameObject, "Disconnect"), header.OnDisconnectButtonPressed);
+        button(header.gameObject, "Settings", header.OnSettingsButtonPressed);
+        button(header.gameObject, "Disconnect", header.OnDisconnectButtonPressed);
         GameObject content = child(info, "Scroll View/Viewport/Content");
         content.AddComponent<LayoutController>();
 
@@ -193,9 +193,9 @@ public static partial class Program
         GameObject members = child(content, "MethodsFieldsProperties");
         MethodsFieldsPropertiesController tabs = members.AddComponent<MethodsFieldsPropertiesController>();
         controller.MethodsFieldsPropertiesController = tabs;
-        tabs.MethodsButton = clickable(child(members, "MethodsButton"), tabs.MethodsButtonPressed).gameObject;
-        tabs.FieldsButton = clickable(child(members, "FieldsButton"), tabs.FieldsButtonsPressed).gameObject;
-        tabs.PropertiesButton = clickable(child(members, "PropertiesButton"), tabs.PropertiesButtonPressed).gameObject;
+        tabs.MethodsButton = button(members, "MethodsButton", tabs.MethodsButtonPressed).gameObject;
+        tabs.FieldsButton = button(members, "FieldsButton", tabs.FieldsButtonsPressed).gameObject;
+        tabs.PropertiesButton = button(members, "PropertiesButton", tabs.PropertiesButtonPressed).gameObject;
         tabs.MethodsPanel = tabs.LastPanelOpen = memberList<MethodsViewController>(members, "Methods", methodRow()).gameObject;
         FieldsViewController fields = memberList<FieldsViewController>(members, "Fields", fieldRow());
         fields.DisplayFields = true;
@@ -218,7 +218,7 @@ public static partial class Program
         search.ScrollRect = scroll;
         search.SearchInputField = search.gameObject.AddComponent<TMP_InputField>();
         search.SearchInputField.onValueChanged.AddPersistentListener(search.OnValueChanged);
-        search.ResetSearchButton = clickable(child(search.gameObject, "ResetSearchButton"), search.ClearSolution);
+        search.ResetSearchButton = button(search.gameObject, "ResetSearchButton", search.ClearSolution);
         return list;
     }
 
@@ -282,11 +282,6 @@ public static partial class Program
         Button button = gameObject.GetComponent<Button>();
         button.onClick.AddPersistentListener(onClick);
         return button;
-    }
-
-    private static void caption(GameObject gameObject, string text)
-    {
-        gameObject.AddComponent<TextMeshProUGUI>().text = text;
     }
 
     // A help overlay whose panel starts hidden.
