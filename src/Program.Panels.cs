@@ -18,8 +18,6 @@ public static partial class Program
         setPalettes(ScriptableObject.Asset<ThemeData>());
         GameObject settings = new GameObject("CanvasSettingsPanel");
         SettingsView view = settings.AddComponent<SettingsView>();
-        // Its image quality dropdown sits in the screenshot area's toolbar.
-        view.ImageQualityDropDown = GameObject.Find("ImageQualityHolder/Dropdown").GetComponent<TMP_Dropdown>();
         GameObject panel = child(settings, "SettingsPanel");
         panel.AddComponent<CanvasPanelController>();
         // The controls SettingsView finds by path, in the panel's order; it adds their listeners itself.
