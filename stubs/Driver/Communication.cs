@@ -41,10 +41,26 @@ namespace AltTester.AltTesterSDK.Driver.Communication
             string deviceInstanceId, string appId, string driverType, bool secureMode)
         {
             Close();
+            // As a driver given a connect timeout does, it keeps trying to open the socket until the time is up.
+            DateTime deadline = DateTime.UtcNow.AddSeconds(connectTimeout);
             string url = string.Format("{0}://{1}:{2}{3}?appName={4}&platform={5}&platformVersion={6}&deviceInstanceId={7}&appId={8}&driverType={9}",
                 secureMode ? "wss" : "ws", host, port, path, Uri.EscapeDataString(appName ?? ""), Uri.EscapeDataString(platform ?? ""),
                 Uri.EscapeDataString(platformVersion ?? ""), Uri.EscapeDataString(deviceInstanceId ?? ""), Uri.EscapeDataString(appId ?? ""),
                 Uri.EscapeDataString(driverType ?? ""));
+            while (!open(url, connectTimeout, secureMode, deadline))
+            {
+                if (DateTime.UtcNow >= deadline)
+                {
+                    throw new ConnectionException("Could not connect to AltTester(R) Server at " + host + ":" + port + path);
+                }
+                Thread.Sleep(500);
+            }
+            OnConnected(connectTimeout);
+        }
+
+        // One try, bounded by the deadline: a handshake the server never answers counts as failed.
+        private bool open(string url, int connectTimeout, bool secureMode, DateTime deadline)
+        {
             var ws = new WebSocket(url);
             ws.Log.Output = (data, file) => { };
             ws.WaitTime = TimeSpan.FromSeconds(Math.Max(1, Math.Min(connectTimeout, 5)));
@@ -63,20 +79,27 @@ namespace AltTester.AltTesterSDK.Driver.Communication
                     OnBinary(e.RawData);
                 }
             };
+            var settled = new ManualResetEventSlim();
             ws.OnClose += (sender, e) =>
             {
+                settled.Set();
                 if (ws == WsClient)
                 {
                     OnClosed(e);
                 }
             };
             bool opened = false;
-            ws.OnOpen += (sender, e) => opened = true;
+            ws.OnOpen += (sender, e) =>
+            {
+                opened = true;
+                settled.Set();
+            };
             WsClient = ws;
             connecting = true;
             try
             {
-                ws.Connect();
+                ws.ConnectAsync();
+                settled.Wait(TimeSpan.FromSeconds(Math.Max(1, (deadline - DateTime.UtcNow).TotalSeconds)));
             }
             finally
             {
@@ -85,9 +108,8 @@ namespace AltTester.AltTesterSDK.Driver.Communication
             if (!opened)
             {
                 WsClient = null;
-                throw new ConnectionException("Could not connect to AltTester(R) Server at " + host + ":" + port + path);
             }
-            OnConnected(connectTimeout);
+            return opened;
         }
 
         public void Close()
