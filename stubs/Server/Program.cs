@@ -159,7 +159,9 @@ public static class Program
             {
                 Name = query["appName"], Platform = query["platform"], PlatformVersion = query["platformVersion"],
                 DeviceInstanceId = query["deviceInstanceId"], AppId = query["appId"], GameEngine = query["engine"],
-                SdkVersion = query["sdkVersion"], IsDriver = isDriver, DriverType = query["driverType"]
+                SdkVersion = query["sdkVersion"], IsDriver = isDriver, DriverType = query["driverType"],
+                // An app built with an SDK below 2.1.0 is tagged as older.
+                OlderVersion = !isDriver && Version.TryParse(query["sdkVersion"], out Version sdk) && sdk < new Version(2, 1, 0)
             };
         }
 
