@@ -64,7 +64,8 @@ public class Scene
         definitions = (JArray)file["scenes"];
         width = (int?)file["screen"]?["width"] ?? 1920;
         height = (int?)file["screen"]?["height"] ?? 1080;
-        load((string)definitions[0]["name"], true);
+        // Quietly: the first line an app prints says it is connected (the tests wait for it).
+        load((string)definitions[0]["name"], true, true);
     }
 
     public JToken Run(string command, JObject c)
@@ -231,7 +232,7 @@ public class Scene
         return list;
     }
 
-    private void load(string name, bool single)
+    private void load(string name, bool single, bool quiet = false)
     {
         var definition = definitions.FirstOrDefault(d => (string)d["name"] == name)
             ?? throw new AltError("AltException", "Scene " + name + " not found");
@@ -247,7 +248,10 @@ public class Scene
         }
         var objects = (JArray)definition["objects"].DeepClone();
         loaded.Add(new KeyValuePair<string, List<Node>>(name, objects.Select(o => build((JObject)o, null)).ToList()));
-        Console.WriteLine("[Info] Scene " + name + " loaded" + (single ? "" : " additively"));
+        if (!quiet)
+        {
+            Console.WriteLine("[Info] Scene " + name + " loaded" + (single ? "" : " additively"));
+        }
         Notify("LOAD_SCENE", new JObject { ["sceneName"] = name, ["loadSceneMode"] = single ? "Single" : "Additive" });
     }
 
