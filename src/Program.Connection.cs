@@ -42,8 +42,10 @@ public static partial class Program
         AppHolderController row = apps.AppItemPrefab.AddComponent<AppHolderController>();
         row.ConnectButton.transform.SetParent(row.ButtonsHolder.transform);
         row.DisconnectButton.transform.SetParent(row.ButtonsHolder.transform);
+        row.DisconnectButton.gameObject.AddComponent<TextMeshProUGUI>().text = "Disconnect";
         apps.DriverItemPrefab = GameObject.CreatePrefab("DriverItemPrefab");
-        apps.DriverItemPrefab.AddComponent<DriverHolderController>();
+        apps.DriverItemPrefab.AddComponent<DriverHolderController>().DisconnectButton.gameObject
+            .AddComponent<TextMeshProUGUI>().text = "Disconnect";
         apps.AppListContent = child(page, "AppListHolder/ConnectedApps/Viewport/Content").transform;
         apps.AppLoading = child(page, "AppListHolder/ConnectedApps/Viewport/Loading").AddComponent<TextMeshProUGUI>();
         apps.DriverListContent = child(page, "DriverListHolder/ConnectedDrivers/Viewport/Content").transform;
