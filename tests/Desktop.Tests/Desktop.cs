@@ -87,6 +87,17 @@ public sealed class Desktop : IDisposable
         return port;
     }
 
+    /// <summary>The stand-in started last.</summary>
+    public Process LastStandIn => standIns[standIns.Count - 1];
+
+    /// <summary>Quits the program and starts it again on the same home.</summary>
+    public void Restart()
+    {
+        Run("quit");
+        Application.Reset();
+        Start();
+    }
+
     public void StartApp(int serverPort, string name, string options = "")
     {
         standIns.Add(launch("stubs/App/bin/Debug/net48/AltTesterApp.exe", $"--port {serverPort} --name {name} {options}"));
