@@ -191,7 +191,7 @@ public class ConnectionJobsTests : IDisposable
     }
 
     [Fact]
-    public void ChangingThePortMovesTheRunningServerOrSaysThePortIsBusy()
+    public void ThePortMovesTheRunningServerUnlessItIsBusyAndQuittingStopsTheServer()
     {
         using Desktop desktop = new Desktop();
         runLocally(desktop);
@@ -208,6 +208,8 @@ public class ConnectionJobsTests : IDisposable
         desktop.Run($"type LeftSide/Port {free}", "click " + ACTION);
         Assert.Equal($"Moving to port {free}...", status);
         Assert.True(desktop.WaitFor(() => status == "Running" && text("SecondRow/URLText") == $"ws://127.0.0.1:{free}"));
+        desktop.Run("quit");
+        Assert.True(desktop.LastStandIn.WaitForExit(5000));
     }
 
     [Fact]
