@@ -44,7 +44,7 @@ public class ConnectionJobsTests : IDisposable
     public void StartServerInstallsTheServerChecksTheKeyAndShowsTheRefusedLicence()
     {
         using Desktop desktop = new Desktop();
-        desktop.Start();
+        startChecked(desktop);
         install(desktop);
         desktop.Run("click " + ACTION);
         Assert.Equal("License key is required", text("LicenseKeyErrorMessageLine/LicenseKeyErrorMessage"));
@@ -62,11 +62,11 @@ public class ConnectionJobsTests : IDisposable
     {
         using Desktop desktop = new Desktop();
         PlayerPrefs.SetString("TrialKey", "KEY-1");
-        desktop.Start();
+        startChecked(desktop);
         install(desktop);
         Assert.Equal("Not running", status);
 
-        acceptTerms(desktop);
+        acceptTerms();
         Assert.True(desktop.WaitFor(() => status.StartsWith(REFUSED)));
 
         desktop.Run("click AutoStartServerOnLaunchSettings/Toggle");
@@ -221,7 +221,7 @@ public class ConnectionJobsTests : IDisposable
         runLocally(desktop, () =>
         {
             install(desktop);
-            acceptTerms(desktop);
+            acceptTerms();
         });
         int pid = desktop.LastStandIn.Id;
         desktop.Run($"type CertificateLine/CertificateInputfield {certificate(DateTime.Now.AddDays(1), true)}",
@@ -323,12 +323,18 @@ public class ConnectionJobsTests : IDisposable
         Assert.True(desktop.WaitFor(() => !popup.IsPopupOpen && AltServerInstaller.IsServerDownloaded()));
     }
 
-    // The terms are accepted once they have been fetched and shown.
-    private static void acceptTerms(Desktop desktop)
+    // Starts the program and waits for its terms check, which stops a running server when it finds them unaccepted.
+    private static void startChecked(Desktop desktop)
     {
-        Assert.True(desktop.WaitFor(() => TermsAndConditionsController.TermsAndConditionsPanel.gameObject.activeSelf));
-        Desktop.Find<TermsAndConditionsController>("CanvasTermsAndConditions").AcceptButtonPressed();
+        bool termsChecked = false;
+        Action<bool> onTerms = accepted => termsChecked = true;
+        UiEvents.Instance.TermsAndConditionsAccepted += onTerms;
+        desktop.Start();
+        Assert.True(desktop.WaitFor(() => termsChecked));
+        UiEvents.Instance.TermsAndConditionsAccepted -= onTerms;
     }
+
+    private static void acceptTerms() => Desktop.Find<TermsAndConditionsController>("CanvasTermsAndConditions").AcceptButtonPressed();
 
     private static void connect(Desktop desktop, int port)
     {
@@ -341,13 +347,7 @@ public class ConnectionJobsTests : IDisposable
     {
         int port = desktop.StartServer();
         PlayerPrefs.SetString("localPort", port.ToString());
-        // Terms found unaccepted stop a running server: their check comes first.
-        bool termsChecked = false;
-        Action<bool> onTerms = accepted => termsChecked = true;
-        UiEvents.Instance.TermsAndConditionsAccepted += onTerms;
-        desktop.Start();
-        Assert.True(desktop.WaitFor(() => termsChecked));
-        UiEvents.Instance.TermsAndConditionsAccepted -= onTerms;
+        startChecked(desktop);
         first?.Invoke();
         typeof(AltServerProcessController).GetField("process", BindingFlags.NonPublic | BindingFlags.Instance)
             .SetValue(ConnectionController.Server, desktop.LastStandIn);
