@@ -20,7 +20,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-public class ConnectionJobsTests : IDisposable
+public class ConnectionJobsTests
 {
     private const string ACTION = "ServerSettings/Header/ServerActionButton";
     private const string REFUSED = "AltTester® Server couldn't be started. The licence key was refused";
@@ -32,13 +32,6 @@ public class ConnectionJobsTests : IDisposable
     private static string action => text(ACTION);
 
     private static ConnectedAppsController list => Desktop.Find<ConnectedAppsController>("CanvasConnectionPanel");
-
-    // What tests leave in the program's statics must not reach the next test.
-    public void Dispose()
-    {
-        ConnectionController.AltServerIsOn = false;
-        SubscriptionController.CurrentCapabilities = new LicenseCapabilities();
-    }
 
     [Fact]
     public void StartServerInstallsTheServerChecksTheKeyAndShowsTheRefusedLicence()
