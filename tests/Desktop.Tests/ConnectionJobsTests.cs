@@ -62,7 +62,7 @@ public class ConnectionJobsTests
         acceptTerms();
         Assert.True(desktop.WaitFor(() => status.StartsWith(REFUSED)));
 
-        desktop.Run("click AutoStartServerOnLaunchSettings/Toggle");
+        desktop.Run("click SettingsButton", "click AutoStartServerOnLaunchSettings/Toggle");
         desktop.Restart();
         desktop.Run("wait 2");
         Assert.Equal("Not running", status);
