@@ -47,7 +47,7 @@ namespace AltTester.AltTesterSDK.Driver.Communication
                 secureMode ? "wss" : "ws", host, port, path, Uri.EscapeDataString(appName ?? ""), Uri.EscapeDataString(platform ?? ""),
                 Uri.EscapeDataString(platformVersion ?? ""), Uri.EscapeDataString(deviceInstanceId ?? ""), Uri.EscapeDataString(appId ?? ""),
                 Uri.EscapeDataString(driverType ?? ""));
-            while (!open(url, connectTimeout, secureMode))
+            while (!open(url, connectTimeout, secureMode, deadline))
             {
                 if (DateTime.UtcNow >= deadline)
                 {
@@ -58,7 +58,8 @@ namespace AltTester.AltTesterSDK.Driver.Communication
             OnConnected(connectTimeout);
         }
 
-        private bool open(string url, int connectTimeout, bool secureMode)
+        // One try, bounded by the deadline: a handshake the server never answers counts as failed.
+        private bool open(string url, int connectTimeout, bool secureMode, DateTime deadline)
         {
             var ws = new WebSocket(url);
             ws.Log.Output = (data, file) => { };
@@ -78,20 +79,27 @@ namespace AltTester.AltTesterSDK.Driver.Communication
                     OnBinary(e.RawData);
                 }
             };
+            var settled = new ManualResetEventSlim();
             ws.OnClose += (sender, e) =>
             {
+                settled.Set();
                 if (ws == WsClient)
                 {
                     OnClosed(e);
                 }
             };
             bool opened = false;
-            ws.OnOpen += (sender, e) => opened = true;
+            ws.OnOpen += (sender, e) =>
+            {
+                opened = true;
+                settled.Set();
+            };
             WsClient = ws;
             connecting = true;
             try
             {
-                ws.Connect();
+                ws.ConnectAsync();
+                settled.Wait(TimeSpan.FromSeconds(Math.Max(1, (deadline - DateTime.UtcNow).TotalSeconds)));
             }
             finally
             {

@@ -61,8 +61,9 @@ public sealed class Desktop : IDisposable
         }
         Directory.CreateDirectory(Home);
         Application.Reset();
-        // The licence a new process starts without (a static of the program's).
+        // The licence and local server a new process starts without (statics of the program's).
         SubscriptionController.CurrentCapabilities = null;
+        ConnectionController.AltServerIsOn = false;
     }
 
     /// <summary>What the program printed since it started: log lines, opened links, the clipboard.</summary>
@@ -119,6 +120,9 @@ public sealed class Desktop : IDisposable
         standIns.Add(launch("stubs/Server/bin/Debug/net48/AltTesterServer.exe", $"--port {port} {options}"));
         return port;
     }
+
+    /// <summary>The stand-in started last.</summary>
+    public Process LastStandIn => standIns[standIns.Count - 1];
 
     public void StartApp(int serverPort, string name, string options = "")
     {
