@@ -20,6 +20,7 @@ public class AltTesterDesktopController : MonoBehaviour
     public SettingsData SettingsData;
     public ScreenshotData ScreenshotData;
     public AltDriverController AltDriverController;
+    public TestingShortcutsMenu TestingShortcutsMenu;
 
     public AltObject SelectedObject;
     public bool LiveScreenShooting;
@@ -97,6 +98,11 @@ public class AltTesterDesktopController : MonoBehaviour
             screenWidth = Screen.width;
             screenHeight = Screen.height;
             UiEvents.Instance.OnScreenSizeChanged();
+        }
+        // Ctrl+D opens or closes the debug shortcuts menu, which editor and debug builds keep.
+        if (TestingShortcutsMenu != null && Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(KeyCode.D))
+        {
+            TestingShortcutsMenu.ChangedVisibility();
         }
     }
 

@@ -47,7 +47,7 @@ namespace UnityEngine
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer :
             RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
-        static Assembly Product =>
+        internal static Assembly Product =>
             AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "AltTesterDesktop") ??
             Assembly.GetEntryAssembly() ?? typeof(Application).Assembly;
 
@@ -483,7 +483,9 @@ namespace UnityEngine
     // Thread-safe: prints `[Level] message` and raises logMessageReceivedThreaded on the logging thread.
     public static class Debug
     {
-        public static bool isDebugBuild => false;
+        // A development build: the program was built without optimisation (the Debug configuration).
+        public static bool isDebugBuild =>
+            Application.Product.GetCustomAttribute<System.Diagnostics.DebuggableAttribute>()?.IsJITOptimizerDisabled == true;
         public static void Log(object message) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);

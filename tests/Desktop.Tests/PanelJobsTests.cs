@@ -20,7 +20,7 @@ public class PanelJobsTests
     private static SettingsData settings => AltTesterDesktopController.Instance.SettingsData;
     private static ThemeData theme => AltTesterDesktopController.Instance.ThemeData;
 
-    // Jobs 56, 58 (Linux: no installer link, so no popup), 59, 65 and 67 (release player: no menu), and the defaults.
+    // Jobs 56, 58 (Linux: no installer link, so no popup), 59, 65 and 67 (a debug build keeps the shortcuts menu), and the defaults.
     [Fact]
     public void AFreshStartFetchesSdkVersionsAndNewsShowsVersionsAndDefaultSettings()
     {
@@ -36,8 +36,8 @@ public class PanelJobsTests
         Assert.Equal("AltTester® Desktop v.2.1.3", versions.AltTesterDesktopVersionInputFieldText.text);
         Assert.Equal("AltDriver v.2.2.0", versions.DriverVersionInputFieldText.text);
         Assert.False(update.UpdatePanel.gameObject.activeSelf);
-        desktop.Run("tree");
-        Assert.DoesNotContain("TestingShortcutsMenu", desktop.Printed);
+        desktop.Run("key LeftControl down", "key D", "wait 0.1", "key LeftControl up", "click SendTrackersButton");
+        Assert.Contains("sendTrackerPeriodically is called", desktop.Printed);
 
         Assert.Equal(Path.Combine(Desktop.Home, ".alttester"), settings.TestsPath);
         Assert.Equal(UITheme.Dark, settings.UITheme);
