@@ -38,9 +38,9 @@ public static partial class Program
         GameObject settings = child(right, "Settings");
         Toggle includeSetup = toggleOn(settings, "IncludeSetupHolder/Toggle");
         GameObject.Find("AltTesterDesktop").GetComponent<RecorderController>().IncludeSetupToggle = includeSetup;
-        options(child(settings, "Language/LanguageDropdown"), "Python", "Robot", "C#", "Java");
-        options(child(settings, "ClickOnObjectsSettingHolder/ClickOptions"), "Click on objects", "Click on coordinates");
-        options(child(settings, "MoveMouseSettingsHolder/Options"), "All pointer moves", "Single click");
+        options(settings, "Language/LanguageDropdown", "Python", "Robot", "C#", "Java");
+        options(settings, "ClickOnObjectsSettingHolder/ClickOptions", "Click on objects", "Click on coordinates");
+        options(settings, "MoveMouseSettingsHolder/Options", "All pointer moves", "Single click");
         child(right, "LinkToDoc").AddComponent<TextMeshProUGUI>();
         label(right, "FeedbackButton", "Feedback");
         overlay(child(area, "IncludeSetupOverlay"));
@@ -59,6 +59,6 @@ public static partial class Program
     {
         GameObject button = child(parent, name);
         button.AddComponent<Button>();
-        caption(child(button, "Text (TMP)"), text);
+        child(button, "Text (TMP)").AddComponent<TextMeshProUGUI>().text = text;
     }
 }
