@@ -1,8 +1,9 @@
 /*
  * The recorder jobs (39-44) from the start, while inspecting an app stand-in: start, stop and resume; steps
- * registered with RecorderController the way the views and the central controller register them; the test
- * read back as the panel copies it in each language; the input options; quick replay as far as this machine
- * lets it run; the feedback link.
+ * recorded from the hierarchy, screenshot and element info views, shown as numbered lines; the rules they rest
+ * on (merging, path variables, value escaping, each language's test as the panel copies it) with steps
+ * registered as those views register them; the input options; quick replay as far as this machine lets it
+ * run; the feedback link.
  */
 using System;
 using System.Globalization;
