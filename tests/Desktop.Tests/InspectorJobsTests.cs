@@ -120,6 +120,8 @@ public class InspectorJobsTests
     public void SceneTogglesLoadAdditivelyAndUnload()
     {
         using Desktop desktop = inspect();
+        SceneDropDownController scenes = Desktop.Find<SceneDropDownController>("SceneDropDown");
+        Assert.True(desktop.WaitFor(() => scenes.ListOfSceneToggles.Count == 2 && scenes.AdditiveToggle.isOn));
         desktop.Run("click SceneDropDown/LoadSceneButton", "click \"SceneToggle(Clone)#2/Toggle\"");
         Assert.True(desktop.WaitFor(() => row(1102) != null), "Level1 was not loaded");
         Assert.NotNull(row(1004));
