@@ -350,10 +350,17 @@ public class ConnectionJobsTests
         Assert.True(desktop.WaitFor(() => status == "Running" && list.IsControlChannelConnected));
     }
 
-    // A self-signed certificate for 127.0.0.1 that ends at notAfter: a .pfx with its key (password "pw"), or the bare certificate.
+    // A self-signed certificate for 127.0.0.1 that ends at notAfter: a .pfx with its key (password "pw"), or the bare
+    // certificate. Mono drops a key whose numbers come out a byte short (a few keys in a hundred), so such a key is made anew.
     private static string certificate(DateTime notAfter, bool withKey)
     {
         RSA key = new RSACryptoServiceProvider(1024);
+        RSAParameters numbers = key.ExportParameters(true);
+        if (numbers.D.Length != 128 || numbers.P.Length != 64 || numbers.Q.Length != 64 || numbers.DP.Length != 64
+            || numbers.DQ.Length != 64 || numbers.InverseQ.Length != 64)
+        {
+            return certificate(notAfter, withKey);
+        }
         byte[] signed = new X509CertificateBuilder(3)
         {
             SerialNumber = new byte[] { 1 }, IssuerName = "CN=127.0.0.1", SubjectName = "CN=127.0.0.1",
