@@ -433,11 +433,18 @@ public class AltTesterDesktopController : MonoBehaviour
 
     public void OnLoadSceneResponse()
     {
-        OnRefresh();
+        onScenesChanged();
     }
 
     public void OnUnloadSceneResponse()
     {
+        onScenesChanged();
+    }
+
+    // A scene load or unload changes the cameras the app has, as well as its objects.
+    private void onScenesChanged()
+    {
+        AltDriverController.GetAllCameras();
         OnRefresh();
     }
 
@@ -543,11 +550,11 @@ public class AltTesterDesktopController : MonoBehaviour
     // Scene notifications arrive on the driver's thread; the refresh runs on the main thread.
     public void OnRefreshNotificationLoad(AltLoadSceneNotificationResultParams notification)
     {
-        notificationQueue.ScheduleResponse(new SendResponse(OnRefresh));
+        notificationQueue.ScheduleResponse(new SendResponse(onScenesChanged));
     }
 
     public void OnRefreshNotificationUnload(string sceneName)
     {
-        notificationQueue.ScheduleResponse(new SendResponse(OnRefresh));
+        notificationQueue.ScheduleResponse(new SendResponse(onScenesChanged));
     }
 }

@@ -60,6 +60,7 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
         if (altObject == null)
         {
             clearElementInfoColumn(altObject);
+            currentElementSelected = null;
             return;
         }
         if ((altObject.type == "UIToolkit" ? altObject.transformId : altObject.id) != currentElementSelected?.id)

@@ -9,7 +9,7 @@ public static class HelperMethods
     {
         isString = false;
         isNull = false;
-        value = value.Replace("\\n", "\\\n");
+        value = value.Replace("\\", "\\\\");
         value = value.Replace("\n", "\\n");
         if (value.Equals("null"))
         {
@@ -29,6 +29,7 @@ public static class HelperMethods
         {
             return value;
         }
+        value = value.Replace("\\", "\\\\");
         value = value.Replace("\"", "\\\\\\\"");
         value = "\\\"" + value + "\\\"";
         isString = true;
@@ -38,7 +39,7 @@ public static class HelperMethods
     public static string ParseValueToPython(string value)
     {
 
-        value = value.Replace("\\n", "\\\n");
+        value = value.Replace("\\", "\\\\");
         value = value.Replace("\n", "\\n");
         if (value.Equals("null"))
         {
@@ -69,7 +70,7 @@ public static class HelperMethods
     {
         isJsonArray = false;
         isNull = false;
-        value = value.Replace("\\n", "\\\n");
+        value = value.Replace("\\", "\\\\");
         value = value.Replace("\n", "\\n");
         if (isValidJson(value))
         {

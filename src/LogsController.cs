@@ -387,7 +387,7 @@ public class LogsController: MonoBehaviour, IScrollableElements
         if (logData.LogType == LogType.Exception || logData.LogType == LogType.Error)
         {
             if (!string.IsNullOrEmpty(logData.StackTrace))
-                builder.Append("    " + logData.StackTrace.Trim('\n').Replace("\n", "\n    "));
+                builder.Append("    " + logData.StackTrace.Trim('\n').Replace("\n", "\n    ") + "\n");
         }
         return builder.ToString();
     }
