@@ -1,5 +1,5 @@
 /*
- * The AltTester® CLI as the vendor's website publishes it: its latest version, from the CLI's
+ * The CLI as the vendor's website publishes it: its latest version, from the CLI's
  * config.json.
  */
 using System.Net.Http;

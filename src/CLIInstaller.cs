@@ -1,5 +1,5 @@
 /*
- * Installs the AltTester® CLI, the vendor's command-line program, from the vendor's website into
+ * Installs the CLI, the vendor's command-line program, from the vendor's website into
  * ~/.alttester/CLI and puts that folder on the user's PATH. The installed version is what the CLI
  * itself prints for --version. (IsServerDownloaded and IsServerLatestVersion are about the CLI.)
  */
@@ -75,16 +75,16 @@ public class CLIInstaller
         string error = await AltServerInstaller.InstallZipAsync(url, cliFolder, Path.GetFileName(cliFile)).ConfigureAwait(false);
         if (error != null)
         {
-            return (null, "AltTester® CLI download failed: " + error);
+            return (null, "The CLI download failed: " + error);
         }
         addToPath();
-        return ($"AltTester® CLI {GetCLIVersion()} installed at {cliFolder}.", null);
+        return ($"CLI {GetCLIVersion()} installed at {cliFolder}.", null);
     }
 
     public static string DescribeFailure(Exception exception)
     {
         return AltServerInstaller.IsNoConnection(exception)
-            ? "Couldn't reach the AltTester® website. Check your internet connection and try again."
+            ? "Couldn't reach the vendor's website. Check your internet connection and try again."
             : exception.Message;
     }
 

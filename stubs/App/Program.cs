@@ -1,5 +1,5 @@
 /*
- * Stand-in for an app built with the AltTester(R) SDK (a game under test): connects to the server
+ * Stand-in for an app under test (a game built with the vendor's SDK): connects to the server
  * like an instrumented game and answers its drivers from a scene file; or, with --driver, one more driver.
  */
 using System;

@@ -51,7 +51,7 @@ namespace AltTester.AltTesterSDK.Driver.Communication
             {
                 if (DateTime.UtcNow >= deadline)
                 {
-                    throw new ConnectionException("Could not connect to AltTester(R) Server at " + host + ":" + port + path);
+                    throw new ConnectionException("Could not connect to the test server at " + host + ":" + port + path);
                 }
                 Thread.Sleep(500);
             }
@@ -161,7 +161,7 @@ namespace AltTester.AltTesterSDK.Driver.Communication
             if (!accepted.Wait(TimeSpan.FromSeconds(connectTimeout)) || closeMessage != null)
             {
                 Close();
-                throw new ConnectionException(closeMessage ?? "The AltTester(R) Server did not accept the driver in time.");
+                throw new ConnectionException(closeMessage ?? "The test server did not accept the driver in time.");
             }
         }
 

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the AltTester(R) Server: a console program that relays drivers to apps under test and
- * serves AltTester(R) Desktop's control channel. It holds no licence and no vendor signing key; with --lite it
+ * Stand-in for the test server: a console program that relays drivers to apps under test and
+ * serves the program's control channel. It holds no licence and no vendor signing key; with --lite it
  * reports the free Lite tier (FREEMIUM, which only locks features), else NONE.
  *
  * Message format of all stand-ins (stubs/Server, stubs/Driver, stubs/App), WebSocket text frames of
@@ -103,7 +103,7 @@ public static class Program
             return fail("PORT_IN_USE", "Cannot listen on port " + port + ": " + e.Message, 12);
         }
 
-        Console.WriteLine("[Info] AltTester(R) Server stand-in listening on port " + port + (secure ? " (wss)" : "") + ", licence " + licenseType + ".");
+        Console.WriteLine("[Info] Test server stand-in listening on port " + port + (secure ? " (wss)" : "") + ", licence " + licenseType + ".");
         status(new JObject
         {
             ["event"] = "started", ["port"] = port, ["isSecure"] = secure, ["licenseType"] = licenseType, ["gameEngine"] = "ALL",
@@ -131,6 +131,8 @@ public static class Program
     {
         var server = new WebSocketServer(IPAddress.Loopback, onPort, secure);
         server.Log.Output = (data, file) => { };
+        // The library's periodic clean-up closes a session whose ping answer is a second late; the server keeps live ones.
+        server.KeepClean = false;
         if (secure)
         {
             server.SslConfiguration.ServerCertificate = certificate;
@@ -406,7 +408,7 @@ public static class Program
                     }
                     break;
                 case "shutdown":
-                    Console.WriteLine("[Info] Shutdown requested by AltTester(R) Desktop.");
+                    Console.WriteLine("[Info] Shutdown requested by the program.");
                     new Thread(() =>
                     {
                         listener.Stop();
@@ -415,7 +417,7 @@ public static class Program
                     }).Start();
                     break;
             }
-            target?.CloseWith(4000, "Disconnected by AltTester(R) Desktop");
+            target?.CloseWith(4000, "Disconnected by the program");
         }
 
         private void changePort(int newPort)

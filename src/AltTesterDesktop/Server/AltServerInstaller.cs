@@ -1,5 +1,5 @@
 /*
- * Installs the AltTester® Server from the vendor's website into <TestsPath>/Server: the latest
+ * Installs the test server from the vendor's website into <TestsPath>/Server: the latest
  * published version, the installed one (kept in a version file beside the server), and the
  * download, unpacked in place with its launcher made executable. InstallZipAsync and
  * MakeExecutable are shared with CLIInstaller.
@@ -24,7 +24,7 @@ namespace AltTesterDesktop.Server
         private static readonly string SERVER_URL = NetworkController.ALTTESTERDOTCOM + "/app/uploads/AltTester/server/";
         private const string VERSION_FILE = "version.txt";
         private const string NO_CONNECTION_ERROR =
-            "Couldn't reach the AltTester® website. Check your internet connection and try again.";
+            "Couldn't reach the vendor's website. Check your internet connection and try again.";
 
         public static string GetServerFolderPath()
         {
@@ -50,7 +50,7 @@ namespace AltTesterDesktop.Server
             }
             catch (Exception e)
             {
-                Debug.LogWarning($"Couldn't get the latest AltTester® Server version: {e.Message}");
+                Debug.LogWarning($"Couldn't get the latest test server version: {e.Message}");
                 return null;
             }
         }
@@ -91,7 +91,7 @@ namespace AltTesterDesktop.Server
                     serverFolder, "AltTesterServer").ConfigureAwait(false);
                 if (error != null)
                 {
-                    return (false, "AltTester® Server download failed: " + error);
+                    return (false, "The test server download failed: " + error);
                 }
                 File.WriteAllText(Path.Combine(serverFolder, VERSION_FILE), version);
                 return (true, null);
