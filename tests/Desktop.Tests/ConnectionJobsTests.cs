@@ -25,11 +25,9 @@ public class ConnectionJobsTests
     private const string ACTION = "ServerSettings/Header/ServerActionButton";
     private const string REFUSED = "AltTester® Server couldn't be started. The licence key was refused";
 
-    private static string text(string path) => Desktop.Find<TMP_Text>(path).text;
+    private static string status => Desktop.Text("ServerStatus/ServerStatusText");
 
-    private static string status => text("ServerStatus/ServerStatusText");
-
-    private static string action => text(ACTION);
+    private static string action => Desktop.Text(ACTION);
 
     private static ConnectedAppsController list => Desktop.Find<ConnectedAppsController>("CanvasConnectionPanel");
 
@@ -40,7 +38,7 @@ public class ConnectionJobsTests
         startChecked(desktop);
         install(desktop);
         desktop.Run("click " + ACTION);
-        Assert.Equal("License key is required", text("LicenseKeyErrorMessageLine/LicenseKeyErrorMessage"));
+        Assert.Equal("License key is required", Desktop.Text("LicenseKeyErrorMessageLine/LicenseKeyErrorMessage"));
 
         desktop.Run("type LicenseKeyInputfield KEY-1", "click " + ACTION);
         Assert.Equal(("Starting...", "Cancel"), (status, action));
@@ -97,16 +95,16 @@ public class ConnectionJobsTests
         desktop.StartApp(port, "Python", "--app-id one --driver Python");
         desktop.Start();
         desktop.ConnectTo(port, 2);
-        Assert.Equal(("Running", "Disconnect", $"ws://127.0.0.1:{port}"), (status, action, text("SecondRow/URLText")));
+        Assert.Equal(("Running", "Disconnect", $"ws://127.0.0.1:{port}"), (status, action, Desktop.Text("SecondRow/URLText")));
         Assert.Equal(new[] { "GameOne", "GameTwo" }, list.AppItems.Select(row => row.AppNameText.text));
-        Assert.True(desktop.WaitFor(() => text("DriverListHolder/TitleHolder/Capacity") == "1/3"));
-        Assert.Equal("2/2", text("AppListHolder/TitleHolder/Capacity"));
+        Assert.True(desktop.WaitFor(() => Desktop.Text("DriverListHolder/TitleHolder/Capacity") == "1/3"));
+        Assert.Equal("2/2", Desktop.Text("AppListHolder/TitleHolder/Capacity"));
         Assert.Equal(("Python", "Connected to one"), (list.DriverItems[0].DriverNameText.text, list.DriverItems[0].DriverInfoText.text));
         Assert.Equal(LicenseType.NONE, SubscriptionController.GetCapabilities().LicenseType);
         Assert.Equal(port.ToString(), PlayerPrefs.GetString("remotePort"));
 
         desktop.Run("click " + ACTION, "wait 0.5");
-        Assert.Equal(("Not running", "Connect", "0/0"), (status, action, text("AppListHolder/TitleHolder/Capacity")));
+        Assert.Equal(("Not running", "Connect", "0/0"), (status, action, Desktop.Text("AppListHolder/TitleHolder/Capacity")));
         Assert.Empty(list.AppItems);
         Assert.Equal(ConnectedAppsController.NO_CONNECTION, list.AppLoading.text);
     }
@@ -155,6 +153,7 @@ public class ConnectionJobsTests
         Assert.True(desktop.WaitFor(() => !apps.gameObject.activeSelf && apps.DriverItems.Count == 1));
         Assert.Equal("Desktop", apps.DriverItems[0].DriverNameText.text);
         Assert.Contains(AppRowStatus.INSPECTING, apps.AppItems[0].StatusText.text);
+        Assert.True(desktop.WaitFor(() => Desktop.Find<VersionsController>("CanvasMainPanels/Header/Versions").ServerVersionInputFieldText.text == "App SDK v.2.2.0"));
 
         desktop.Run("click CanvasMainPanels/Header/ConnectionStatusButton", "wait 0.5",
             "click AppItemPrefab(Clone)#2/ExpandButton", "click AppItemPrefab(Clone)#2/ButtonsHolder/DisconnectButton");
@@ -171,7 +170,7 @@ public class ConnectionJobsTests
         TMP_InputField key = Desktop.Find<TMP_InputField>("LicenseKeyInputfield");
         Assert.Equal(("KEY-1", false, "Stop Server"), (key.text, key.interactable, action));
         desktop.Run("click LicenseKeyInputfield");
-        Assert.Equal("Stop AltTester® Server first to change the license key.", text("LicenseKeyErrorMessageLine/LicenseKeyErrorMessage"));
+        Assert.Equal("Stop AltTester® Server first to change the license key.", Desktop.Text("LicenseKeyErrorMessageLine/LicenseKeyErrorMessage"));
 
         desktop.Run("click " + ACTION);
         Assert.Equal("Stopping...", status);
@@ -180,7 +179,7 @@ public class ConnectionJobsTests
         Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
         Assert.True(key.interactable);
         Assert.Null(GameObject.Find("LicenseKeyErrorMessageLine"));
-        Assert.True(desktop.WaitFor(() => text("DriverListHolder/TitleHolder/Capacity") == "0/0"));
+        Assert.True(desktop.WaitFor(() => Desktop.Text("DriverListHolder/TitleHolder/Capacity") == "0/0"));
     }
 
     [Fact]
@@ -194,13 +193,13 @@ public class ConnectionJobsTests
         desktop.Run($"type LeftSide/Port {taken}");
         Assert.Equal(($"Restart required to use port {taken}", "Restart Server"), (status, action));
         desktop.Run("click " + ACTION);
-        Assert.Equal($"Port {taken} is already in use. Pick a free port.", text("PortErrorMessageLine/PortErrorMessage"));
+        Assert.Equal($"Port {taken} is already in use. Pick a free port.", Desktop.Text("PortErrorMessageLine/PortErrorMessage"));
         busy.Stop();
 
         int free = Desktop.FreePort();
         desktop.Run($"type LeftSide/Port {free}", "click " + ACTION);
         Assert.Equal($"Moving to port {free}...", status);
-        Assert.True(desktop.WaitFor(() => status == "Running" && text("SecondRow/URLText") == $"ws://127.0.0.1:{free}"));
+        Assert.True(desktop.WaitFor(() => status == "Running" && Desktop.Text("SecondRow/URLText") == $"ws://127.0.0.1:{free}"));
         desktop.Run("quit");
         Assert.True(desktop.LastStandIn.WaitForExit(5000));
     }
@@ -242,19 +241,19 @@ public class ConnectionJobsTests
         using Desktop desktop = new Desktop();
         desktop.Start();
         desktop.Run("type LeftSide/Port 0", "click SecureMode/SecureModeToggle");
-        Assert.Equal("Port must be a number between 1 and 65535", text("PortErrorMessageLine/PortErrorMessage"));
-        Assert.Equal("A certificate file is required when secure mode is enabled.", text("CertificateErrorMessageLine/CertificateErrorMessage"));
+        Assert.Equal("Port must be a number between 1 and 65535", Desktop.Text("PortErrorMessageLine/PortErrorMessage"));
+        Assert.Equal("A certificate file is required when secure mode is enabled.", Desktop.Text("CertificateErrorMessageLine/CertificateErrorMessage"));
         desktop.Run("type CertificateLine/CertificateInputfield /nowhere/server.pfx", "click SecureMode/SecureModeToggle");
-        Assert.Equal("The certificate file was not found at the given path.", text("CertificateErrorMessageLine/CertificateErrorMessage"));
+        Assert.Equal("The certificate file was not found at the given path.", Desktop.Text("CertificateErrorMessageLine/CertificateErrorMessage"));
         SubscriptionController.CurrentCapabilities = new LicenseCapabilities { CapabilityTags = new[] { "OTHER" } };
         desktop.Run("click SecureMode/SecureModeToggle");
-        Assert.Equal("Your license doesn't support a secure server, so secure mode stays off.", text("LicenseKeyErrorMessageLine/LicenseKeyErrorMessage"));
+        Assert.Equal("Your license doesn't support a secure server, so secure mode stays off.", Desktop.Text("LicenseKeyErrorMessageLine/LicenseKeyErrorMessage"));
         Assert.Equal(0, PlayerPrefs.GetInt("localServerSecureMode"));
 
         desktop.Run("click ConnectToServerModeButton", "wait 0.5", "type ConnectToServerTab/SettingsLineHolder/IP not a host!",
             "type ConnectToServerTab/SettingsLineHolder/Port 65536", "click " + ACTION);
-        Assert.Equal("Host must be a valid IP address or hostname", text("ErrorLineHolder/ConnectToIPErrorText"));
-        Assert.Equal("Port must be a number between 1 and 65535", text("ErrorLineHolder/ConnectToPortErrorText"));
+        Assert.Equal("Host must be a valid IP address or hostname", Desktop.Text("ErrorLineHolder/ConnectToIPErrorText"));
+        Assert.Equal("Port must be a number between 1 and 65535", Desktop.Text("ErrorLineHolder/ConnectToPortErrorText"));
         Assert.Equal("Not running", status);
     }
 

@@ -1,6 +1,7 @@
 /*
- * The tests' harness: starts the program through its start on a fresh home (the test run's HOME, see
- * test.runsettings), starts the stand-ins it talks to, and drives it through the console as a user does.
+ * The tests' harness: starts the program through its start on a fresh home of its own under the temp folder
+ * (Mono fixes the process's home as it starts, so the run starts on it: test.runsettings), starts the stand-ins
+ * it talks to, and drives it through the console as a user does.
  * The vendor site stand-in is started once for the whole run: the program reads its address once, in the
  * first of its statics to run (Mono may run one as soon as a test method naming such a type is compiled),
  * so the address is set as this assembly loads.
@@ -9,9 +10,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -29,7 +32,7 @@ namespace System.Runtime.CompilerServices
 public sealed class Desktop : IDisposable
 {
     public static readonly string Root = findRoot();
-    public static readonly string Home = Environment.GetEnvironmentVariable("HOME");
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "desktop-tests-home");
     /// <summary>Where the site stand-in appends the tracking POSTs: in the home, so each test starts without any.</summary>
     public static readonly string TrackingFile = Path.Combine(Home, "tracking.log");
     private static Process site;
@@ -45,21 +48,37 @@ public sealed class Desktop : IDisposable
         string address = Environment.GetEnvironmentVariable("DESKTOP_TESTS_SITE") ?? "http://127.0.0.1:" + FreePort();
         Environment.SetEnvironmentVariable("DESKTOP_TESTS_SITE", address);
         Environment.SetEnvironmentVariable("ALTTESTERDOTCOM", address);
+        Environment.SetEnvironmentVariable("HOME", Home);
     }
 
     public Desktop()
     {
+        if (Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) != Home)
+        {
+            throw new InvalidOperationException("The tests run on their own home: start them with HOME=" + Home + " (dotnet test does, through test.runsettings).");
+        }
         if (site == null)
         {
             site = launch("stubs/VendorSite/bin/Debug/net48/VendorSite.exe",
                 $"--port {new Uri(Environment.GetEnvironmentVariable("ALTTESTERDOTCOM")).Port} --tracking-file {TrackingFile}");
             AppDomain.CurrentDomain.DomainUnload += (sender, args) => kill(site);
         }
+        // The Python environment that quick replay runs in, prepared in this home as README says (.ci/run does), stays.
+        string venv = Path.Combine(Home, ".alttester", "tests", ".venv"), aside = Home + ".venv";
+        if (Directory.Exists(venv))
+        {
+            Directory.Move(venv, aside);
+        }
         if (Directory.Exists(Home))
         {
             Directory.Delete(Home, true);
         }
         Directory.CreateDirectory(Home);
+        if (Directory.Exists(aside))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(venv));
+            Directory.Move(aside, venv);
+        }
         Application.Reset();
         // The licence and local server a new process starts without (statics of the program's).
         SubscriptionController.CurrentCapabilities = null;
@@ -111,6 +130,33 @@ public sealed class Desktop : IDisposable
     public static T Find<T>(string path) where T : Component
     {
         return GameObject.Find(path).GetComponent<T>();
+    }
+
+    public static string Text(string path) => Find<TMP_Text>(path).text;
+
+    /// <summary>The console position over the shown screenshot of an app point (origin bottom left, 1920x1080).</summary>
+    public static string Over(float x, float y)
+    {
+        Vector3[] corners = new Vector3[4];
+        Find<ScreenshotViewController>("ScreenshotArea").Screenshot.rectTransform.GetWorldCorners(corners);
+        return FormattableString.Invariant($"{corners[0].x + (corners[2].x - corners[0].x) * x / 1920} {corners[0].y + (corners[2].y - corners[0].y) * y / 1080}");
+    }
+
+    /// <summary>How many active children of that name the parent shows.</summary>
+    public static int Shown(GameObject parent, string child)
+    {
+        Transform t = parent.transform;
+        return Enumerable.Range(0, t.childCount).Count(i => t.GetChild(i).name == child && t.GetChild(i).gameObject.activeSelf);
+    }
+
+    /// <summary>Selects the object's hierarchy row once it shows (rows cleared meanwhile go at the frame's end) and
+    /// waits for the app's answer.</summary>
+    public void Select(int id)
+    {
+        Run("wait 0.05");
+        Assert.True(WaitFor(() => Shown(Find<HierarchyController>("ElementsList").Content, id.ToString()) == 1));
+        Run($"click Content/{id}/ObjectSelectionButton");
+        Assert.True(WaitFor(() => AltTesterDesktopController.Instance.SelectedObject?.id == id), "object " + id + " was not selected");
     }
 
     /// <summary>Starts the server stand-in by hand (unlicensed) and returns its port.</summary>

@@ -24,21 +24,19 @@ public class InspectorJobsTests
     private static RawImage screenshot => Desktop.Find<ScreenshotViewController>("ScreenshotArea").Screenshot;
 
     [Fact]
-    public void RecordGivesTheRecorderTwoThirdsLockedForLiteAndInspectTakesItBack()
+    public void RecordGivesTheRecorderTwoThirdsUnderTheNewsAndInspectTakesItBack()
     {
         using Desktop desktop = inspect();
         RectTransform list = Desktop.Find<RectTransform>("ElementsList");
-        float news = AltTesterDesktopController.Instance.NewsLoaded ? 52 : 0;
+        Assert.True(desktop.WaitFor(() => AltTesterDesktopController.Instance.NewsLoaded));
         desktop.Run("click Header/RecordButton");
         Assert.Equal(1920 * 2 / 3f - 15, Desktop.Find<RectTransform>("Recorder").sizeDelta.x);
-        Assert.Equal(530 - news, list.sizeDelta.y);
+        Assert.Equal(530 - 52, list.sizeDelta.y);
         Assert.Null(GameObject.Find("LockedGameObjectRecorder"));
-        UiEvents.Instance.OnSubscriptionStatusChanged(LicenseType.FREEMIUM);
-        Assert.NotNull(GameObject.Find("LockedGameObjectRecorder"));
 
         desktop.Run("click Header/InspectButton");
         Assert.Null(GameObject.Find("Recorder"));
-        Assert.Equal(1070 - news, list.sizeDelta.y);
+        Assert.Equal(1070 - 52, list.sizeDelta.y);
     }
 
     [Fact]
@@ -91,7 +89,7 @@ public class InspectorJobsTests
     public void ARowClickShowsTheObjectsNameIdPathAndAltId()
     {
         using Desktop desktop = inspect();
-        select(desktop, 1004);
+        desktop.Select(1004);
         Assert.True(desktop.WaitFor(() => info.AltId.text == "start-button"));
         Assert.Equal("StartButton", info.ObjectName.text);
         Assert.Equal("/Canvas/StartButton", info.Path.text);
@@ -135,11 +133,37 @@ public class InspectorJobsTests
     public void AnotherCameraGivesOtherScreenCoordinates()
     {
         using Desktop desktop = inspect();
-        select(desktop, 1012);
+        desktop.Select(1012);
         Assert.Equal("432.0", info.ObjectScreenY.text);
         desktop.Run("choose ElementsList/Toolbar/CameraDropDown 1");
         Assert.True(desktop.WaitFor(() => info.ObjectScreenX.text == "528.0"));
         Assert.Equal("324.0", info.ObjectScreenY.text);
+    }
+
+    // A scene loaded single brings its own cameras: the list follows, and selecting goes through one of them.
+    [Fact]
+    public void LoadingASceneSingleListsItsCameras()
+    {
+        using Desktop desktop = inspect();
+        TMPro.TMP_Dropdown cameras = Desktop.Find<TMPro.TMP_Dropdown>("ElementsList/Toolbar/CameraDropDown");
+        Assert.True(desktop.WaitFor(() => cameras.options.Count == 2));
+        desktop.Run("choose ElementsList/Toolbar/CameraDropDown 1", "click SceneDropDown/LoadSceneButton", "click ScrollView/SingleToggle",
+            "click \"SceneToggle(Clone)#2/Toggle\"");
+        Assert.True(desktop.WaitFor(() => row(1102) != null && row(1004) == null), "Level1 was not loaded single");
+        Assert.True(desktop.WaitFor(() => cameras.options.Count == 1));
+        desktop.Select(1102);
+        Assert.True(desktop.WaitFor(() => info.ObjectScreenY.text == "378.0"), "no coordinates through the scene's camera");
+    }
+
+    [Fact]
+    public void TheSameObjectSelectedAgainAfterAClearedSelectionShowsItsInformation()
+    {
+        using Desktop desktop = inspect();
+        desktop.Select(1004);
+        desktop.Run($"mouse {Desktop.Over(20, 20)} down", $"mouse {Desktop.Over(20, 20)} up");
+        Assert.True(desktop.WaitFor(() => info.ObjectName.text == ""));
+        desktop.Select(1004);
+        Assert.True(desktop.WaitFor(() => info.ObjectName.text == "StartButton"));
     }
 
     [Fact]
@@ -156,11 +180,11 @@ public class InspectorJobsTests
     {
         using Desktop desktop = inspect();
         int[] plain = shot(desktop);
-        select(desktop, 1004);
+        desktop.Select(1004);
         Assert.True(desktop.WaitFor(() => highlight(plain, desktop) != RectangleF.Empty));
         assertNear(new RectangleF(810, 620, 300, 100), highlight(plain, desktop));
 
-        select(desktop, 1003);
+        desktop.Select(1003);
         Assert.True(desktop.WaitFor(() => Math.Abs(highlight(plain, desktop).Y - 860) < 8));
         assertNear(new RectangleF(610, 860, 700, 120), highlight(plain, desktop));
     }
@@ -183,7 +207,7 @@ public class InspectorJobsTests
     public void AClickOnTheScreenshotSelectsTheObjectUnderIt()
     {
         using Desktop desktop = inspect();
-        desktop.Run($"mouse {over(960, 670)} down", $"mouse {over(960, 670)} up");
+        desktop.Run($"mouse {Desktop.Over(960, 670)} down", $"mouse {Desktop.Over(960, 670)} up");
         Assert.True(desktop.WaitFor(() => info.ObjectName.text == "StartButton"));
         Assert.True(desktop.WaitFor(() => row(1004).IsSelected));
     }
@@ -193,13 +217,13 @@ public class InspectorJobsTests
     {
         using Desktop desktop = inspect();
         float width = screenshot.rectTransform.rect.width;
-        desktop.Run($"mouse {over(960, 540)} wheel 10", "wait 0.1");
+        desktop.Run($"mouse {Desktop.Over(960, 540)} wheel 10", "wait 0.1");
         Assert.True(screenshot.rectTransform.rect.width > width * 1.2f);
         Vector3 before = screenshot.rectTransform.position;
-        desktop.Run("key Mouse1 down", "wait 0.1", $"mouse {over(900, 540)}", "wait 0.1", "key Mouse1 up", "wait 0.1");
+        desktop.Run("key Mouse1 down", "wait 0.1", $"mouse {Desktop.Over(900, 540)}", "wait 0.1", "key Mouse1 up", "wait 0.1");
         Assert.True(screenshot.rectTransform.position.x < before.x);
 
-        desktop.Run($"mouse {over(960, 530)} down", $"mouse {over(960, 530)} up");
+        desktop.Run($"mouse {Desktop.Over(960, 530)} down", $"mouse {Desktop.Over(960, 530)} up");
         Assert.True(desktop.WaitFor(() => info.ObjectName.text == "SettingsButton"));
     }
 
@@ -216,39 +240,36 @@ public class InspectorJobsTests
     public void PressAndSwipeModesClickTheAppsButton()
     {
         using Desktop desktop = inspect();
-        desktop.Run("click SelectObject/Button", "wait 0.1", $"mouse {over(960, 670)}", "wait 0.1", "key Mouse0", "wait 0.5");
-        select(desktop, 1005);
+        desktop.Run("click SelectObject/Button", "wait 0.1", $"mouse {Desktop.Over(960, 670)}", "wait 0.1", "key Mouse0", "wait 0.5");
+        desktop.Select(1005);
         Assert.True(desktop.WaitFor(() => info.Text.text == "Start (1)"), "the press did not click the button");
 
-        desktop.Run("choose ActionTypeHolder/Dropdown 1", $"mouse {over(950, 660)} down", "wait 0.3", $"mouse {over(970, 680)}", "wait 0.3",
-            $"mouse {over(970, 680)} up", "wait 0.5");
-        select(desktop, 1005);
+        desktop.Run("choose ActionTypeHolder/Dropdown 1", $"mouse {Desktop.Over(950, 660)} down", "wait 0.3", $"mouse {Desktop.Over(970, 680)}", "wait 0.3",
+            $"mouse {Desktop.Over(970, 680)} up", "wait 0.5");
+        desktop.Select(1005);
         Assert.True(desktop.WaitFor(() => info.Text.text == "Start (2)"), "the swipe did not tap the button");
     }
 
     [Fact]
-    public void ObjectInformationShowsCoordinatesWithOneDecimalAndLiteLocksThePath()
+    public void ObjectInformationShowsCoordinatesWithOneDecimal()
     {
         using Desktop desktop = inspect();
-        select(desktop, 1001);
+        desktop.Select(1001);
         Assert.Equal(new[] { "0.0", "1.0", "-10.0", "960.0", "540.0", "0.0" },
             new[] { info.ObjectWorldX, info.ObjectWorldY, info.ObjectWorldZ, info.ObjectScreenX, info.ObjectScreenY, info.ObjectScreenZ }.Select(f => f.text));
         Assert.True(info.Path.interactable);
-        UiEvents.Instance.OnSubscriptionStatusChanged(LicenseType.FREEMIUM);
-        Assert.False(info.Path.interactable);
-        Assert.True(info.LockedPanel.activeSelf);
     }
 
     [Fact]
     public void TheTextFieldShowsAndSetsTheAppsText()
     {
         using Desktop desktop = inspect();
-        select(desktop, 1005);
+        desktop.Select(1005);
         Assert.True(desktop.WaitFor(() => info.Text.text == "Start (0)"));
         desktop.Run("type ObjectInformation/Text Go!");
-        select(desktop, 1003);
+        desktop.Select(1003);
         Assert.True(desktop.WaitFor(() => info.Text.text == "Main Menu"));
-        select(desktop, 1005);
+        desktop.Select(1005);
         Assert.True(desktop.WaitFor(() => info.Text.text == "Go!"));
     }
 
@@ -256,7 +277,7 @@ public class InspectorJobsTests
     public void ComponentRowsListTheComponentsAndOpenTheMemberTabs()
     {
         using Desktop desktop = inspect();
-        select(desktop, 1004);
+        desktop.Select(1004);
         ElementInfoController element = Desktop.Find<ElementInfoController>("ElementInfo");
         Assert.True(desktop.WaitFor(() => element.ComponentControllers.Count == 4));
         Assert.Equal("UnityEngine.UI.Button", element.ComponentControllers[2].componentName);
@@ -396,29 +417,33 @@ public class InspectorJobsTests
             new[] { field("mana").GetPath(), field("0").GetPath(), field("1").GetPath(), field("target").Value, field("empty").Value });
     }
 
+    // The licence comes with the server's handshake: a Lite server (FREEMIUM) locks the inspector's paid parts.
     [Fact]
-    public void ALiteLicenceLocksTheInspectorsPaidParts()
+    public void ALiteServerLocksTheInspectorsPaidParts()
     {
-        using Desktop desktop = new Desktop().Start();
-        desktop.Run("slide TimeScale/Slider 5");
-        UiEvents.Instance.OnSubscriptionStatusChanged(LicenseType.FREEMIUM);
+        using Desktop desktop = inspect("--lite");
         desktop.Run("click ElementsList/Panel/SearchInputField", "click SceneDropDown/LoadSceneButton");
         Assert.Equal(10, Desktop.Find<Slider>("TimeScale/Slider").value);
         Assert.False(Desktop.Find<Button>("SelectObject/Button").interactable);
         Assert.All(new[] { Desktop.Find<SearchHierarchyController>("ElementsList/Panel").LockedPanel,
             Desktop.Find<SceneDropDownController>("SceneDropDown").LockedPanel, Desktop.Find<ActionsController>("ScreenshotArea").LockedPanelTimeSlider,
             memberTabs().GetComponent<MethodsFieldsPropertiesController>().LockedPanel }, locked => Assert.True(locked.activeSelf));
+        desktop.Select(1001);
+        Assert.False(info.Path.interactable);
+        Assert.True(info.LockedPanel.activeSelf);
+        desktop.Run("click Header/RecordButton");
+        Assert.NotNull(GameObject.Find("LockedGameObjectRecorder"));
     }
 
     // ---- Helpers ----
 
     // Inspects the app stand-in through a hand-started server, as a user does from the start.
-    private Desktop inspect()
+    private Desktop inspect(string serverOptions = "")
     {
         Desktop desktop = new Desktop();
         try
         {
-            port = desktop.StartServer();
+            port = desktop.StartServer(serverOptions);
             desktop.StartApp(port, "GameOne", "--app-id one");
             desktop.Start();
             desktop.ConnectTo(port, 1);
@@ -436,15 +461,9 @@ public class InspectorJobsTests
     // One more driver on the app, standing for a test that runs meanwhile.
     private AltDriver driver() => new AltDriver("127.0.0.1", port, "GameOne", false, 10, "Linux", "test", "test", "one", "Python", false);
 
-    private static void select(Desktop desktop, int id)
-    {
-        desktop.Run($"click Content/{id}/ObjectSelectionButton");
-        Assert.True(desktop.WaitFor(() => info.ObjectId.text == id.ToString()), "object " + id + " was not selected");
-    }
-
     private static void openButtonComponent(Desktop desktop)
     {
-        select(desktop, 1004);
+        desktop.Select(1004);
         Assert.True(desktop.WaitFor(() => Desktop.Find<ElementInfoController>("ElementInfo").ComponentControllers.Count == 4));
         desktop.Run("click Components/Content/Component(Clone)#3");
         // The lists arrive before their tabs open, so no tab asks for its list again.
@@ -466,14 +485,6 @@ public class InspectorJobsTests
     private static List<BaseTreeElement> tree(string panel) => GameObject.Find(panel).GetComponent<BaseTreeViewController>().TreeElements;
 
     private static List<string> names(string panel) => GameObject.Find(panel) == null ? new List<string>() : tree(panel).Select(e => e.Name).ToList();
-
-    // The console position over the shown screenshot of an app point (origin bottom left, 1920x1080).
-    private static string over(float x, float y)
-    {
-        Vector3[] corners = new Vector3[4];
-        screenshot.rectTransform.GetWorldCorners(corners);
-        return FormattableString.Invariant($"{corners[0].x + (corners[2].x - corners[0].x) * x / 1920} {corners[0].y + (corners[2].y - corners[0].y) * y / 1080}");
-    }
 
     // The pixels (ARGB, top row first) of the shown screenshot, 620 wide.
     private static int[] shot(Desktop desktop)

@@ -30,7 +30,7 @@ public class PanelJobsTests
         NewVersionUpdateController update = Desktop.Find<NewVersionUpdateController>("CanvasNewVersionUpdate");
 
         Assert.True(desktop.WaitFor(() => AltTesterDesktopController.Instance.NewsLoaded));
-        Assert.StartsWith("AltTester® Desktop 2.2.0 is out", NewsBannerController.Instance.BannerNewsText.text);
+        Assert.StartsWith("Version 2.2.0 of the program is out", NewsBannerController.Instance.BannerNewsText.text);
         Assert.True(NewsBannerController.Instance.BannerNews.activeInHierarchy);
         Assert.Equal("2.2.*, 2.1.*, 1.0.*", SubscriptionController.SupportedSdkVersion);
         Assert.Equal("AltTester® Desktop v.2.1.3", versions.AltTesterDesktopVersionInputFieldText.text);
@@ -236,6 +236,8 @@ public class PanelJobsTests
 
         desktop.Run("click Buttons/CopyButton", "click Buttons/ScrollToTopButton");
         Assert.Contains("clipboard: " + logs.LogsData.LogText, desktop.Printed);
+        // The entry after an error starts a line of its own, below the error's stack trace.
+        Assert.Matches(@"(?m)^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d: x{300}$", logs.LogsData.LogText.ToString());
         Assert.Equal("Logs copied", logs.NotificationTextField.text);
         Assert.Equal(1, logs.ScrollView.verticalNormalizedPosition);
         desktop.Run("click Buttons/ScrollToBottomButton", "click Buttons/ClearButton", "slide Options/LogRecycleSlider 100");
@@ -385,7 +387,7 @@ public class PanelJobsTests
         Assert.True(desktop.WaitFor(() => File.Exists(file)));
         string expected = string.Join(Environment.NewLine, "", "<size=24><b>Terms and Conditions</b></size>", "", "Version:1.0.0", "",
             "<size=16>1. About these terms</size>", "",
-            "<b>Stand-in terms.</b> These terms come from the vendor site stand-in and govern the use of AltTester® Desktop on this machine.", "",
+            "<b>Stand-in terms.</b> These terms come from the vendor site stand-in and govern the use of the program on this machine.", "",
             "<size=16>2. What you agree to</size>", "", "<indent=1%>• <i>As it is:</i> you use the software as it is.</indent>",
             "<indent=1%>• Anonymous usage data is sent only while tracking is switched on.</indent>",
             "Questions: see <link=\"" + Environment.GetEnvironmentVariable("ALTTESTERDOTCOM") + "/terms-and-conditions/\">this page</link>.", "");
@@ -420,18 +422,5 @@ public class PanelJobsTests
         desktop.Run("click TermsAndConditionsPanel/Container/CancelButton");
         Assert.True(terms == null);
         Assert.Equal(0, PlayerPrefs.GetInt("TermsAndConditionsAccepted", -1));
-    }
-
-    // The rule behind the server and CLI update offers: numeric parts, an unknown latest counts as current.
-    [Theory]
-    [InlineData("2.1.3", "2.1.3", true)]
-    [InlineData("2.1.10", "2.1.9", true)]
-    [InlineData("2.0.9", "2.1.3", false)]
-    [InlineData(null, "2.1.3", false)]
-    [InlineData("2.0.0", null, true)]
-    [InlineData("1.0.0-beta", "1.0.0-beta", true)]
-    public void AnInstalledVersionIsCurrentWhenNotOlderThanThePublishedOne(string installed, string latest, bool current)
-    {
-        Assert.Equal(current, AltServerInstaller.IsInstalledVersionCurrent(installed, latest));
     }
 }

@@ -44,7 +44,7 @@ public class RecorderTests : IDisposable
         Assert.True(recorder.IsRecording);
         Assert.True(header.RecordingInProgress.activeSelf);
         Assert.True(GameObject.Find("StepsInspect").activeInHierarchy);
-        select(1004);
+        desktop.Select(1004);
         LineController[] shown = lines("StepsInspect/Panel");
         Assert.Equal(Enumerable.Range(1, shown.Length).Select(n => n.ToString()), shown.Select(l => l.LineNumber.text));
         Assert.Equal("        start_button = self.alt_driver.find_object(By.PATH, self.start_button_path)", shown[shown.Length - 2].Command.text);
@@ -53,11 +53,11 @@ public class RecorderTests : IDisposable
         Assert.Equal(shown.Select(l => l.Command.text), lines("Steps").Select(l => l.Command.text));
         Assert.False(recorder.IsRecording);
         Assert.False(header.RecordingInProgress.activeSelf);
-        Assert.Equal("Resume Recording", text("StartRecordingButton/Text (TMP)"));
+        Assert.Equal("Resume Recording", Desktop.Text("StartRecordingButton/Text (TMP)"));
         Assert.True(GameObject.Find("QuickReplayButton").activeSelf);
 
         desktop.Run("click RightPanel/RecorderStatusButtonsHolder/StartRecordingButton");
-        select(1008);
+        desktop.Select(1008);
         desktop.Run("click RecordButton", "click RightPanel/RecorderStatusButtonsHolder/RecordingButton");
         Assert.Equal(new[] { 2 }, recorder.ListNumberOfCommandInRecordings);
         Assert.Contains("start_button = ", copied(0));
@@ -72,21 +72,21 @@ public class RecorderTests : IDisposable
     [Fact]
     public void TheViewsRecordSelectionsClicksTapsHoldsSwipesTextAndAssertions()
     {
-        select(1004);
-        desktop.Run("click SelectObject/Button", "wait 0.1", $"mouse {over(960, 670)}", "wait 0.1", "key Mouse0 down", "wait 0.6", "key Mouse0 up", "wait 0.3",
+        desktop.Select(1004);
+        desktop.Run("click SelectObject/Button", "wait 0.1", $"mouse {Desktop.Over(960, 670)}", "wait 0.1", "key Mouse0 down", "wait 0.6", "key Mouse0 up", "wait 0.3",
             "key Mouse0");
         // The object under a press comes back from the app: the step is recorded in the mode it arrives in.
         Assert.True(desktop.WaitFor(() => recorder.GetTestRecorded(Language.PYTHON).Contains("click()")));
-        desktop.Run("choose ActionTypeHolder/Dropdown 1", "mouse " + over(960, 670) + " down", "wait 0.3", $"mouse {over(960, 530)}", "wait 0.1",
-            $"mouse {over(960, 530)} up", "wait 0.3", $"mouse {over(960, 530)} down", $"mouse {over(960, 530)} up");
+        desktop.Run("choose ActionTypeHolder/Dropdown 1", "mouse " + Desktop.Over(960, 670) + " down", "wait 0.3", $"mouse {Desktop.Over(960, 530)}", "wait 0.1",
+            $"mouse {Desktop.Over(960, 530)} up", "wait 0.3", $"mouse {Desktop.Over(960, 530)} down", $"mouse {Desktop.Over(960, 530)} up");
         Assert.True(desktop.WaitFor(() => recorder.GetTestRecorded(Language.PYTHON).Contains("tap()")));
-        select(1005);
+        desktop.Select(1005);
         Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.HasText && ElementInfoController.Instance.ComponentControllers.Any(c => c.componentName == "TMPro.TextMeshProUGUI")));
         desktop.Run("type ObjectInformation/Text Hello", "click ObjectInformation/Text");
-        select(1004);
+        desktop.Select(1004);
         Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.ComponentControllers.Count == 4));
         desktop.Run("click Components/Content/Component(Clone)#3", "click MethodsFieldsProperties/PropertiesButton");
-        Assert.True(desktop.WaitFor(() => shown(GameObject.Find("PropertiesPanel/Scroll View/Viewport/Content"), "FieldRow(Clone)") >= 2));
+        Assert.True(desktop.WaitFor(() => Desktop.Shown(GameObject.Find("PropertiesPanel/Scroll View/Viewport/Content"), "FieldRow(Clone)") >= 2));
         desktop.Run("click FieldRow(Clone)#2/Primitive/PrimitiveValue");
 
         string[] steps = lines("StepsInspect/Panel").Select(l => l.Command.text.Trim()).SkipWhile(l => l != "def test(self):").Skip(1).ToArray();
@@ -153,8 +153,8 @@ public class RecorderTests : IDisposable
         Assert.Equal(java.Count(c => c == '{'), java.Count(c => c == '}'));
 
         desktop.Run("click ClearStepsButton");
-        Assert.Equal("Recorded steps deleted", text("NotificationText"));
-        Assert.Equal("Start Recording", text("StartRecordingButton/Text (TMP)"));
+        Assert.Equal("Recorded steps deleted", Desktop.Text("NotificationText"));
+        Assert.Equal("Start Recording", Desktop.Text("StartRecordingButton/Text (TMP)"));
         Assert.DoesNotContain(lines("Steps"), line => line.Command.text.Contains("Name Input"));
     }
 
@@ -194,14 +194,14 @@ public class RecorderTests : IDisposable
         desktop.Run("click InspectButton", "click Toolbar/LiveUpdate", "click SelectObject/Button", "wait 0.1");
         foreach (int x in new[] { 100, 200, 300 })
         {
-            desktop.Run($"mouse {over(x, 500)}", "wait 0.05");
+            desktop.Run($"mouse {Desktop.Over(x, 500)}", "wait 0.05");
         }
-        desktop.Run("key A down", "wait 0.1", "key A up", "wait 0.1", "choose ActionTypeHolder/Dropdown 1", $"mouse {over(500, 500)} down", "wait 0.1");
+        desktop.Run("key A down", "wait 0.1", "key A up", "wait 0.1", "choose ActionTypeHolder/Dropdown 1", $"mouse {Desktop.Over(500, 500)} down", "wait 0.1");
         foreach (int y in new[] { 450, 400, 350 })
         {
-            desktop.Run($"mouse {over(500, y)}", "wait 0.05");
+            desktop.Run($"mouse {Desktop.Over(500, y)}", "wait 0.05");
         }
-        desktop.Run($"mouse {over(500, 350)} up", "wait 0.1");
+        desktop.Run($"mouse {Desktop.Over(500, 350)} up", "wait 0.1");
         Assert.True(desktop.WaitFor(() => recorder.GetTestRecorded(Language.CSHARP).Contains("EndTouch")));
         Assert.Equal(join("[Test]", "public void Test()", "{",
             "    altDriver.MoveMouse(new AltVector2(300f, 500f), 0.01f);",
@@ -214,7 +214,7 @@ public class RecorderTests : IDisposable
         // Single click: pointer moves are left out; a click is recorded with the move to where it happened.
         desktop.Run("click RecordButton", "choose MoveMouseSettingsHolder/Options 1", "click InspectButton", "choose ActionTypeHolder/Dropdown 0", "wait 0.1");
         recorder.ClearSteps();
-        desktop.Run($"mouse {over(700, 500)}", "wait 0.05", $"mouse {over(800, 500)}", "wait 0.05", "key Mouse0", "wait 0.1");
+        desktop.Run($"mouse {Desktop.Over(700, 500)}", "wait 0.05", $"mouse {Desktop.Over(800, 500)}", "wait 0.05", "key Mouse0", "wait 0.1");
         Assert.Equal(join("def test(self):",
             "    self.alt_driver.move_mouse([800, 500], 0.01)",
             "    self.alt_driver.key_down(AltKeyCode.Mouse0, 1)",
@@ -226,54 +226,45 @@ public class RecorderTests : IDisposable
     {
         find("/Canvas/Score");
         AltComponent text = new AltComponent { componentName = "UnityEngine.UI.Text", assemblyName = "UnityEngine.UI" };
-        foreach (string value in new[] { "say \"hi\"", "42", "null", "[1,true]" })
+        foreach (string value in new[] { "say \"hi\" C:\\deck", "42", "null", "[1,true]" })
         {
             recorder.Register(new GetComponentProperty(new GetPropertyInfoCommandParams { AltComponent = text, PropertyPath = "text", Value = value }));
         }
 
         string[] csharp = asserts(recorder.GetTestRecorded(Language.CSHARP, false));
-        Assert.Contains("JToken.Parse(\"\\\"say \\\\\\\"hi\\\\\\\"\\\"\")", csharp[0]);
+        Assert.Contains("JToken.Parse(\"\\\"say \\\\\\\"hi\\\\\\\" C:\\\\\\\\deck\\\"\")", csharp[0]);
         Assert.Contains("JToken.Parse(\"42\")", csharp[1]);
         Assert.Contains("JToken.Parse(\"null\")", csharp[2]);
         Assert.Contains("JToken.Parse(\"[1,true]\")", csharp[3]);
         string[] python = asserts(recorder.GetTestRecorded(Language.PYTHON, false));
-        Assert.Equal(new[] { "\"say \\\"hi\\\"\"", "\"42\"", "\"None\"", "\"[1,True]\"" }, python.Select(l => l.Split(new[] { ", " }, StringSplitOptions.None)[2]));
+        Assert.Equal(new[] { "\"say \\\"hi\\\" C:\\\\deck\"", "\"42\"", "\"None\"", "\"[1,True]\"" }, python.Select(l => l.Split(new[] { ", " }, StringSplitOptions.None)[2]));
         Assert.StartsWith("    score.wait_for_component_property(\"UnityEngine.UI.Text\", \"text\"", python[0]);
         string[] robot = asserts(recorder.GetTestRecorded(Language.ROBOT, false));
+        Assert.Contains("    text    say \\\"hi\\\" C:\\\\deck   ", robot[0]);
         Assert.Equal("    Wait For Component Property    ${score}    UnityEngine.UI.Text    text    ${None}   UnityEngine.UI    timeout=20    get_property_as_string=${True}    max_depth=1", robot[2]);
         string[] java = asserts(recorder.GetTestRecorded(Language.JAVA, false));
-        Assert.Contains("toJsonTree(\"say \\\"hi\\\"\"), true, JsonElement.class);", java[0]);
+        Assert.Contains("toJsonTree(\"say \\\"hi\\\" C:\\\\deck\"), true, JsonElement.class);", java[0]);
         Assert.Contains("toJsonTree(JsonParser.parseString(\"[1,true]\")), true", java[3]);
     }
 
-    // This machine has Python but no registry serving the test's packages: quick replay fetches the site's Python
-    // config, finds Python and stops where the code configures the packages, before it writes and runs the test.
+    // Quick replay in Python, in the environment prepared as README says: the recorded find and text assertion hold
+    // in the app, then the app's button is pressed and the asserted text no longer holds.
     [Fact]
-    public void QuickReplayStopsWhereThePythonPackagesCannotBeConfigured()
+    public void QuickReplayRunsTheRecordedTestToItsVerdict()
     {
-        select(1004);
-        desktop.Run("click StepsInspect/RecordingOn", "click QuickReplayButton");
+        desktop.Select(1004);
+        desktop.Select(1005);
+        Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.HasText && ElementInfoController.Instance.ComponentControllers.Any(c => c.componentName == "TMPro.TextMeshProUGUI")));
+        desktop.Run("click ObjectInformation/Text", "click StepsInspect/RecordingOn", "click QuickReplayButton");
         Button replay = Desktop.Find<Button>("QuickReplayButton");
-        Assert.False(replay.interactable);
         Assert.True(desktop.WaitFor(() => replay.interactable, 60));
-        Assert.Equal("An error occurred while configuring Python", text("NotificationText"));
-        Assert.Equal("3.9.0", PythonInstaller.MIN_PYTHON_VERSION);
-        Assert.Contains("[Error] An error occurred while ", desktop.Printed);
-        Assert.False(File.Exists(Path.Combine(desktop.TestsPath, "tests", "test.py")));
+        Assert.Equal("Test passed!", Desktop.Text("NotificationText"));
+        Assert.Contains("test.py::MyTests::test PASSED", Desktop.Text("OutputText"));
 
-        // What it does next: the test goes to TestsPath/tests with the app's id while it runs.
-        string file = Path.Combine(desktop.TestsPath, "tests", "test.py");
-        string test = recorder.GetTestRecorded(Language.PYTHON, true);
-        new QuickReplayController().CopyRecordedStepsInTestFile(Language.PYTHON, test, out string written);
-        Assert.Equal(file, written);
-        QuickReplayController.AddPythonAppId(file, "\"one\"");
-        Assert.Contains($"AltDriver(host=\"127.0.0.1\", port={port}, app_name=\"GameOne\", secure_mode=False, app_id=\"one\")", File.ReadAllText(file));
-        QuickReplayController.RemovePythonAppId(file);
-        Assert.Equal(test, File.ReadAllText(file));
-        new QuickReplayController().CopyRecordedStepsInTestFile(Language.ROBOT, recorder.GetTestRecorded(Language.ROBOT, true), out file);
-        QuickReplayController.AddRobotAppId(file, "app_id=one");
-        Assert.Contains($"Initialize AltDriver    127.0.0.1    {port}    GameOne    app_id=one    secure_mode=${{False}}", File.ReadAllText(file));
-        Assert.False(File.Exists(written));
+        desktop.Run("click SelectObject/Button", "wait 0.1", $"mouse {Desktop.Over(960, 670)}", "wait 0.1", "key Mouse0", "wait 0.5", "click QuickReplayButton");
+        Assert.True(desktop.WaitFor(() => replay.interactable, 60));
+        Assert.Equal("Test failed!", Desktop.Text("NotificationText"));
+        Assert.Contains("was 'Start (1)', expected 'Start (0)'", Desktop.Text("OutputText"));
     }
 
     [Fact]
@@ -301,36 +292,6 @@ public class RecorderTests : IDisposable
     {
         desktop.Run("choose Language/LanguageDropdown " + language, "click CopyStepsButton");
         return GUIUtility.systemCopyBuffer;
-    }
-
-    // Selects the object's row once the hierarchy shows it (rows cleared meanwhile go at the frame's end) and waits
-    // for the app's answer.
-    private void select(int id)
-    {
-        desktop.Run("wait 0.05");
-        Assert.True(desktop.WaitFor(() => shown(Desktop.Find<HierarchyController>("ElementsList").Content, id.ToString()) == 1));
-        desktop.Run($"click Content/{id}/ObjectSelectionButton");
-        Assert.True(desktop.WaitFor(() => AltTesterDesktopController.Instance.SelectedObject?.id == id));
-    }
-
-    // How many children of that name the parent shows.
-    private static int shown(GameObject parent, string child)
-    {
-        Transform t = parent.transform;
-        return Enumerable.Range(0, t.childCount).Count(i => t.GetChild(i).name == child && t.GetChild(i).gameObject.activeSelf);
-    }
-
-    // The screen position over the app's point (x, y) in the screenshot.
-    private static string over(float x, float y)
-    {
-        Vector3[] corners = new Vector3[4];
-        Desktop.Find<ScreenshotViewController>("ScreenshotArea").Screenshot.rectTransform.GetWorldCorners(corners);
-        return FormattableString.Invariant($"{corners[0].x + (corners[2].x - corners[0].x) * x / 1920} {corners[0].y + (corners[2].y - corners[0].y) * y / 1080}");
-    }
-
-    private static string text(string path)
-    {
-        return Desktop.Find<TMP_Text>(path).text;
     }
 
     // The numbered lines shown in a steps view (Steps in the recorder, StepsInspect in the inspector).
