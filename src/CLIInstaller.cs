@@ -84,7 +84,7 @@ public class CLIInstaller
     public static string DescribeFailure(Exception exception)
     {
         return AltServerInstaller.IsNoConnection(exception)
-            ? "Couldn't reach the vendor's website. Check your internet connection and try again."
+            ? AltServerInstaller.NO_CONNECTION_ERROR
             : exception.Message;
     }
 

@@ -23,7 +23,7 @@ namespace AltTesterDesktop.Server
     {
         private static readonly string SERVER_URL = NetworkController.ALTTESTERDOTCOM + "/app/uploads/AltTester/server/";
         private const string VERSION_FILE = "version.txt";
-        private const string NO_CONNECTION_ERROR =
+        public const string NO_CONNECTION_ERROR =
             "Couldn't reach the vendor's website. Check your internet connection and try again.";
 
         public static string GetServerFolderPath()
