@@ -69,6 +69,7 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
             if (altObject.type == "UIToolkit")
             {
                 clearElementInfoColumn(altObject);
+                currentElementSelected = null;
                 UIToolkitPropertiesPanel.SetActive(true);
                 AltTesterDesktopController.Instance.OnGetAllUIToolkitProperties(altObject);
             }

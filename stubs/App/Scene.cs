@@ -51,7 +51,6 @@ public class Scene
     private readonly Dictionary<int, Node> touchStarts = new Dictionary<int, Node>();
     private PointF mouse;
     private Node pressed;
-    private int lastFinger;
     private float timeScale = 1;
 
     /// <summary>Sends a notification (LOAD_SCENE, UNLOAD_SCENE) to the app's drivers.</summary>
@@ -108,9 +107,14 @@ public class Scene
                 }
                 return null;
             case "beginTouch":
-                touches[++lastFinger] = point(c["coordinates"]);
-                touchStarts[lastFinger] = hitTest(touches[lastFinger]);
-                return lastFinger;
+                int newFinger = 1;
+                while (touches.ContainsKey(newFinger))
+                {
+                    newFinger++;
+                }
+                touches[newFinger] = point(c["coordinates"]);
+                touchStarts[newFinger] = hitTest(touches[newFinger]);
+                return newFinger;
             case "moveTouch": touches[(int)c["fingerId"]] = point(c["coordinates"]); return null;
             case "endTouch":
                 int finger = (int)c["fingerId"];

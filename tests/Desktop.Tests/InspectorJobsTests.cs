@@ -156,7 +156,7 @@ public class InspectorJobsTests
     }
 
     [Fact]
-    public void TheSameObjectSelectedAgainAfterAClearedSelectionShowsItsInformation()
+    public void TheSameObjectSelectedAgainAfterAClearedSelectionOrAUIToolkitElementShowsItsInformation()
     {
         using Desktop desktop = inspect();
         desktop.Select(1004);
@@ -164,6 +164,10 @@ public class InspectorJobsTests
         Assert.True(desktop.WaitFor(() => info.ObjectName.text == ""));
         desktop.Select(1004);
         Assert.True(desktop.WaitFor(() => info.ObjectName.text == "StartButton"));
+        desktop.Select(2002);
+        Assert.True(desktop.WaitFor(() => info.ObjectName.text == "HealthLabel"));
+        desktop.Select(1004);
+        Assert.True(desktop.WaitFor(() => info.ObjectName.text == "StartButton"), "the UI Toolkit element's information stayed");
     }
 
     [Fact]
