@@ -60,7 +60,6 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
         if (altObject == null)
         {
             clearElementInfoColumn(altObject);
-            currentElementSelected = null;
             return;
         }
         if ((altObject.type == "UIToolkit" ? altObject.transformId : altObject.id) != currentElementSelected?.id)
@@ -69,7 +68,6 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
             if (altObject.type == "UIToolkit")
             {
                 clearElementInfoColumn(altObject);
-                currentElementSelected = null;
                 UIToolkitPropertiesPanel.SetActive(true);
                 AltTesterDesktopController.Instance.OnGetAllUIToolkitProperties(altObject);
             }
@@ -160,6 +158,7 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
         uIToolkitPropertiesController.Clear();
         UIToolkitPropertiesPanel.SetActive(false);
         DeleteAllComponentChildren();
+        currentElementSelected = null;
         
     }
     public void DeleteAllComponentChildren()
