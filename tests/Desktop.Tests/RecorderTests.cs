@@ -2,8 +2,8 @@
  * The recorder jobs (39-44) from the start, while inspecting an app stand-in: start, stop and resume; steps
  * recorded from the hierarchy, screenshot and element info views, shown as numbered lines; the rules they rest
  * on (merging, path variables, value escaping, each language's test as the panel copies it) with steps
- * registered as those views register them; the input options; quick replay as far as this machine lets it
- * run; the feedback link.
+ * registered as those views register them; the input options; quick replay in Python and Robot to its verdict;
+ * the feedback link.
  */
 using System;
 using System.Globalization;
@@ -247,8 +247,9 @@ public class RecorderTests : IDisposable
         Assert.Contains("toJsonTree(JsonParser.parseString(\"[1,true]\")), true", java[3]);
     }
 
-    // Quick replay in Python, in the environment prepared as README says: the recorded find and text assertion hold
-    // in the app, then the app's button is pressed and the asserted text no longer holds.
+    // Quick replay in Python and in Robot, in the environment prepared as README says: the recorded find and text
+    // assertion hold in the app (Robot's run takes the app's id out of the test again and leaves its report's copy
+    // in the history), then the app's button is pressed and the asserted text no longer holds.
     [Fact]
     public void QuickReplayRunsTheRecordedTestToItsVerdict()
     {
@@ -261,7 +262,15 @@ public class RecorderTests : IDisposable
         Assert.Equal("Test passed!", Desktop.Text("NotificationText"));
         Assert.Contains("test.py::MyTests::test PASSED", Desktop.Text("OutputText"));
 
-        desktop.Run("click SelectObject/Button", "wait 0.1", $"mouse {Desktop.Over(960, 670)}", "wait 0.1", "key Mouse0", "wait 0.5", "click QuickReplayButton");
+        desktop.Run("choose Language/LanguageDropdown 1", "click QuickReplayButton");
+        Assert.True(desktop.WaitFor(() => replay.interactable, 60));
+        Assert.Equal("Test passed!", Desktop.Text("NotificationText"));
+        Assert.Contains("1 tests, 1 passed, 0 failed", Desktop.Text("OutputText"));
+        string tests = Path.Combine(AltTesterDesktopController.Instance.SettingsData.TestsPath, "tests");
+        Assert.Contains($"    Initialize AltDriver    127.0.0.1    {port}    GameOne    secure_mode=${{False}}", File.ReadAllLines(Path.Combine(tests, "test.robot")));
+        Assert.Contains("1 tests, 1 passed", File.ReadAllText(Directory.GetFiles(Path.Combine(tests, "history"), "report_*.html", SearchOption.AllDirectories).Single()));
+
+        desktop.Run("choose Language/LanguageDropdown 0", "click SelectObject/Button", "wait 0.1", $"mouse {Desktop.Over(960, 670)}", "wait 0.1", "key Mouse0", "wait 0.5", "click QuickReplayButton");
         Assert.True(desktop.WaitFor(() => replay.interactable, 60));
         Assert.Equal("Test failed!", Desktop.Text("NotificationText"));
         Assert.Contains("was 'Start (1)', expected 'Start (0)'", Desktop.Text("OutputText"));
