@@ -22,6 +22,8 @@ from collections import ChainMap
 SEPARATOR = re.compile(r" {2,}|\t")
 ASSIGNMENT = re.compile(r"\$\{([^{}]+)\}\s*=?")
 VARIABLE = re.compile(r"\$\{([^{}]+)\}")
+# An escaped character, or a variable inside a cell.
+TOKEN = re.compile(r"\\(.)|\$\{([^{}]+)\}", re.S)
 NAMED = re.compile(r"([^=\\]+)=(.*)", re.S)
 ESCAPES = {"n": "\n", "r": "\r", "t": "\t"}
 CONSTANTS = {"true": True, "false": False, "none": None}
@@ -128,19 +130,8 @@ class Suite:
         whole = VARIABLE.fullmatch(cell)
         if whole:
             return self.value(whole.group(1), variables)
-        text, i = [], 0
-        while i < len(cell):
-            end = cell.find("}", i)
-            if cell[i] == "\\" and i + 1 < len(cell):
-                text.append(ESCAPES.get(cell[i + 1], cell[i + 1]))
-                i += 2
-            elif cell.startswith("${", i) and end > i:
-                text.append(str(self.value(cell[i + 2:end], variables)))
-                i = end + 1
-            else:
-                text.append(cell[i])
-                i += 1
-        return "".join(text)
+        return TOKEN.sub(lambda token: str(self.value(token.group(2), variables)) if token.group(1) is None
+                         else ESCAPES.get(token.group(1), token.group(1)), cell)
 
     def arguments(self, keyword, cells, variables):
         """Positional and named arguments: name=value is named when the keyword has an argument of that name."""
