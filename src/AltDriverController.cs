@@ -81,7 +81,11 @@ public class AltDriverController : MonoBehaviour
                 IsBackground = true
             };
             newRunAltCommandThread.Start();
-            threads.Add(newRunAltCommandThread);
+            lock (threads)
+            {
+                threads.RemoveAll(thread => !thread.IsAlive);
+                threads.Add(newRunAltCommandThread);
+            }
         }
 
         altResponseQueue.Cycle();
@@ -1086,9 +1090,13 @@ public class AltDriverController : MonoBehaviour
     {
         IsConnected = false;
 
-        foreach (Thread thread in threads)
+        lock (threads)
         {
-            thread.Abort();
+            foreach (Thread thread in threads)
+            {
+                thread.Abort();
+            }
+            threads.Clear();
         }
 
         commsInProgress = false;

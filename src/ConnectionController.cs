@@ -174,6 +174,7 @@ public class ConnectionController : MonoBehaviour
     private bool tacAccepted;
     private bool startingServer;
     private bool stoppingServer;
+    private System.Action afterServerStopped;
     private bool autoStartHeldForServerCheck;
     private bool restartServerAfterUpdate;
     private ConnectedAppsController connectedAppsController;
@@ -1747,11 +1748,14 @@ public class ConnectionController : MonoBehaviour
     {
         if (Server == null || !Server.IsRunning || stoppingServer)
         {
-            if (!stoppingServer)
+            if (stoppingServer)
             {
-                AltServerIsOn = false;
+                // A stop is already in progress; this follow-up runs once it has ended.
+                afterServerStopped += onStopped;
+                return;
             }
 
+            AltServerIsOn = false;
             onStopped?.Invoke();
             return;
         }
@@ -1761,14 +1765,25 @@ public class ConnectionController : MonoBehaviour
         AltServerProcessController serverToStop = Server; // stopped even if a new server starts
         Task.Run(() =>
         {
-            connectedAppsController.SendShutdown();
-            serverToStop.Stop();
+            try
+            {
+                connectedAppsController.SendShutdown();
+                serverToStop.Stop();
+            }
+            catch (Exception exception)
+            {
+                Debug.LogException(exception);
+            }
+
             altResponseQueue.ScheduleResponse(new SendResponse(() =>
             {
                 AltServerIsOn = false;
                 resetSubscriptionToNoLicense();
                 stoppingServer = false;
                 onStopped?.Invoke();
+                System.Action followUps = afterServerStopped;
+                afterServerStopped = null;
+                followUps?.Invoke();
             }));
         });
     }
@@ -1797,6 +1812,11 @@ public class ConnectionController : MonoBehaviour
             {
                 requestAutoStartAfterServerCheck();
             }
+        }
+        else if (Server != null && Server.IsRunning)
+        {
+            // Stopped like Stop Server does, so the page doesn't stay on Stopping.
+            stopServer();
         }
         else
         {

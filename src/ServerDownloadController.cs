@@ -125,7 +125,8 @@ public class ServerDownloadController : MonoBehaviour
         // A download in flight is never restarted; the popup is only brought back.
         if (isDownloading)
         {
-            Show();
+            IsPopupOpen = true;
+            ModalPopupGate.Show(ServerDownloadPanel, () => ServerDownloadPanel.Show(), 10);
             return;
         }
         // force makes the check ignore the opt-out and also show the up-to-date confirmation; it

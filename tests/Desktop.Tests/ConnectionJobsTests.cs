@@ -46,6 +46,15 @@ public class ConnectionJobsTests
         Assert.Equal("Start Server", action);
         Assert.True(Desktop.Find<TMP_InputField>("LicenseKeyInputfield").interactable);
         Assert.Contains("\"code\":\"LICENSE_FAILED\"", desktop.Printed);
+
+        // A server file that can't be run fails its start, and the next start runs it once it can.
+        string server = Path.Combine(desktop.TestsPath, "Server", "AltTesterServer");
+        Process.Start("chmod", $"-x \"{server}\"").WaitForExit();
+        desktop.Run("click " + ACTION);
+        Assert.True(desktop.WaitFor(() => status.StartsWith("AltTester® Server couldn't be started.") && !status.StartsWith(REFUSED)));
+        Process.Start("chmod", $"+x \"{server}\"").WaitForExit();
+        desktop.Run("click " + ACTION);
+        Assert.True(desktop.WaitFor(() => status.StartsWith(REFUSED)));
     }
 
     [Fact]
@@ -174,12 +183,27 @@ public class ConnectionJobsTests
 
         desktop.Run("click " + ACTION);
         Assert.Equal("Stopping...", status);
+        // A server update asking for a stop meanwhile goes on once the server has exited.
+        bool stoppedFirst = false;
+        Desktop.Find<ConnectionController>("CanvasConnectionPanel").StopLocalServerForServerUpdate(
+            () => stoppedFirst = !ConnectionController.AltServerIsOn);
         Assert.True(desktop.WaitFor(() => status == "Not running"));
         Assert.Equal("Start Server", action);
+        Assert.True(stoppedFirst);
         Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
         Assert.True(key.interactable);
         Assert.Null(GameObject.Find("LicenseKeyErrorMessageLine"));
         Assert.True(desktop.WaitFor(() => Desktop.Text("DriverListHolder/TitleHolder/Capacity") == "0/0"));
+    }
+
+    [Fact]
+    public void TermsNoLongerAcceptedStopTheServer()
+    {
+        using Desktop desktop = new Desktop();
+        runLocally(desktop);
+        Desktop.Find<TermsAndConditionsController>("CanvasTermsAndConditions").CheckTACInvokeRepeating();
+        Assert.True(desktop.WaitFor(() => status == "Not running"));
+        Assert.Equal("Start Server", action);
     }
 
     [Fact]

@@ -280,6 +280,9 @@ namespace AltTesterDesktop.Server
             }
             catch (Exception e)
             {
+                // The unstarted process is dropped, so IsRunning and a later start don't read it.
+                process.Dispose();
+                process = null;
                 return new ServerStartResult { Success = false, Code = "SPAWN_FAILED", Message = e.Message };
             }
 
