@@ -60,8 +60,10 @@ public static class HelperMethods
 
         if (isValidJson(value))
         {
-            return value.Replace("null", "None").Replace("\"", "\\\"").Replace("\\\'", "\\\"").Replace("\':", "\': ").Replace("true", "True")
-                .Replace("false", "False").Replace(",\'", ", \'").Replace("},{", "}, {");
+            // JSON's null, true and false become Python's; the same words inside strings stay as they are.
+            value = Regex.Replace(value, @"""(?:[^""\\]|\\\\(?:\\\\|.))*""|\b(?:null|true|false)\b",
+                match => match.Value == "null" ? "None" : match.Value == "true" ? "True" : match.Value == "false" ? "False" : match.Value);
+            return value.Replace("\"", "\\\"").Replace("\\\'", "\\\"").Replace("\':", "\': ").Replace(",\'", ", \'").Replace("},{", "}, {");
         }
         return value.Replace("\"", "\\\"");
     }
@@ -74,7 +76,7 @@ public static class HelperMethods
         value = value.Replace("\n", "\\n");
         if (isValidJson(value))
         {
-            value = value.Replace("\"", "\\\"").Replace("True", "true").Replace("False", "false");
+            value = value.Replace("\"", "\\\"");
             return "JsonParser.parseString(\"" + value + "\")";
         }
         if (value.StartsWith("["))
@@ -100,7 +102,7 @@ public static class HelperMethods
             return "\"" + value + "\"";
         }
 
-        return "\"" + value.Replace("\"", "\\\"").Replace("True", "true").Replace("False", "false") + "\"";
+        return "\"" + value.Replace("\"", "\\\"") + "\"";
     }
 
     public static string ParseValueToRobot(string value)

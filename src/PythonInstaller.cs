@@ -169,7 +169,7 @@ public class PythonInstaller
                 }
             }
 
-            var packages = REQUIREMENTS_TXT.Split("\n").ToList();
+            var packages = REQUIREMENTS_TXT.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             string pipVenvExecutablePath = GetPipVenvExecutablePath();
             foreach (var package in packages)
             {
@@ -335,7 +335,10 @@ public class PythonInstaller
                     var match = Regex.Match(showPackagesOutput, @"Version:\s*(\S+)");
 
                     // Check if the package version is the same as the required
-                    bool isSameVersion = match.Success && match.Groups[1].Value.Trim() == requiredVersion;
+                    // A minimum version (>=) is met by any newer one; other requirements are pinned.
+                    bool isSameVersion = match.Success && (requirement.Contains(">=")
+                        ? compareVersions(match.Groups[1].Value.Trim(), requiredVersion) >= 0
+                        : match.Groups[1].Value.Trim() == requiredVersion);
                     if (!isSameVersion)
                     {
                         return false;
@@ -396,7 +399,9 @@ public class PythonInstaller
             return false;
         }
 
-        if (compareVersions(currentPythonVersion.Replace("Python", "").Trim(), MIN_PYTHON_VERSION) >= 0)
+        // The release's numbers alone, e.g. 3.13.0 of "Python 3.13.0rc1"; a message without them names no interpreter.
+        Match version = Regex.Match(currentPythonVersion, @"Python\s+(\d+(?:\.\d+)*)");
+        if (version.Success && compareVersions(version.Groups[1].Value, MIN_PYTHON_VERSION) >= 0)
         {
             return true;
         }
@@ -440,15 +445,22 @@ public class PythonInstaller
 
                 process.Start();
 
+                // Standard error is read alongside, so a command that fills its pipe doesn't wait on a reader.
+                Task<string> errorTask = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorTask.Result;
 
                 process.WaitForExit();
 
-                if (error.Contains("WARNING") && !error.Contains("ERROR"))
+                // The exit code tells success: a succeeding command's notices and warnings join its output.
+                if (process.ExitCode == 0 && !string.IsNullOrEmpty(error))
                 {
                     output += "\n" + error;
                     error = string.Empty;
+                }
+                else if (process.ExitCode != 0 && string.IsNullOrEmpty(error))
+                {
+                    error = "Exited with code " + process.ExitCode + ".";
                 }
 
                 if (!string.IsNullOrEmpty(error))

@@ -77,6 +77,7 @@ public class RecorderController : MonoBehaviour
     protected void OnDestroy()
     {
         UiEvents.Instance.ScreenActionChanged -= setAction;
+        UiEvents.Instance.GetAllLoadedScene -= getLoadedScenes;
     }
 
     protected void Update()

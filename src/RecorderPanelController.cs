@@ -264,6 +264,8 @@ public class RecorderPanelController : MonoBehaviour
             catch (Exception ex)
             {
                 Debug.LogError("An error occurred while running the recorded test: " + ex.Message);
+                UiEvents.Instance.OnLiveUpdateOff();
+                setNotificationText("An error occurred while running the recorded test");
             }
 
 

@@ -11,7 +11,7 @@ public class SleepCommand : IDriverCommand
     public SleepCommand(SleepCommandParams sleepCommandParams)
     {
         Param = sleepCommandParams;
-        duration = Param.duration.ToString(CultureInfo.InvariantCulture);
+        duration = Param.duration.ToString("0", CultureInfo.InvariantCulture);
         durationMilliseconds = (Param.duration / 1000f).ToString(CultureInfo.InvariantCulture);
     }
 
@@ -20,13 +20,13 @@ public class SleepCommand : IDriverCommand
         switch (language)
         {
             case Language.CSHARP:
-                return indentation + "Thread.Sleep(" + duration + "f);";
+                return indentation + "Thread.Sleep(" + duration + ");";
             case Language.PYTHON:
-                return indentation + "time.sleep(" + durationMilliseconds + "f)";
+                return indentation + "time.sleep(" + durationMilliseconds + ")";
             case Language.JAVA:
-                return indentation + "Thread.sleep(" + duration + "f);";
+                return indentation + "Thread.sleep(" + duration + ");";
             case Language.ROBOT:
-                return indentation + "Sleep    " + durationMilliseconds + "f";
+                return indentation + "Sleep    " + durationMilliseconds;
         }
         return "";
     }

@@ -226,7 +226,7 @@ public class RecorderTests : IDisposable
     {
         find("/Canvas/Score");
         AltComponent text = new AltComponent { componentName = "UnityEngine.UI.Text", assemblyName = "UnityEngine.UI" };
-        foreach (string value in new[] { "say \"hi\" C:\\deck", "42", "null", "[1,true]" })
+        foreach (string value in new[] { "say \"hi\" C:\\deck", "42", "null", "[1,true]", "{\"kind\":\"nullable\",\"on\":true}" })
         {
             recorder.Register(new GetComponentProperty(new GetPropertyInfoCommandParams { AltComponent = text, PropertyPath = "text", Value = value }));
         }
@@ -237,7 +237,8 @@ public class RecorderTests : IDisposable
         Assert.Contains("JToken.Parse(\"null\")", csharp[2]);
         Assert.Contains("JToken.Parse(\"[1,true]\")", csharp[3]);
         string[] python = asserts(recorder.GetTestRecorded(Language.PYTHON, false));
-        Assert.Equal(new[] { "\"say \\\"hi\\\" C:\\\\deck\"", "\"42\"", "\"None\"", "\"[1,True]\"" }, python.Select(l => l.Split(new[] { ", " }, StringSplitOptions.None)[2]));
+        Assert.Equal(new[] { "\"say \\\"hi\\\" C:\\\\deck\"", "\"42\"", "\"None\"", "\"[1,True]\"", "\"{\\\"kind\\\":\\\"nullable\\\",\\\"on\\\":True}\"" },
+            python.Select(l => l.Split(new[] { ", " }, StringSplitOptions.None)[2]));
         Assert.StartsWith("    score.wait_for_component_property(\"UnityEngine.UI.Text\", \"text\"", python[0]);
         string[] robot = asserts(recorder.GetTestRecorded(Language.ROBOT, false));
         Assert.Contains("    text    say \\\"hi\\\" C:\\\\deck   ", robot[0]);
@@ -247,12 +248,15 @@ public class RecorderTests : IDisposable
         Assert.Contains("toJsonTree(JsonParser.parseString(\"[1,true]\")), true", java[3]);
     }
 
-    // Quick replay in Python and in Robot, in the environment prepared as README says: the recorded find and text
-    // assertion hold in the app (Robot's run takes the app's id out of the test again and leaves its report's copy
-    // in the history), then the app's button is pressed and the asserted text no longer holds.
+    // Quick replay in Python and in Robot, in the environment prepared as README says (beside a pre-release of the site's
+    // minimum Python, 3.9.0, where the program installs its own): the recorded find and text assertion hold in the app (Robot's run takes the app's
+    // id out of the test again and leaves its report's copy in the history; a Robot that stops early shows its error),
+    // then the app's button is pressed and the asserted text no longer holds.
     [Fact]
     public void QuickReplayRunsTheRecordedTestToItsVerdict()
     {
+        string ownPython = Path.Combine(desktop.TestsPath, "python", "bin", "python3");
+        script(ownPython, "echo Python 3.9.0rc1");
         desktop.Select(1004);
         desktop.Select(1005);
         Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.HasText && ElementInfoController.Instance.ComponentControllers.Any(c => c.componentName == "TMPro.TextMeshProUGUI")));
@@ -262,7 +266,23 @@ public class RecorderTests : IDisposable
         Assert.Equal("Test passed!", Desktop.Text("NotificationText"));
         Assert.Contains("test.py::MyTests::test PASSED", Desktop.Text("OutputText"));
 
-        desktop.Run("choose Language/LanguageDropdown 1", "click QuickReplayButton");
+        string robot = PythonInstaller.GetRobotVenvExecutablePath();
+        File.Move(robot, robot + ".aside");
+        try
+        {
+            script(robot, "echo '[ ERROR ] Robot stopped early.' >&2; exit 252");
+            desktop.Run("choose Language/LanguageDropdown 1", "click QuickReplayButton");
+            Assert.True(desktop.WaitFor(() => replay.interactable, 60));
+            Assert.Equal("Test failed!", Desktop.Text("NotificationText"));
+            Assert.Contains("ERROR:[ ERROR ] Robot stopped early.", Desktop.Text("OutputText"));
+        }
+        finally
+        {
+            File.Delete(robot);
+            File.Move(robot + ".aside", robot);
+        }
+
+        desktop.Run("click QuickReplayButton");
         Assert.True(desktop.WaitFor(() => replay.interactable, 60));
         Assert.Equal("Test passed!", Desktop.Text("NotificationText"));
         Assert.Contains("1 tests, 1 passed, 0 failed", Desktop.Text("OutputText"));
@@ -295,6 +315,13 @@ public class RecorderTests : IDisposable
     {
         recorder.RegisterInputActionsOnObjects(path, -1f);
         recorder.RegisterInputActionsOnObjects(path, 0.1f);
+    }
+
+    private static void script(string path, string body)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+        System.Diagnostics.Process.Start("chmod", $"+x \"{path}\"").WaitForExit();
     }
 
     private string copied(int language)

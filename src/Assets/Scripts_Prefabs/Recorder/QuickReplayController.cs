@@ -181,9 +181,19 @@ namespace Assets.Scripts_Prefabs.Recorder
                 string robotLogHtmlName = Path.Combine(outputFolderName, $"log_{currentDateTimeString}.html");
                 string robotOutputXmlName = Path.Combine(outputFolderName, $"output_{currentDateTimeString}.xml");
 
-                File.Copy(robotReportHTML, robotReportHtmlName);
-                File.Copy(robotLogHTML, robotLogHtmlName);
-                File.Copy(robotOutputXML, robotOutputXmlName);
+                // A run that stopped early wrote none of them; its output is kept all the same.
+                if (File.Exists(robotReportHTML))
+                {
+                    File.Copy(robotReportHTML, robotReportHtmlName);
+                }
+                if (File.Exists(robotLogHTML))
+                {
+                    File.Copy(robotLogHTML, robotLogHtmlName);
+                }
+                if (File.Exists(robotOutputXML))
+                {
+                    File.Copy(robotOutputXML, robotOutputXmlName);
+                }
             }
         }
 
