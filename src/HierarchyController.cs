@@ -498,7 +498,9 @@ public class HierarchyController : MonoBehaviour, IPointerEnterHandler, IPointer
         {
             return;
         }
-        currentAltObjects = altObjects;
+        // Kept as the app sent them: building the tree gives the scenes ids of their own and their objects those parents.
+        currentAltObjects = altObjects.Select(altObject => new AltObjectLight { name = altObject.name, id = altObject.id, enabled = altObject.enabled,
+            type = altObject.type, transformId = altObject.transformId, transformParentId = altObject.transformParentId }).ToList();
         List<HierarchyElement> hierarchyElements = createHierarchyElements(altObjects);
         setTree(hierarchyElements);
         searchTextInHierarchy();
@@ -512,7 +514,7 @@ public class HierarchyController : MonoBehaviour, IPointerEnterHandler, IPointer
         }
         for (int i = 0; i < altobjects.Count; i++)
         {
-            if (altobjects[i].id != currentAltObjects[i].id && altobjects[i].transformParentId != currentAltObjects[i].transformParentId)
+            if (altobjects[i].id != currentAltObjects[i].id || altobjects[i].transformParentId != currentAltObjects[i].transformParentId)
             {
                 return false;
             }

@@ -184,7 +184,8 @@ public class SceneDropDownController : MonoBehaviour
     {
         if (version == "") 
             return;
-        if (version.CompareTo("1.6.2") > 0)
+        // Numbered versions compare by their numbers, so 1.10.0 is newer than 1.6.2.
+        if (System.Version.TryParse(version, out System.Version number) ? number > new System.Version(1, 6, 2) : version.CompareTo("1.6.2") > 0)
         {
             AdditiveToggle.interactable = true;
             Label.color = new Color(AltTesterDesktopController.Instance.ThemeData.TextColor.r, AltTesterDesktopController.Instance.ThemeData.TextColor.g,

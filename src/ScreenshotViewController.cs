@@ -30,6 +30,7 @@ public class ScreenshotViewController : MonoBehaviour
     private int y;
     private AltVector2 scaleDifference;
     private AltResponseQueue screenshotQueue = new AltResponseQueue();
+    private EventHandler<byte[]> onLiveUpdateFrame;
     public ScreenshotData ScreenshotData;
     public RawImage Screenshot;
     public RectTransform Mask;
@@ -67,7 +68,7 @@ public class ScreenshotViewController : MonoBehaviour
         resolution = new Vector2(Screen.width, Screen.height);
         ScreenshotData.Size = new AltVector2((int)ScreenshotArea.rect.width - (int)maskPadding, (int)ScreenshotArea.rect.height - (int)maskPadding);
         averageFPS = SettingsData.LiveUpdateFrameRate;
-        AltTesterDesktopController.Instance.AltDriverController.LiveUpdateDriver.OnMessage += (sender, data) =>
+        onLiveUpdateFrame = (sender, data) =>
         {
             if (SettingsData.LiveUpdateFrameRateAutoAdjust)
             {
@@ -90,6 +91,7 @@ public class ScreenshotViewController : MonoBehaviour
                 }));
             }
         };
+        AltTesterDesktopController.Instance.AltDriverController.LiveUpdateDriver.OnMessage += onLiveUpdateFrame;
     }
 
     protected void OnDestroy()
@@ -98,6 +100,7 @@ public class ScreenshotViewController : MonoBehaviour
         UiEvents.Instance.ConnectionLost -= onConnectionLost;
         UiEvents.Instance.ScreenActionChanged -= setAction;
         UiEvents.Instance.ScreenSizeChanged -= onScreenSizeChanged;
+        AltTesterDesktopController.Instance.AltDriverController.LiveUpdateDriver.OnMessage -= onLiveUpdateFrame;
     }
 
     protected void Update()

@@ -35,7 +35,7 @@ public class SearchFields : MonoBehaviour
     public void ScrollElementIntoView(BaseTreeElement element)
     {
         float elemPosInHierarchy = Objects.IndexOf(element);
-        ScrollRect.verticalScrollbar.value = 1f - (elemPosInHierarchy / (Objects.Count -1));
+        ScrollRect.verticalScrollbar.value = 1f - (Objects.Count > 1 ? elemPosInHierarchy / (Objects.Count - 1) : 0f);
     }
 
     public void Update()

@@ -63,6 +63,7 @@ public class UIToolkitPropertiesController : BaseTreeViewController
     {
         base.Clear();
         CurrentMaxKeyLength = 0;
+        CurrentMaxValueLength = 0;
         searchFields?.ClearSolution();
     }
 

@@ -370,6 +370,10 @@ public class InspectorJobsTests
         UiEvents.Instance.OnAllElementsChanged(new List<AltObjectLight> { light("Scene", 0, 0), light("Canvas", 1, 0), light("Text", 2, 1), light("New", 6, 0) });
         desktop.Run("wait 0.1");
         Assert.Equal(new[] { "Scene", "Canvas", "New" }, rows().Select(r => r.HierarchyElement.Name));
+        // As long as before, with another object in the same place.
+        UiEvents.Instance.OnAllElementsChanged(new List<AltObjectLight> { light("Scene", 0, 0), light("Canvas", 1, 0), light("Label", 8, 1), light("New", 6, 0) });
+        desktop.Run("wait 0.1", "click Content/1/DropDownImage", "wait 0.1");
+        Assert.Equal(new[] { "Scene", "Canvas", "Label", "New" }, rows().Select(r => r.HierarchyElement.Name));
     }
 
     [Fact]
