@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 public class Details
@@ -23,6 +24,7 @@ public class Details
         // If the element value is a number, it will be send like that parsed to float
         // If the element value is a string, it will be send with quotes
         return string.Join(",", detailsDict
-               .Select(kvp => float.TryParse(kvp.Value, out float number) ? string.Format("{0}={1}", kvp.Key, number) : $"{kvp.Key}=\"{kvp.Value}\""));
+               .Select(kvp => float.TryParse(kvp.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float number)
+                   ? string.Format(CultureInfo.InvariantCulture, "{0}={1}", kvp.Key, number) : $"{kvp.Key}=\"{kvp.Value}\""));
     }
 }

@@ -152,6 +152,7 @@ public class LogsController: MonoBehaviour, IScrollableElements
     protected void OnDestroy()
     {
 		UiEvents.Instance.LogsActivated -= Show;
+		UiEvents.Instance.AltTesterFilesPathChanged -= OnLogsPathChanged;
 		Application.logMessageReceivedThreaded -= handleLog;
         flushFileBuffer();
         Clear();
@@ -491,7 +492,8 @@ public class LogsController: MonoBehaviour, IScrollableElements
         }
 
         string fileName = logFileName;
-        pendingFileWrite = Task.Run(() =>
+        // Each write waits for the one before, so no two append to the file at once and the lines keep their order.
+        pendingFileWrite = pendingFileWrite.ContinueWith(previousWrite =>
         {
             // The write has no timeout of its own, so it is wrapped to make sure
             // a hung write (e.g. an unreachable network drive) is detected.

@@ -86,6 +86,7 @@ public class MenuNavigationController : MonoBehaviour
     {
         By selectorFromMenu = (By)Enum.Parse(typeof(By), Options[index].GetComponentInChildren<TMP_Text>().text.ToUpperInvariant());
         UiEvents.Instance.OnSelectorChosen(selectorFromMenu);
+        Options[indexOfSelectedOption].image.color = ThemeData.BackgroundColor;
         indexOfSelectedOption = index;
         indexMain = index;
     }

@@ -165,11 +165,12 @@ public class SubscriptionController
         get
         {
             // Lazy fill: the first read blocks the calling thread with Wait until the network
-            // fetch and setSDKVersions finish; a read also refetches the string whenever
-            // setSDKVersions has left it null.
+            // fetch and setSDKVersions finish (on the thread pool, so a read on the main thread
+            // doesn't wait for itself); a read also refetches the string whenever setSDKVersions
+            // has left it null.
             if (supportedSdkVersion == null)
             {
-                GetSupportedSdkVersions().Wait();
+                Task.Run(GetSupportedSdkVersions).Wait();
             }
 
             return supportedSdkVersion;

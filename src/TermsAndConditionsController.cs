@@ -115,7 +115,7 @@ public class TermsAndConditionsController : MonoBehaviour
 
     /// <summary>
     /// Download and file errors are logged, not rethrown, so acceptance is still evaluated with
-    /// whatever version was last read; e.g. flag 1 and saved "Version:1.2.3" equal to the fetched
+    /// whatever version was last read (without the page, the kept copy's); e.g. flag 1 and saved "Version:1.2.3" equal to the fetched
     /// marker hides the panel, and a new marker "Version:1.3.0" shows it again.
     /// </summary>
     public static async Task CheckTAC(bool sendEvent = true, bool handlePanel = true)
@@ -131,6 +131,14 @@ public class TermsAndConditionsController : MonoBehaviour
         catch (Exception e)
         {
             Debug.LogError(e.Message);
+            // Without the page, the copy kept from an earlier check gives the text and its version.
+            if (File.Exists(FilePath))
+            {
+                string keptTerms = File.ReadAllText(FilePath);
+                currentVersion = Regex.Match(keptTerms, VERSION_PATTERN).Value;
+                if (TermsAndConditionsText != null)
+                    TermsAndConditionsText.text = keptTerms;
+            }
         }
 
         TermsAndConditionsAccepted = ((PlayerPrefs.GetInt(TERMS_AND_CONDITIONS_KEY, 0) == 1) &&

@@ -97,13 +97,15 @@ public sealed class Tracker
 
             if (trackingSendingStatus.HasValue && trackingSendingStatus.Value && !trackingSendingStatusFromLicenseCapabilities)
             {
+                // Only the records sent go: those added while the request runs wait for the next one.
+                int sentCount = trackers.Count;
                 using (var httpContent = new StringContent(GetTrackersAsInfluxString(trackers)))
                 {
                     try
                     {
                         using (var response = await NetworkController.PostTracking(httpContent))
                         {
-                            trackers.Clear();
+                            trackers.RemoveRange(0, Math.Min(sentCount, trackers.Count));
                             lastSendFailure = null;
                         }
                     }

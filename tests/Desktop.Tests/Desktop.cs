@@ -85,6 +85,14 @@ public sealed class Desktop : IDisposable
         ConnectionController.AltServerIsOn = false;
     }
 
+    /// <summary>Stops the site stand-in, as if this machine were offline; the next test starts it again.</summary>
+    public static void StopSite()
+    {
+        kill(site);
+        site.WaitForExit();
+        site = null;
+    }
+
     /// <summary>What the program printed since it started: log lines, opened links, the clipboard.</summary>
     public string Printed => output.ToString();
 

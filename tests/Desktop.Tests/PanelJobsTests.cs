@@ -7,6 +7,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using AltTester.AltTesterSDK.Driver;
 using AltTesterDesktop.Server;
@@ -407,6 +408,13 @@ public class PanelJobsTests
         desktop.Restart();
         Assert.True(desktop.WaitFor(() => !TermsAndConditionsController.TermsAndConditionsPanel.gameObject.activeSelf));
         Assert.True(TermsAndConditionsController.TermsAndConditionsAccepted);
+        // Offline, the copy kept in the tests folder stands for the page (in a process that starts without the version).
+        Desktop.StopSite();
+        TermsAndConditionsController.TermsAndConditionsAccepted = false;
+        typeof(TermsAndConditionsController).GetField("currentVersion", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "");
+        desktop.Restart();
+        Assert.True(desktop.WaitFor(() => TermsAndConditionsController.TermsAndConditionsAccepted));
+        Assert.Equal(expected, TermsAndConditionsController.TermsAndConditionsText.text);
         PlayerPrefs.SetString("TermsAndConditionsAcceptedVersion", "Version:0.9.0");
         desktop.Restart();
         Assert.True(desktop.WaitFor(() => !TermsAndConditionsController.TermsAndConditionsAccepted));

@@ -266,12 +266,13 @@ public class RecorderTests : IDisposable
         Assert.Equal("Test passed!", Desktop.Text("NotificationText"));
         Assert.Contains("test.py::MyTests::test PASSED", Desktop.Text("OutputText"));
 
+        // Each replay's history is kept under the second it ran in: a replay waits for the next second.
         string robot = PythonInstaller.GetRobotVenvExecutablePath();
         File.Move(robot, robot + ".aside");
         try
         {
             script(robot, "echo '[ ERROR ] Robot stopped early.' >&2; exit 252");
-            desktop.Run("choose Language/LanguageDropdown 1", "click QuickReplayButton");
+            desktop.Run("choose Language/LanguageDropdown 1", "wait 1", "click QuickReplayButton");
             Assert.True(desktop.WaitFor(() => replay.interactable, 60));
             Assert.Equal("Test failed!", Desktop.Text("NotificationText"));
             Assert.Contains("ERROR:[ ERROR ] Robot stopped early.", Desktop.Text("OutputText"));
@@ -282,7 +283,7 @@ public class RecorderTests : IDisposable
             File.Move(robot + ".aside", robot);
         }
 
-        desktop.Run("click QuickReplayButton");
+        desktop.Run("wait 1", "click QuickReplayButton");
         Assert.True(desktop.WaitFor(() => replay.interactable, 60));
         Assert.Equal("Test passed!", Desktop.Text("NotificationText"));
         Assert.Contains("1 tests, 1 passed, 0 failed", Desktop.Text("OutputText"));
