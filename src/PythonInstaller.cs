@@ -335,9 +335,10 @@ public class PythonInstaller
                     var match = Regex.Match(showPackagesOutput, @"Version:\s*(\S+)");
 
                     // Check if the package version is the same as the required
-                    // A minimum version (>=) is met by any newer one; other requirements are pinned.
+                    // A minimum version (>=) is met by any newer release (its numbers, e.g. 1.0.0 of 1.0.0+repack); other
+                    // requirements are pinned.
                     bool isSameVersion = match.Success && (requirement.Contains(">=")
-                        ? compareVersions(match.Groups[1].Value.Trim(), requiredVersion) >= 0
+                        ? compareVersions(Regex.Match(match.Groups[1].Value, @"^\d+(?:\.\d+)*").Value, requiredVersion) >= 0
                         : match.Groups[1].Value.Trim() == requiredVersion);
                     if (!isSameVersion)
                     {

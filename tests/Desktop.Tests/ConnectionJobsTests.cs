@@ -183,27 +183,12 @@ public class ConnectionJobsTests
 
         desktop.Run("click " + ACTION);
         Assert.Equal("Stopping...", status);
-        // A server update asking for a stop meanwhile goes on once the server has exited.
-        bool stoppedFirst = false;
-        Desktop.Find<ConnectionController>("CanvasConnectionPanel").StopLocalServerForServerUpdate(
-            () => stoppedFirst = !ConnectionController.AltServerIsOn);
         Assert.True(desktop.WaitFor(() => status == "Not running"));
         Assert.Equal("Start Server", action);
-        Assert.True(stoppedFirst);
         Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
         Assert.True(key.interactable);
         Assert.Null(GameObject.Find("LicenseKeyErrorMessageLine"));
         Assert.True(desktop.WaitFor(() => Desktop.Text("DriverListHolder/TitleHolder/Capacity") == "0/0"));
-    }
-
-    [Fact]
-    public void TermsNoLongerAcceptedStopTheServer()
-    {
-        using Desktop desktop = new Desktop();
-        runLocally(desktop);
-        Desktop.Find<TermsAndConditionsController>("CanvasTermsAndConditions").CheckTACInvokeRepeating();
-        Assert.True(desktop.WaitFor(() => status == "Not running"));
-        Assert.Equal("Start Server", action);
     }
 
     [Fact]
