@@ -331,7 +331,7 @@ public class ConnectionController : MonoBehaviour
     private bool tryValidatePort(TMP_InputField field, GameObject errorHolder, TMP_Text errorLabel,
         out int port, bool showErrors = true)
     {
-        if (!int.TryParse(field.text, out port) || port < 1 || port > 65535)
+        if (!int.TryParse(field.text, out port) || port < PortChangeEvaluator.MIN_PORT || port > PortChangeEvaluator.MAX_PORT)
         {
             if (showErrors)
             {
@@ -372,8 +372,8 @@ public class ConnectionController : MonoBehaviour
     private bool tryValidateConnectToPort(out int port, bool showErrors = true)
     {
         bool valid = int.TryParse(connectToServerPortInputFields.text, out port) &&
-                     port >= 1 &&
-                     port <= 65535;
+                     port >= PortChangeEvaluator.MIN_PORT &&
+                     port <= PortChangeEvaluator.MAX_PORT;
 
         if (showErrors)
         {
@@ -1378,7 +1378,7 @@ public class ConnectionController : MonoBehaviour
 
     private void updateConnectionPanelPosition()
     {
-        if (!(((Component)ConnectionCanvasPanelController).transform is RectTransform panelRect))
+        if (!(ConnectionCanvasPanelController.transform is RectTransform panelRect))
         {
             return;
         }
@@ -1720,7 +1720,7 @@ public class ConnectionController : MonoBehaviour
         try
         {
             int intPort = int.Parse(portInputField.text);
-            if (intPort < 1 || intPort > 65535)
+            if (intPort < PortChangeEvaluator.MIN_PORT || intPort > PortChangeEvaluator.MAX_PORT)
             {
                 throw new AltTester.AltTesterSDK.Driver.FormatException(PORT_VALIDATION_ERROR);
             }

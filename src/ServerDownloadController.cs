@@ -85,7 +85,7 @@ public class ServerDownloadController : MonoBehaviour
         IsPopupOpen = true;
         // The panel is opened through ModalPopupGate rather than directly, and Hide releases the
         // gate with the same panel as key.
-        ModalPopupGate.Show(ServerDownloadPanel, () => ServerDownloadPanel.Show(), 10);
+        ModalPopupGate.Show(ServerDownloadPanel, () => ServerDownloadPanel.Show(), ModalPopupGate.BLOCKING_PRIORITY);
     }
 
     public void Hide()
@@ -126,7 +126,7 @@ public class ServerDownloadController : MonoBehaviour
         if (isDownloading)
         {
             IsPopupOpen = true;
-            ModalPopupGate.Show(ServerDownloadPanel, () => ServerDownloadPanel.Show(), 10);
+            ModalPopupGate.Show(ServerDownloadPanel, () => ServerDownloadPanel.Show(), ModalPopupGate.BLOCKING_PRIORITY);
             return;
         }
         // force makes the check ignore the opt-out and also show the up-to-date confirmation; it
