@@ -351,8 +351,8 @@ public class AltDriverController : MonoBehaviour
                 case ConnectionLostReason.Other:
                     waitForCommsToDrain();
                     AltDriver instrumentedApplication = altDriver;
-                    Thread disconnectThreadIEnumerator = new Thread(() => shutDownDriver(instrumentedApplication)) { IsBackground = true };
-                    disconnectThreadIEnumerator.Start();
+                    Thread shutDownThread = new Thread(() => shutDownDriver(instrumentedApplication)) { IsBackground = true };
+                    shutDownThread.Start();
 
                     Thread liveUpdateThread = new Thread(() =>
                     {
@@ -389,12 +389,12 @@ public class AltDriverController : MonoBehaviour
 
     public void GetScreenshot(AltVector2 vector2, int quality)
     {
-        GetScreenshotCommandParams getScreenshotCoordinates = new GetScreenshotCommandParams
+        GetScreenshotCommandParams getScreenshotCommandParams = new GetScreenshotCommandParams
         {
             Vector = vector2,
             Quality = quality
         };
-        sendCommand(AltTesterCommand.GetScreenshot, getScreenshotCoordinates);
+        sendCommand(AltTesterCommand.GetScreenshot, getScreenshotCommandParams);
     }
 
     public void GetScreenshotCoordinatesHighlight(AltVector2 coordinates, AltColor highlightColor, float highlightWidth, AltVector2 vector2, int quality)
@@ -573,7 +573,7 @@ public class AltDriverController : MonoBehaviour
             {
                 commandsQueue.Add(Tuple.Create(command, commandParams));
             }
-            else if (!isCommandDifferentThanPreviousCommand(command))
+            else if (!isCommandSameAsPreviousCommand(command))
             {
                 commandsQueue.Add(Tuple.Create(command, commandParams));
             }
@@ -589,7 +589,7 @@ public class AltDriverController : MonoBehaviour
         return GET_OPERATIONS_LIST.Exists(operation => operation.Equals(command));
     }
 
-    private bool isCommandDifferentThanPreviousCommand(AltTesterCommand command)
+    private bool isCommandSameAsPreviousCommand(AltTesterCommand command)
     {
         return commandsQueue[commandsQueue.Count - 1].Item1.Equals(command);
     }
@@ -1026,8 +1026,8 @@ public class AltDriverController : MonoBehaviour
             instrumentedAppVersion = "<=1.5.7";
         }
 
-        var supportedVersionsParterns = splitVersionList(SubscriptionController.SupportedSdkVersion);
-        if (!IsVersionAllowed(instrumentedAppVersion, supportedVersionsParterns))
+        var supportedVersionsPatterns = splitVersionList(SubscriptionController.SupportedSdkVersion);
+        if (!IsVersionAllowed(instrumentedAppVersion, supportedVersionsPatterns))
         {
             string newestVersion = GetNewestVersion(splitVersionList(SubscriptionController.SupportedSdkVersionFor(gameEngine)));
             throw new IncompatibleVersionException($"Version mismatch. Please instrument your game with AltTester® SDK v.{newestVersion}. You are currently using AltTester® SDK v. {instrumentedAppVersion}.");

@@ -1,7 +1,7 @@
 /*
  * Installs the CLI, the vendor's command-line program, from the vendor's website into
  * ~/.alttester/CLI and puts that folder on the user's PATH. The installed version is what the CLI
- * itself prints for --version. (IsServerDownloaded and IsServerLatestVersion are about the CLI.)
+ * itself prints for --version.
  */
 using System;
 using System.Diagnostics;
@@ -26,12 +26,12 @@ public class CLIInstaller
 
     private static string cliFile => Path.Combine(cliFolder, isWindows ? "alttester.exe" : "alttester");
 
-    public bool IsServerDownloaded()
+    public bool IsCLIDownloaded()
     {
         return File.Exists(cliFile);
     }
 
-    public bool IsServerLatestVersion()
+    public bool IsCLILatestVersion()
     {
         return AltServerInstaller.IsInstalledVersionCurrent(GetCLIVersion(), configuration.Version);
     }
@@ -39,13 +39,13 @@ public class CLIInstaller
     /// <summary>The install folder, or null while the CLI is not installed.</summary>
     public string GetCLIPath()
     {
-        return IsServerDownloaded() ? cliFolder : null;
+        return IsCLIDownloaded() ? cliFolder : null;
     }
 
     /// <summary>The last word of what the CLI prints for --version, or null.</summary>
     public string GetCLIVersion()
     {
-        if (!IsServerDownloaded())
+        if (!IsCLIDownloaded())
         {
             return null;
         }

@@ -111,9 +111,9 @@ public class ConfigureAIExtensionController : MonoBehaviour
         Hide();
     }
 
-    private string getPopUpMessage(bool isServerDownloaded, bool isServerLatestVersion, string latestVersion, string CLIPath)
+    private string getPopUpMessage(bool isCLIDownloaded, bool isCLILatestVersion, string latestVersion, string CLIPath)
     {
-        if (!isServerDownloaded)
+        if (!isCLIDownloaded)
         {
             return $"Boost your productivity with the <b>AltTester® CLI</b> - write test scripts faster, right from your favorite IDE, using your choice of LLM.\n\n" +
                                       $"<b>Setup steps:</b> \n" +
@@ -123,7 +123,7 @@ public class ConfigureAIExtensionController : MonoBehaviour
                                       $"<link=copy:{CLIPath}><b>{CLIPath}</b> <font=\"Font Awesome 5 Free-Solid-900 SDF\">\uF0C5</font></link>";
 
         }
-        else if (!isServerLatestVersion)
+        else if (!isCLILatestVersion)
         {
             return $"A new version of the <b>AltTester® CLI ({latestVersion})</b> is available. \n\n" +
                     $"Once downloaded, the CLI will be installed at:\n" +
@@ -144,10 +144,10 @@ public class ConfigureAIExtensionController : MonoBehaviour
         Debug.Log("CLI Configuration received. Version: " + config.Version);
 
         cliInstaller = new CLIInstaller(config);
-        bool isServerDownloaded = cliInstaller.IsServerDownloaded();
-        bool isServerLatestVersion = isServerDownloaded && cliInstaller.IsServerLatestVersion();
+        bool isCLIDownloaded = cliInstaller.IsCLIDownloaded();
+        bool isCLILatestVersion = isCLIDownloaded && cliInstaller.IsCLILatestVersion();
         string cliPath = cliInstaller.GetCLIPath();
-        string popUpMessage = getPopUpMessage(isServerDownloaded, isServerLatestVersion, config.Version, cliPath ?? _defaultCLIPath);
+        string popUpMessage = getPopUpMessage(isCLIDownloaded, isCLILatestVersion, config.Version, cliPath ?? _defaultCLIPath);
 
         PopupDescription.text = popUpMessage;
 
@@ -165,7 +165,7 @@ public class ConfigureAIExtensionController : MonoBehaviour
         notNowButtonText.text = NOT_NOW_TEXT;
         DontShowAgainToggle.gameObject.SetActive(true);
 
-        if (!isServerDownloaded)
+        if (!isCLIDownloaded)
         {
             DownloadButton.GetComponentInChildren<TMP_Text>(true).text = "Download";
             DownloadButton.interactable = true;
@@ -174,7 +174,7 @@ public class ConfigureAIExtensionController : MonoBehaviour
                 Show();
             }
         }
-        else if (!isServerLatestVersion)
+        else if (!isCLILatestVersion)
         {
             DownloadButton.GetComponentInChildren<TMP_Text>(true).text = "Update";
             DownloadButton.interactable = true;
@@ -204,13 +204,13 @@ public class ConfigureAIExtensionController : MonoBehaviour
         DontShowAgainToggle.gameObject.SetActive(false);
 
         Tracker.Instance.AddTracker(TrackerCategory.CLI, new Details("action=cli_download_button_pressed_" + originalText));
-        Task<(bool isServerDownloaded, string downloadError)> downloadTask = downloadCLIAsync();
+        Task<(bool isCLIDownloaded, string downloadError)> downloadTask = downloadCLIAsync();
         while (!downloadTask.IsCompleted)
         {
             yield return null;
         }
         bool downloadCompleted = downloadTask.Status == TaskStatus.RanToCompletion;
-        if (!downloadCompleted || !downloadTask.Result.isServerDownloaded)
+        if (!downloadCompleted || !downloadTask.Result.isCLIDownloaded)
         {
             DownloadButton.interactable = true;
             notNowButton.interactable = true;
@@ -242,7 +242,7 @@ public class ConfigureAIExtensionController : MonoBehaviour
         }
     }
 
-    private async Task<(bool isServerDownloaded, string downloadError)> downloadCLIAsync()
+    private async Task<(bool isCLIDownloaded, string downloadError)> downloadCLIAsync()
     {
         try
         {

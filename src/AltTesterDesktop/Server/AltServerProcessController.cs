@@ -228,11 +228,11 @@ namespace AltTesterDesktop.Server
                 {
                     // Serilog writes every record to stderr; keep the record's own severity and show the
                     // remaining lines as warnings rather than showing the whole stream as errors in Unity.
-                    var source = mapServerLogType(e.Data);
+                    var logType = mapServerLogType(e.Data);
                     // Example: a stderr line containing [Error] is logged as an error, one
                     // containing [Warn] as a warning, and a plain informational line is raised
                     // from Log to Warning.
-                    LogsUtils.Log(source == LogType.Log ? LogType.Warning : source, $"[AltTester® Server] {e.Data}");
+                    LogsUtils.Log(logType == LogType.Log ? LogType.Warning : logType, $"[AltTester® Server] {e.Data}");
                 }
             };
             process.Exited += (sender, e) =>
@@ -364,8 +364,8 @@ namespace AltTesterDesktop.Server
 
             // Every non-empty stdout line is logged and checked for serving stop or resume before
             // the status check, so ordinary log lines also update LastStopReason.
-            var source = mapServerLogType(e.Data);
-            LogsUtils.Log(source, $"[AltTester® Server] {e.Data}");
+            var logType = mapServerLogType(e.Data);
+            LogsUtils.Log(logType, $"[AltTester® Server] {e.Data}");
             trackServingState(e.Data);
 
             if (e.Data.StartsWith(STATUS_PREFIX) == false)
