@@ -1,4 +1,3 @@
-/// @file        config/DesktopDriverListFilter.cs
 /// Pure decision helper that hides the Desktop driver's own tile from the Inspected Apps
 /// panel unless that driver is also the one being inspected.
 public static class DesktopDriverListFilter

@@ -1,4 +1,3 @@
-/// @file        config/DesktopHandshakeParser.cs
 /// Pure parser for the desktopHandshake data JSON the server sends.
 /// No Unity, no I/O - input string, output object.
 using Newtonsoft.Json.Linq;

@@ -1,4 +1,3 @@
-/// @file        windows/DriverConnectionLimit.cs
 /// Pure helpers for the Desktop UI's "server has reached the configured
 /// number of driver connections" affordance. No filesystem I/O, no Unity — testable
 /// in plain NUnit.
