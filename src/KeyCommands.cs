@@ -42,9 +42,9 @@ public class KeyUp : IDriverCommand
 {
     KeyCodeParams param;
     public KeyCodeParams Param { get => param; set => param = value; }
-    public KeyUp(KeyCodeParams findElementCommandParams)
+    public KeyUp(KeyCodeParams keyCodeParams)
     {
-        param = findElementCommandParams;
+        param = keyCodeParams;
     }
 
     public string GetCommandAsString(Language language, string indentation, System.Collections.Generic.List<AltPath> byVariables, bool _)

@@ -343,7 +343,7 @@ public class RecorderController : MonoBehaviour
         String AppName = AltTesterDesktopController.Instance.AltDriverController.AltDriverAppName;
         String SceneName = currentScenes.Count != 0 ? currentScenes[0] : "";
 
-        bool getSecureMode = this.getSecureMode();
+        bool secureMode = getSecureMode();
         StringBuilder builder = new StringBuilder();
         switch (language)
         {
@@ -368,7 +368,7 @@ public class RecorderController : MonoBehaviour
                     builder.Append(indentation + "[OneTimeSetUp]" + Environment.NewLine);
                     builder.Append(indentation + "public void OneTimeSetUp()" + Environment.NewLine);
                     builder.Append(indentation + "{" + Environment.NewLine);
-                    builder.Append(indentation + indentation + "altDriver = new AltDriver(host: \"" + Host + "\", port: " + Port + ", appName: \"" + AppName + "\", secureMode: " + getSecureMode.ToString().ToLower() + ");" + Environment.NewLine);
+                    builder.Append(indentation + indentation + "altDriver = new AltDriver(host: \"" + Host + "\", port: " + Port + ", appName: \"" + AppName + "\", secureMode: " + secureMode.ToString().ToLower() + ");" + Environment.NewLine);
                     builder.Append(indentation + indentation + "// You might want to load the scene here" + Environment.NewLine);
                     builder.Append(indentation + indentation + "// altDriver.LoadScene(\"" + SceneName + "\", true);" + Environment.NewLine);
                     builder.Append(indentation + "}" + Environment.NewLine + Environment.NewLine);
@@ -409,7 +409,7 @@ public class RecorderController : MonoBehaviour
                     builder.Append(Environment.NewLine);
                     builder.Append(indentation + "@classmethod" + Environment.NewLine);
                     builder.Append(indentation + "def setUp(self):" + Environment.NewLine);
-                    builder.Append(indentation + indentation + "self.alt_driver = AltDriver(host=\"" + Host + "\", port=" + Port + ", app_name=\"" + AppName + "\", secure_mode=" + (getSecureMode ? "True" : "False") + ")" + Environment.NewLine);
+                    builder.Append(indentation + indentation + "self.alt_driver = AltDriver(host=\"" + Host + "\", port=" + Port + ", app_name=\"" + AppName + "\", secure_mode=" + (secureMode ? "True" : "False") + ")" + Environment.NewLine);
                     builder.Append(indentation + indentation + "# You might want to load the scene here" + Environment.NewLine);
                     builder.Append(indentation + indentation + "# self.alt_driver.load_scene(\"" + SceneName + "\", True)" + Environment.NewLine + Environment.NewLine);
 
@@ -466,7 +466,7 @@ public class RecorderController : MonoBehaviour
                     builder.Append(indentation + "@BeforeAll" + Environment.NewLine);
                     builder.Append(indentation + "public static void oneTimeSetUp() throws Exception" + Environment.NewLine);
                     builder.Append(indentation + "{" + Environment.NewLine);
-                    builder.Append(indentation + indentation + "altDriver = new AltDriver(\"" + Host + "\", " + Port + ", true, 60, \"" + AppName + "\", \"unknown\", \"unknown\", \"unknown\", \"unknown\", " + getSecureMode.ToString().ToLower() + ");" + Environment.NewLine);
+                    builder.Append(indentation + indentation + "altDriver = new AltDriver(\"" + Host + "\", " + Port + ", true, 60, \"" + AppName + "\", \"unknown\", \"unknown\", \"unknown\", \"unknown\", " + secureMode.ToString().ToLower() + ");" + Environment.NewLine);
                     builder.Append(indentation + indentation + "// You might want to load the scene here" + Environment.NewLine);
                     builder.Append(indentation + indentation + "//" + indentation + "altDriver.loadScene(new AltLoadSceneParams.Builder(\"" + SceneName + "\").build());" + Environment.NewLine);
                     builder.Append(indentation + "}" + Environment.NewLine + Environment.NewLine);
@@ -508,7 +508,7 @@ public class RecorderController : MonoBehaviour
                     builder.Append("Suite Teardown" + indentation + "Stop AltDriver" + Environment.NewLine + Environment.NewLine);
                     builder.Append("*** Keywords ***" + Environment.NewLine);
                     builder.Append("Setup Environment" + Environment.NewLine);
-                    builder.Append(indentation + "Initialize AltDriver" + indentation + Host + indentation + Port + indentation + AppName + indentation + "secure_mode=${" + (getSecureMode ? "True" : "False") + "}" + Environment.NewLine);
+                    builder.Append(indentation + "Initialize AltDriver" + indentation + Host + indentation + Port + indentation + AppName + indentation + "secure_mode=${" + (secureMode ? "True" : "False") + "}" + Environment.NewLine);
                     builder.Append(indentation + "# You might want to load the scene here" + Environment.NewLine);
                     builder.Append(indentation + "# Load Scene" + indentation + SceneName + Environment.NewLine);
                     builder.Append(Environment.NewLine);
@@ -554,8 +554,7 @@ public class RecorderController : MonoBehaviour
 
     public String GetPropertyName(string path)
     {
-        VariableName variableName;
-        LastPropertyName = addOrIncrementDictionary(path, propertyNames, out variableName);
+        LastPropertyName = addOrIncrementDictionary(path, propertyNames, out _);
         return LastPropertyName;
     }
 
@@ -594,7 +593,7 @@ public class RecorderController : MonoBehaviour
     private String removeSpecialCharacters(string str)
     {
         String result = new string(str.Where(c => (c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || c == '_').ToArray());
-        return result.Length > 0 ? result.ToString(CultureInfo.InvariantCulture) : "altObject";
+        return result.Length > 0 ? result : "altObject";
     }
 
     private void reuseVariableName(int index, ref VariableName variableName, VariableName commandVariableName, IDriverCommand command)

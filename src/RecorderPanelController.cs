@@ -126,7 +126,7 @@ public class RecorderPanelController : MonoBehaviour
         openReportButton.GetComponent<Button>().onClick.AddListener(openReport);
 
         RecorderController.Instance.ListOfCommandsUpdated += UpdateText;
-        RecorderController.Instance.IncludeSetupToggle.onValueChanged.AddListener(onIncludeSetupLabelPressed);
+        RecorderController.Instance.IncludeSetupToggle.onValueChanged.AddListener(onIncludeSetupToggled);
 
         UpdateText();
         ChangeMoveMouseSetting(moveMouseDropdown.value);
@@ -331,7 +331,7 @@ public class RecorderPanelController : MonoBehaviour
         RecorderController.Instance.IsClickOnObjectSelected = value == 0 ? true : false;
         disableMoveMouseDropDown(value);
     }
-    private void onIncludeSetupLabelPressed(bool includeSetup)
+    private void onIncludeSetupToggled(bool includeSetup)
     {
         showSteps();
     }
@@ -556,16 +556,14 @@ public class RecorderPanelController : MonoBehaviour
     private void copySteps()
     {
         Invoke(nameof(resetNotificationText), NOTIFICATION_TIMEOUT);
-        string successText = "Recorded steps copied";
-        setNotificationText(successText);
+        setNotificationText("Recorded steps copied");
         Tracker.Instance.AddTracker(TrackerCategory.RECORDER, new Details("action=steps_copied"));
         GUIUtility.systemCopyBuffer = recordedStepsAsText;
     }
     private void copyOutput()
     {
         Invoke(nameof(resetNotificationText), NOTIFICATION_TIMEOUT);
-        string successText = "Output copied";
-        setNotificationText(successText);
+        setNotificationText("Output copied");
         Tracker.Instance.AddTracker(TrackerCategory.RECORDER, new Details("action=output_copied"));
         GUIUtility.systemCopyBuffer = outputText.text;
     }

@@ -7,12 +7,12 @@ public class SleepCommand : IDriverCommand
 {
     public SleepCommandParams Param;
     private string duration;
-    private string durationMilliseconds;
+    private string durationSeconds;
     public SleepCommand(SleepCommandParams sleepCommandParams)
     {
         Param = sleepCommandParams;
         duration = Param.duration.ToString("0", CultureInfo.InvariantCulture);
-        durationMilliseconds = (Param.duration / 1000f).ToString(CultureInfo.InvariantCulture);
+        durationSeconds = (Param.duration / 1000f).ToString(CultureInfo.InvariantCulture);
     }
 
     public string GetCommandAsString(Language language, string indentation, List<AltPath> variables, bool _)
@@ -22,11 +22,11 @@ public class SleepCommand : IDriverCommand
             case Language.CSHARP:
                 return indentation + "Thread.Sleep(" + duration + ");";
             case Language.PYTHON:
-                return indentation + "time.sleep(" + durationMilliseconds + ")";
+                return indentation + "time.sleep(" + durationSeconds + ")";
             case Language.JAVA:
                 return indentation + "Thread.sleep(" + duration + ");";
             case Language.ROBOT:
-                return indentation + "Sleep    " + durationMilliseconds;
+                return indentation + "Sleep    " + durationSeconds;
         }
         return "";
     }
