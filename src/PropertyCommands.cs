@@ -20,7 +20,7 @@ public class GetComponentProperty : IDriverCommand
         switch (language)
         {
             case Language.CSHARP:
-                string formattedValue = HelperMethods.ParseValueToCSHARP(param.Value, out bool isString, out bool isNull);
+                string formattedValue = HelperMethods.ParseValueToCSHARP(param.Value, out _, out _);
                 System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
                 string jToken = "JToken.Parse(\"" + formattedValue + "\")";
                 stringBuilder.Append($"{indentation}{variableName}.WaitForComponentProperty<JToken>(\"{param.AltComponent.componentName}\", \"{param.PropertyPath}\", {jToken}, \"{param.AltComponent.assemblyName}\", timeout: {timeout}, getPropertyAsString: true, maxDepth: 1);");
@@ -32,7 +32,7 @@ public class GetComponentProperty : IDriverCommand
                 result = $"{indentation}{BaseCommand.ConvertToSnakeCase(variableName.ToString())}.wait_for_component_property(\"{param.AltComponent.componentName}\", \"{param.PropertyPath}\", \"{pythonFormattedValue}\", \"{param.AltComponent.assemblyName}\", timeout={timeout}, get_property_as_string=True, max_depth=1)";
                 break;
             case Language.JAVA:
-                string javaFormattedValue = HelperMethods.ParseValueToJava(param.Value, out bool isJsonArray2, out bool isNull2);
+                string javaFormattedValue = HelperMethods.ParseValueToJava(param.Value, out _, out _);
                 result = $"{indentation}{variableName}.waitForComponentProperty(new AltWaitForComponentPropertyParams.Builder<JsonElement>(new AltGetComponentPropertyParams.Builder(\"{param.AltComponent.componentName}\", \"{param.PropertyPath}\", \"{param.AltComponent.assemblyName}\").withMaxDepth(1).build()).withTimeout({timeout}).build(), new GsonBuilder().serializeNulls().create().toJsonTree({javaFormattedValue}), true, JsonElement.class);";
                 break;
             case Language.ROBOT:
@@ -73,7 +73,7 @@ public class GetVisualElementProperty : IDriverCommand
         switch (language)
         {
             case Language.CSHARP:
-                string formattedValue = HelperMethods.ParseValueToCSHARP(PropertyValue, out bool isString, out bool isNull);
+                string formattedValue = HelperMethods.ParseValueToCSHARP(PropertyValue, out _, out _);
                 System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
                 string jToken = "JToken.Parse(\"" + formattedValue + "\")";
                 stringBuilder.Append($"{indentation}{VariableName}.WaitForVisualElementProperty<JToken>(\"{PropertyName}\", {jToken}, {Timeout}, getPropertyAsString: true);");
@@ -84,7 +84,7 @@ public class GetVisualElementProperty : IDriverCommand
                 result = $"{indentation}{BaseCommand.ConvertToSnakeCase(VariableName.ToString())}.wait_for_visual_element_property(\"{PropertyName}\", \"{pythonFormattedValue}\", timeout={Timeout},get_property_as_string=True)";
                 break;
             case Language.JAVA:
-                string javaFormattedValue = HelperMethods.ParseValueToJava(PropertyValue, out bool isJsonArray2, out bool isNull2);
+                string javaFormattedValue = HelperMethods.ParseValueToJava(PropertyValue, out _, out _);
                 result = $"{indentation}{VariableName}.waitForVisualElementProperty(new AltWaitForVisualElementPropertyParams.Builder(\"{PropertyName}\").withTimeout({Timeout}).build(), new GsonBuilder().serializeNulls().create().toJsonTree({javaFormattedValue}), true, JsonElement.class);";
                 break;
             case Language.ROBOT:

@@ -363,8 +363,7 @@ public class PythonInstaller
             string pythonPath = GetPythonExecutablePath();
             if (File.Exists(pythonPath))
             {
-                bool testPath = await checkPythonVersion(pythonPath);
-                if (testPath)
+                if (await checkPythonVersion(pythonPath))
                 {
                     return pythonPath;
                 }

@@ -107,8 +107,7 @@ namespace Assets.Scripts_Prefabs.Recorder
                         $" -m pytest --rootdir \"{testsFolderPath}\" -v -p no:warnings \"{latestTestFilePath}\"" :
                         $" --outputdir \"{testsFolderPath}\" \"{latestTestFilePath}\"";
 
-                    string start_execution_message = $"Start executing: [ {runFilePath} {runFileRuntimeArguments} ]";
-                    output += start_execution_message + "\n";
+                    output += $"Start executing: [ {runFilePath} {runFileRuntimeArguments} ]" + "\n";
 
                     ProcessStartInfo startInfo = new ProcessStartInfo()
                     {
