@@ -13,10 +13,10 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
     public ObjectInformationView ObjectInformationView;
     public MethodsFieldsPropertiesController MethodsFieldsPropertiesController;
 
-    public List<AltComponent> ComponentControllers
+    public List<AltComponent> Components
     {
-        get { return componentControllers; }
-        set { componentControllers = value; }
+        get { return components; }
+        set { components = value; }
     }
     public GameObject ComponentPrefab;
     public GameObject ComponentContent;
@@ -29,7 +29,7 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
     public bool HasText = false;
     
     private Queue<GameObject> poolComponentElements = new Queue<GameObject>();
-    private List<AltComponent> componentControllers = new List<AltComponent>();
+    private List<AltComponent> components = new List<AltComponent>();
     protected void Awake()
     {
         Instance = this;
@@ -92,7 +92,7 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
         ObjectInformationView.SetAltId(altID);
     }
 
-    private void onGetText(bool isTextFound, string a)
+    private void onGetText(bool isTextFound, string text)
     {
         HasText = isTextFound;
     }
@@ -103,7 +103,7 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
             return;
         }
         DeleteAllComponentChildren();
-        ComponentControllers.Clear();
+        Components.Clear();
         Debug.Log("GetAllComponents response received! Received "+ altComponents.Count +" components.");
         ComponentArea.SetActive(true);
         foreach (var altComponent in altComponents)
@@ -121,7 +121,7 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
             component.transform.SetAsLastSibling();
 
             var componentController = component.GetComponent<ComponentController>();
-            ComponentControllers.Add(altComponent);
+            Components.Add(altComponent);
             componentController.Name.text = altComponent.componentName;
             componentController.AssemblyNameValue.text = altComponent.assemblyName;
         }
@@ -130,14 +130,14 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
     }
     private bool compareListAltCompononentIsTheSameAsThePrevious(List<AltComponent> altComponents)
     {
-        if (altComponents.Count != ComponentControllers.Count)
+        if (altComponents.Count != Components.Count)
         {
             return false;
         }
         for (int i = 0; i < altComponents.Count; i++)
         {
-            if(!altComponents[i].assemblyName.Equals(ComponentControllers[i].assemblyName)
-             || !altComponents[i].componentName.Equals(ComponentControllers[i].componentName))
+            if(!altComponents[i].assemblyName.Equals(Components[i].assemblyName)
+             || !altComponents[i].componentName.Equals(Components[i].componentName))
             {
                 return false;
             }
@@ -147,8 +147,7 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
 
     private void onConnectionLost(ConnectionLostReason reason)
     {
-        AltObject altObject = null;
-        clearElementInfoColumn(altObject);
+        clearElementInfoColumn(null);
         currentElementSelected = null;
     }
     private void clearElementInfoColumn(AltObject altObject)
@@ -173,7 +172,7 @@ public class ElementInfoController : MonoBehaviour, IPointerEnterHandler, IPoint
             }
         }
 
-        ComponentControllers.Clear();
+        Components.Clear();
         ComponentArea.SetActive(false);
         Debug.Log("Finished deleting all components");
     }

@@ -84,14 +84,14 @@ public class FieldsViewController : BaseTreeViewController
             addNewGenerationInLengthLists();
         }
 
-        string tmp = information as string;
-        if (tmp != null)
+        string headerName = information as string;
+        if (headerName != null)
         {
-            CurrentMaxElementLength[0] = Mathf.Max(CurrentMaxElementLength[0], GetTextSize(tmp));
-            CurrentMaxKeyLength[0] = Mathf.Max(CurrentMaxKeyLength[0], GetTextSize(tmp));
+            CurrentMaxElementLength[0] = Mathf.Max(CurrentMaxElementLength[0], GetTextSize(headerName));
+            CurrentMaxKeyLength[0] = Mathf.Max(CurrentMaxKeyLength[0], GetTextSize(headerName));
             CurrentMaxValueLength[0] = 0;
 
-            return new FieldElement(AltType.OBJECT, fieldParent, tmp, "", -1, 0, true, isExpanded);
+            return new FieldElement(AltType.OBJECT, fieldParent, headerName, "", -1, 0, true, isExpanded);
         }
 
         AltProperty altProperty = (AltProperty)information;

@@ -420,7 +420,7 @@ public class HierarchyController : MonoBehaviour, IPointerEnterHandler, IPointer
         hierarchyById = this.hierarchyElements.ToDictionary(e => e.Id, e => e);
     }
 
-    public static HierarchyElement TransformAltObjectToHierarchyController(AltObject altObject)
+    public static HierarchyElement TransformAltObjectToHierarchyElement(AltObject altObject)
     {
         return new HierarchyElement(altObject.id, altObject.name, "", altObject.transformId, altObject.transformId, 0, altObject.enabled, altObject.id == -10);
     }
@@ -444,8 +444,8 @@ public class HierarchyController : MonoBehaviour, IPointerEnterHandler, IPointer
                 currentSceneObject = new HierarchyElement(altObject.id, altObject.name, "", altObject.transformId, altObject.transformId, 0, altObject.enabled, isUiToolkit);
                 hierarchyElements.Add(currentSceneObject);
 
-                HierarchyElement setSceneExpandedStateTo = this.hierarchyElements.Find(element => element.Name.Equals(currentSceneObject.Name) && element.IsScene);
-                currentSceneObject.Expanded = (setSceneExpandedStateTo != null ? setSceneExpandedStateTo.Expanded : !AltTesterDesktopController.Instance.SettingsData.CollapseHierarchyAtRefresh);
+                HierarchyElement previousSceneElement = this.hierarchyElements.Find(element => element.Name.Equals(currentSceneObject.Name) && element.IsScene);
+                currentSceneObject.Expanded = (previousSceneElement != null ? previousSceneElement.Expanded : !AltTesterDesktopController.Instance.SettingsData.CollapseHierarchyAtRefresh);
                 continue;
             }
 
@@ -706,16 +706,16 @@ public class HierarchyController : MonoBehaviour, IPointerEnterHandler, IPointer
     private int getRandomId(List<AltObjectLight> altObjects)
     {
         int newId = 0;
-        bool isRandomUnique = true;
-        while (isRandomUnique)
+        bool isIdTaken = true;
+        while (isIdTaken)
         {
-            isRandomUnique = false;
+            isIdTaken = false;
             newId = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
             foreach (AltObjectLight altObject in altObjects)
             {
                 if (altObject.id == newId || altObject.transformId == newId)
                 {
-                    isRandomUnique = true;
+                    isIdTaken = true;
                     break;
                 }
             }

@@ -42,7 +42,7 @@ public class ObjectTextFieldController : MonoBehaviour, IPointerClickHandler
     private void registerAssertTextUnreal()
     {
         var textToAssert = TextInputField.text;
-        foreach (var altComponent in ElementInfoController.Instance.ComponentControllers)
+        foreach (var altComponent in ElementInfoController.Instance.Components)
         {
             if (altComponent.componentName.Contains("TextBlock"))
             {
@@ -61,7 +61,7 @@ public class ObjectTextFieldController : MonoBehaviour, IPointerClickHandler
         AltTester.AltTesterSDK.Driver.AltComponent textComp = null;
         bool isTextComponent = false;
 
-        foreach (var altComponent in ElementInfoController.Instance.ComponentControllers)
+        foreach (var altComponent in ElementInfoController.Instance.Components)
         {
             if (altComponent.componentName ==  "UnityEngine.UI.Text" ||
                 altComponent.componentName == "UnityEngine.UI.InputField" ||

@@ -48,7 +48,7 @@ public class ScreenshotViewController : MonoBehaviour
     // current framerate controller variables
     private DateTime previousTime = DateTime.UtcNow;
     private int averageFPS;
-    private int floatCounter = 0;
+    private int frameCounter = 0;
 
     private Tracker tracker;
 
@@ -72,15 +72,15 @@ public class ScreenshotViewController : MonoBehaviour
         {
             if (SettingsData.LiveUpdateFrameRateAutoAdjust)
             {
-                floatCounter++;
-                if (floatCounter >= 5)
+                frameCounter++;
+                if (frameCounter >= 5)
                 {
                     // Getting average FPS, counting seconds since previous set
                     DateTime _currentTime = DateTime.UtcNow;
                     averageFPS = (int)(1000d / ((_currentTime - previousTime).TotalMilliseconds /
                                  5d));
 
-                    floatCounter = 0;
+                    frameCounter = 0;
                     previousTime = _currentTime;
                 }
             }
@@ -202,8 +202,8 @@ public class ScreenshotViewController : MonoBehaviour
                     SettingsData.LiveUpdateFrameRate--;
                 }
 
-                int targetFrameRate = Application.targetFrameRate == -1 ? 30 : Mathf.Min(Application.targetFrameRate, 30);
-                SettingsData.LiveUpdateFrameRate = Mathf.Clamp(SettingsData.LiveUpdateFrameRate, 1, targetFrameRate);
+                int targetFrameRate = Application.targetFrameRate == -1 ? SettingsData.MAXLIVEUPDATEFRAMERATE : Mathf.Min(Application.targetFrameRate, SettingsData.MAXLIVEUPDATEFRAMERATE);
+                SettingsData.LiveUpdateFrameRate = Mathf.Clamp(SettingsData.LiveUpdateFrameRate, SettingsData.MINLIVEUPDATEFRAMERATE, targetFrameRate);
                 // only call renderfeature update frame rate if frame rate changes
                 if (currentFrameRate != SettingsData.LiveUpdateFrameRate)
                 {
@@ -348,7 +348,7 @@ public class ScreenshotViewController : MonoBehaviour
             ImageConversion.LoadImage(this.texture, textureInformation.imageData);
             originalSize = textureInformation.scaleDifference;
             Screenshot.texture = this.texture;
-            heightRatio = (float)Screenshot.texture.height / (float)Screenshot.texture.width;
+            heightRatio = (float)Screenshot.texture.height / Screenshot.texture.width;
             calculateMaskSize();
             if (size == Screenshot.texture.texelSize && sizeDelta != Vector2.zero && !resolutionChanged && isScreenshotZoomableAndPanable())
             {

@@ -21,7 +21,7 @@ public class SearchFields : MonoBehaviour
     private Image Panel;
 
     private int indexOfNextMatch = 0;
-    private int nrOfCurrentMatch = 0;
+    private int nrOfAllMatches = 0;
 
     protected void Start()
     {
@@ -58,10 +58,10 @@ public class SearchFields : MonoBehaviour
 
     private void selectNextMatch(int increment)
     {
-        if (this.nrOfCurrentMatch > 0)
+        if (this.nrOfAllMatches > 0)
         {
             ObjectsFound[this.indexOfNextMatch].isSelected = false;
-            this.indexOfNextMatch = (this.indexOfNextMatch + increment + this.nrOfCurrentMatch) % this.nrOfCurrentMatch;
+            this.indexOfNextMatch = (this.indexOfNextMatch + increment + this.nrOfAllMatches) % this.nrOfAllMatches;
             this.setMatchingObjects();
         }
     }
@@ -110,20 +110,20 @@ public class SearchFields : MonoBehaviour
             }
         }
         indexOfNextMatch = 0;
-        nrOfCurrentMatch = ObjectsFound.Count;
+        nrOfAllMatches = ObjectsFound.Count;
         setMatchingObjects();
         AltTesterDesktopController.Instance.IsElementsDetailsAreaFocused = true;
     }
 
     private void setMatchingObjects()
     {
-        if (nrOfCurrentMatch == 0)
+        if (nrOfAllMatches == 0)
         {
             this.CurrentMatchOutOfAllMatches.text = "0 of 0";
         }
         else
         {
-            this.CurrentMatchOutOfAllMatches.text = $"{this.indexOfNextMatch + 1} of {this.nrOfCurrentMatch}";
+            this.CurrentMatchOutOfAllMatches.text = $"{this.indexOfNextMatch + 1} of {this.nrOfAllMatches}";
             this.selectAndScrollToElement();
            
         }
@@ -136,7 +136,7 @@ public class SearchFields : MonoBehaviour
     {
         SearchInputField.text = string.Empty;
 
-        if (nrOfCurrentMatch > 0)
+        if (nrOfAllMatches > 0)
         {
             ObjectsFound[this.indexOfNextMatch].isSelected = false;
         }

@@ -283,8 +283,8 @@ public class InspectorJobsTests
         using Desktop desktop = inspect();
         desktop.Select(1004);
         ElementInfoController element = Desktop.Find<ElementInfoController>("ElementInfo");
-        Assert.True(desktop.WaitFor(() => element.ComponentControllers.Count == 4));
-        Assert.Equal("UnityEngine.UI.Button", element.ComponentControllers[2].componentName);
+        Assert.True(desktop.WaitFor(() => element.Components.Count == 4));
+        Assert.Equal("UnityEngine.UI.Button", element.Components[2].componentName);
 
         desktop.Run("click Components/Content/Component(Clone)#3");
         Assert.True(element.MethodsFieldsPropertiesController.gameObject.activeSelf);
@@ -472,7 +472,7 @@ public class InspectorJobsTests
     private static void openButtonComponent(Desktop desktop)
     {
         desktop.Select(1004);
-        Assert.True(desktop.WaitFor(() => Desktop.Find<ElementInfoController>("ElementInfo").ComponentControllers.Count == 4));
+        Assert.True(desktop.WaitFor(() => Desktop.Find<ElementInfoController>("ElementInfo").Components.Count == 4));
         desktop.Run("click Components/Content/Component(Clone)#3");
         // The lists arrive before their tabs open, so no tab asks for its list again.
         Assert.True(desktop.WaitFor(() => new[] { "Fields/FieldsPanel", "Properties/PropertiesPanel" }

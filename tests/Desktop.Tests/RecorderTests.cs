@@ -81,10 +81,10 @@ public class RecorderTests : IDisposable
             $"mouse {Desktop.Over(960, 530)} up", "wait 0.3", $"mouse {Desktop.Over(960, 530)} down", $"mouse {Desktop.Over(960, 530)} up");
         Assert.True(desktop.WaitFor(() => recorder.GetTestRecorded(Language.PYTHON).Contains("tap()")));
         desktop.Select(1005);
-        Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.HasText && ElementInfoController.Instance.ComponentControllers.Any(c => c.componentName == "TMPro.TextMeshProUGUI")));
+        Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.HasText && ElementInfoController.Instance.Components.Any(c => c.componentName == "TMPro.TextMeshProUGUI")));
         desktop.Run("type ObjectInformation/Text Hello", "click ObjectInformation/Text");
         desktop.Select(1004);
-        Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.ComponentControllers.Count == 4));
+        Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.Components.Count == 4));
         desktop.Run("click Components/Content/Component(Clone)#3", "click MethodsFieldsProperties/PropertiesButton");
         Assert.True(desktop.WaitFor(() => Desktop.Shown(GameObject.Find("PropertiesPanel/Scroll View/Viewport/Content"), "FieldRow(Clone)") >= 2));
         desktop.Run("click FieldRow(Clone)#2/Primitive/PrimitiveValue");
@@ -259,7 +259,7 @@ public class RecorderTests : IDisposable
         script(ownPython, "echo Python 3.9.0rc1");
         desktop.Select(1004);
         desktop.Select(1005);
-        Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.HasText && ElementInfoController.Instance.ComponentControllers.Any(c => c.componentName == "TMPro.TextMeshProUGUI")));
+        Assert.True(desktop.WaitFor(() => ElementInfoController.Instance.HasText && ElementInfoController.Instance.Components.Any(c => c.componentName == "TMPro.TextMeshProUGUI")));
         desktop.Run("click ObjectInformation/Text", "click StepsInspect/RecordingOn", "click QuickReplayButton");
         Button replay = Desktop.Find<Button>("QuickReplayButton");
         Assert.True(desktop.WaitFor(() => replay.interactable, 60));
