@@ -256,12 +256,12 @@ public class SettingsView : MonoBehaviour
         liveUpdateFrameRateSlider = GameObject.Find("LiveUpdateFrameRateSettings/Slider").GetComponent<Slider>();
         liveUpdateFrameRateInputField = GameObject.Find("LiveUpdateFrameRateSettings/InputField (TMP)").GetComponent<TMP_InputField>();
 
-        liveUpdateFrameRateSlider.value = (float)SettingsData.LiveUpdateFrameRate;
-        liveUpdateFrameRateSlider.minValue = 1;
-        liveUpdateFrameRateSlider.maxValue = 30;
+        liveUpdateFrameRateSlider.value = SettingsData.LiveUpdateFrameRate;
+        liveUpdateFrameRateSlider.minValue = SettingsData.MINLIVEUPDATEFRAMERATE;
+        liveUpdateFrameRateSlider.maxValue = SettingsData.MAXLIVEUPDATEFRAMERATE;
         liveUpdateFrameRateInputField.text = SettingsData.LiveUpdateFrameRate.ToString(CultureInfo.InvariantCulture);
         liveUpdateFrameRateSlider.onValueChanged.AddListener(OnLiveUpdateFramerateValueChangedListener);
-        liveUpdateFrameRateSlider.onValueChanged.Invoke((float)SettingsData.LiveUpdateFrameRate);
+        liveUpdateFrameRateSlider.onValueChanged.Invoke(SettingsData.LiveUpdateFrameRate);
     }
 
     public void OnLiveUpdateFramerateValueChangedListener(float value)
@@ -270,7 +270,7 @@ public class SettingsView : MonoBehaviour
     }
     public void OnLiveUpdateFramerateValueChanged(float value, bool isFree)
     {
-        int liveUpdateFrameRate = (int)Math.Clamp(value, 1, 30);
+        int liveUpdateFrameRate = (int)Math.Clamp(value, SettingsData.MINLIVEUPDATEFRAMERATE, SettingsData.MAXLIVEUPDATEFRAMERATE);
 
         liveUpdateFrameRateSlider.SetValueWithoutNotify(value);
         liveUpdateFrameRateInputField.text = liveUpdateFrameRate.ToString(CultureInfo.InvariantCulture);
@@ -289,7 +289,7 @@ public class SettingsView : MonoBehaviour
 
     public void UpdateLiveUpdateFramerate()
     {
-        liveUpdateFrameRateSlider.SetValueWithoutNotify((float)SettingsData.LiveUpdateFrameRate);
+        liveUpdateFrameRateSlider.SetValueWithoutNotify(SettingsData.LiveUpdateFrameRate);
         liveUpdateFrameRateInputField.text = SettingsData.LiveUpdateFrameRate.ToString(CultureInfo.InvariantCulture);
     }
 

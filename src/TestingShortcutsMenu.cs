@@ -17,8 +17,8 @@ public class TestingShortcutsMenu : MonoBehaviour
 
     internal void ChangedVisibility()
     {
-        var q = transform.GetChild(0).gameObject;
-        q.SetActive(!q.activeSelf);
+        var menu = transform.GetChild(0).gameObject;
+        menu.SetActive(!menu.activeSelf);
     }
 
     internal void Hide()
